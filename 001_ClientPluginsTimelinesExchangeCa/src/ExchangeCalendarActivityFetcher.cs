@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+  public class ExchangeCalendarActivityFetcher : IActivityFetcher
+  {
+    private readonly ITimelineEntityFactory timelineEntityFactory;
+    private readonly Office365Credentials credentials;
+    private readonly Office365CalendarService office365CalenderService;
+    private readonly IPasswordEncryptor passwordEncryptor;
+
+    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor iPasswordEncryptor)
+    {
+      this.timelineEntityFactory = timelineEntityFactory;
+      this.credentials = credentials;
+      this.office365CalenderService = office365CalenderService;
+      this.passwordEncryptor = iPasswordEncryptor;
+    }
+
+    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
+    {
+      foreach (Activity activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), new DateTime(startDate, DateTimeKind.Utc), new DateTime(endDate, DateTimeKind.Utc), this.office365CalenderService, this.passwordEncryptor.Decrypt))
+          yield return activity;
+    }
+  }
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+  public class ExchangeCalendarDayViewLoader : IDayViewLoader
+  {
+    private readonly ITimelineEntityFactory timelineEntityFactory;
+    private readonly Office365Credentials credentials;
+    private readonly Office365CalendarService office365CalenderService;
+    private readonly IPasswordEncryptor passwordEncryptor;
+
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor iPasswordEncryptor)
+    {
+      this.timelineEntityFactory = timelineEntityFactory;
+      this.credentials = credentials;
+      this.office365CalenderService = office365CalenderService;
+      this.passwordEncryptor = iPasswordEncryptor;
+    }
+
+    public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+    {
+      Task.Run(() =>
+      {
+        try
+        {
+          Dictionary<Timeline, DayViewLoadResult> viewLoadResult = timelinesWithTimestamps.Keys.Select(x => x).ToDictionary(x => x, x => (DayViewLoadResult) null);
+          foreach (Timeline key in timelinesWithTimestamps.Keys)
+          {
+            Activity[] events = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline) key, () => this.timelineEntityFactory.Create<Group>(key), () => this.timelineEntityFactory.Create<Activity>(key), fromLocalTime, toLocalTime, this.office365CalenderService, this.passwordEncryptor.Decrypt);
+            viewLoadResult[key] = new DayViewLoadResult(events, new Folder[0], (object) null);
+          }
+          onLoadComplete(viewLoadResult, (Exception) null);
+        }
+        catch (Exception ex)
+        {
+          onLoadComplete(timelinesWithTimestamps.Keys.Select(x => x).ToDictionary(x => x, x => (DayViewLoadResult) null), ex);
+        }
+      });
+    }
+  }
+}

@@ -1,0 +1,88 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using global::ClientPlugins.Timelines.ExchangeCalendar.Properties;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Shared;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class Office365CalendarService
+    {
+        private readonly Office365Authentication _authentication;
+        private readonly Office365Credentials _globCredentials;
+        private readonly TimelinesMessageClient _timelines;
+
+        public Office365CalendarService(
+            Office365Credentials globCredentials,
+            Office365Authentication authentication,
+            TimelinesMessageClient timelinesMessageClient)
+        {
+            _globCredentials = globCredentials;
+            _authentication = authentication;
+            _timelines = timelinesMessageClient;
+        }
+
+        public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to,
+            ExchangeCalendarTimeline timeline = null)
+        {
+            await EnsureAuthorized(timeline).ConfigureAwait(false);
+
+            var authHeader = new AuthenticationHeaderValue("Bearer", _globCredentials.AccessToken);
+
+            const string requestUriFormat = "https://outlook.office.com/api/v2.0/Me/calendarView" + "?$select=Subject,Location,WebLink" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
+
+            string content;
+            using (var httpClient = new HttpClient())
+            {
+                httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                httpClient.DefaultRequestHeaders.Authorization = authHeader;
+                httpClient.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\"");
+
+                var response = await httpClient.GetAsync(string.Format(requestUriFormat, from, to)).ConfigureAwait(false);
+                content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+
+                if (!response.IsSuccessStatusCode)
+                    throw new WebException(string.Format(Resources.ApiConnection_ResponseFormatIsNotSuccessful, response.StatusCode, content));
+            }
+
+            return JsonConvert.DeserializeObject<Office365CalendarItem[]>(JObject.Parse(content)["value"].ToString(), new JsonSerializerSettings
+            {
+                DateTimeZoneHandling = DateTimeZoneHandling.Utc
+            });
+        }
+
+        private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
+        {
+            timeline.UserAccessToken = _globCredentials.AccessToken;
+            timeline.UserAccessTokenExpiryDateTime = _globCredentials.ValidUntil.ToString();
+            timeline.TokenCacheSerialized = _globCredentials.TokenCache.Select(b => (int)b).ToArray();
+            timeline.UserAuthenticationDate = _globCredentials.Authority;
+
+            var updatedTimeline = _timelines.UpdateTimeline(timeline, CancellationToken.None).Result;
+            timeline.UpdateDate = updatedTimeline.UpdateDate;
+        }
+
+        private async Task EnsureAuthorized(ExchangeCalendarTimeline timeline)
+        {
+            var validUntilUtc = DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(0));
+            if (_globCredentials.ValidUntil >= validUntilUtc)
+                return;
+
+            if (_globCredentials.TokenCache == null || _globCredentials.Authority == null)
+                await _authentication.GenerateGlobalCredentials().ConfigureAwait(false);
+            else
+                await _authentication.CheckGlobalCredentials().ConfigureAwait(false);
+
+            if (timeline != null)
+                SaveCredentialsToTimeline(timeline);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        /// <summary>
+        /// Initializes a new instance of the AddOutlookCalendarSourceTimelineView class.
+        /// </summary>
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+        }
+    }
+}

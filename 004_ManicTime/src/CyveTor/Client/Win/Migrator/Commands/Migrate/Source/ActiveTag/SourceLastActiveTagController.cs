@@ -1,0 +1,13 @@
+namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag
+{
+    public class SourceLastActiveTagController
+    {
+        private string controllerName;
+
+        public string ControllerName
+        {
+            get => controllerName;
+            set => controllerName = value;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags
+{
+    public class SourcePinnedTagsDocument
+    {
+        private readonly SourcePinnedTag[] pinnedTags;
+
+
+        public SourcePinnedTag[] PinnedTags => pinnedTags;
+
+
+        public SourcePinnedTagsDocument(SourcePinnedTag[] pinnedTags)
+        {
+            this.pinnedTags = pinnedTags;
+        }
+    }
+}

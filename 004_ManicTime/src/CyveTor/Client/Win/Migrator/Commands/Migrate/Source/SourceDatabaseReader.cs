@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
+using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
+using Newtonsoft.Json;
+
+namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public partial class SourceDatabaseReader
+    {
+        public IEnumerable<SourceTagSourceInstanceDocument> GetTagSources(
+            CancellationToken cancellationToken)
+        {
+            const string query = @"
+SELECT
+  [id]
+ ,[documentBase64]
+FROM
+  [tagsourceinstances]";
+
+            using (PerformanceLog.Measure(nameof(GetTagSources), null))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                using (var connection = OpenConnection(cancellationToken))
+                {
+                    foreach (var row in connection.QueryRows(query))
+                    {
+                        var document = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(
+                            Convert.ToString(row[0], null),
+                            GetSerializerSettings());
+
+                        document.Id = Convert.ToInt32(row[1]);
+
+                        yield return document;
+                    }
+                }
+            }
+        }
+
+        public IEnumerable<SourceTagShortcut> GetTagShortcuts(CancellationToken cancellationToken)
+        {
+            const string query = @"
+SELECT
+  [document]
+FROM
+  [tagshortcuts]";
+
+            using (PerformanceLog.Measure(nameof(GetTagShortcuts), null))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                using (var connection = OpenConnection(cancellationToken))
+                {
+                    foreach (var row in connection.QueryRows(query))
+                    {
+                        yield return JsonConvert.DeserializeObject<SourceTagShortcut>(
+                            Convert.ToString(row[0], null),
+                            GetSerializerSettings());
+                    }
+                }
+            }
+        }
+
+        public IEnumerable<SourceTimeSheet> GetTimeZones(CancellationToken cancellationToken)
+        {
+            const string query = @"
+SELECT
+  [id]
+ ,[document]
+FROM
+  [timezones]";
+
+            using (PerformanceLog.Measure(nameof(GetTimeZones), null))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                using (var connection = OpenConnection(cancellationToken))
+                {
+                    foreach (var row in connection.QueryRows(query))
+                    {
+                        yield return JsonConvert.DeserializeObject<SourceTimeSheet>(
+                            Convert.ToString(row[0], null),
+                            GetSerializerSettings());
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlServerCe;
+using System.Linq;
+using System.Threading;
+using Finkit.ManicTime.Common.Sql;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public partial class SourceDatabaseReader
+    {
+        public IEnumerable<SourceGroupList> SelectGroupLists(CancellationToken cancellationToken, params int[] groupListIds)
+        {
+            using (Disposable.From("SelectGroupLists", null))
+            using (SqlCeConnection databaseConnection = OpenConnection(cancellationToken))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                string groupListItemQuery = @"
+SELECT
+    GLI.GroupListId,
+    GLI.Position,
+    GLI.GroupId
+
+FROM 
+    GroupListItem AS GLI
+
+JOIN
+    GroupList AS GL ON (GL.GroupListId = GLI.GroupListId)
+
+WHERE
+    GL.GroupListName IS NOT NULL
+    AND GLI.GroupId IN (SELECT GroupId FROM [GROUP])
+    AND GL.GroupListId IN (" + string.Join(",", groupListIds) + ")";
+
+                Dictionary<int, int[]> groupListItemDictionary = databaseConnection
+                    .ExecuteDataReader(groupListItemQuery)
+                    .Select(objects => new
+                    {
+                        GroupListId = (int)objects[0],
+                        Position = (int)objects[1],
+                        Group = (int)objects[2]
+                    })
+                    .GroupBy(c => c.GroupListId)
+                    .ToDictionary(c => c.Key, c => c.OrderBy(cc => cc.Position).Select(cc => cc.Group).ToArray());
+
+                cancellationToken.ThrowIfCancellationRequested();
+                string groupListQuery = @"
+SELECT
+    GL.GroupListId,
+    GL.GroupListName,
+    GL.UseTotal
+
+FROM 
+    GroupList AS GL
+
+WHERE
+    GL.GroupListName IS NOT NULL
+    AND GL.GroupListId IN (" + string.Join(",", groupListIds) + ")";
+
+                foreach (object[] objects in databaseConnection.ExecuteDataReader(groupListQuery))
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (groupListItemDictionary.ContainsKey((int)objects[0]))
+                    {
+                        yield return new SourceGroupList(
+                            (int)objects[0],
+                            (string)objects[1],
+                            (bool)objects[2],
+                            groupListItemDictionary[(int)objects[0]]
+                        );
+                    }
+                }
+            }
+        }
+
+        public IEnumerable<SourceActivity> SelectActivities(CancellationToken cancellationToken, int groupId)
+        {
+            using (SqlCeConnection databaseConnection = OpenConnection(cancellationToken))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                string query = @"
+SELECT 
+    C.CoordinatesId,
+    C.GroupId,
+    C.TimeStampUtc,
+    C.TimeSpanMs
+FROM 
+    Coordinates AS C 
+" + string.Format(@"WHERE
+    C.GroupId = {0}
+ORDER BY
+    TimeStampUtc ASC,
+    CoordinatesId ASC
+", groupId);
+
+                IDisposable disposable = Disposable.From("SelectActivities", null);
+                try
+                {
+                    foreach (object[] values in databaseConnection.ExecuteDataReader(query))
+                    {
+                        disposable?.Dispose();
+                        disposable = null;
+
+                        cancellationToken.ThrowIfCancellationRequested();
+                        yield return new SourceActivity(
+                            (int)values[0],
+                            values[1] as string,
+                            (bool)values[2],
+                            (bool)values[3],
+                            ToDateTimeOffset((DateTime)values[4], (DateTime)values[5]),
+                            ToDateTimeOffset((DateTime)values[6], (DateTime)values[7]),
+                            values[8] as string
+                        );
+                    }
+                }
+                finally
+                {
+                    disposable?.Dispose();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlServerCe;
+using System.Threading;
+using Oblatix.ManicTime.Common;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
+using Shared.DataAccess.Query;
+using Shared.Storage;
+using Shared.Storage.Extensions;
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public partial class SourceDatabaseReader
+    {
+        public IEnumerable<SourceDbGroupStatistics> GetStatisticsByGroups(CancellationToken cancellationToken)
+        {
+            using (Performance.Measure("Reading source statistics", null))
+            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate FROM ActivityRecords WHERE ActivityGroupId IS NOT NULL";
+
+                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    yield return new SourceDbGroupStatistics {
+                        MinDate = (DateTime?)dataRecord[0],
+                        MaxDate = (DateTime?)dataRecord[1]
+                    };
+                }
+            }
+        }
+     
+        public IEnumerable<SourceDbTopStatistics> GetStatisticsByTopLevel(CancellationToken cancellationToken)
+        {
+            using (Performance.Measure("Reading source statistics", null))
+            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate FROM ActivityRecords WHERE ActivityGroupId IS NULL";
+
+                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    yield return new SourceDbTopStatistics {
+                        MinDate = (DateTime?)dataRecord[0],
+                        MaxDate = (DateTime?)dataRecord[1],
+                        ActivityCount = (int)dataRecord[2],
+                        ChildActivityCount = (int)dataRecord[3]
+                    };
+                }
+            }
+        }
+
+        public IEnumerable<SourceDbGroupStatisticsGroup> GetStatisticsGroup(CancellationToken cancellationToken)
+        {
+            using (Performance.Measure("Reading source statistics groups", null))
+            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                string sql = @"
+SELECT N'All'    AS GroupName, MIN(StartDate) AS StartDate, MAX(EndDate) AS EndDate, COUNT(*) AS ActivityCount, COUNT(DISTINCT(ActivityNameId)) AS DistinctActivitiesCount FROM ActivityRecords 
+UNION
+SELECT N'Group'  AS GroupName, MIN(StartDate) AS StartDate, MAX(EndDate) AS EndDate, COUNT(*) AS ActivityCount, COUNT(DISTINCT(ActivityNameId)) AS DistinctActivitiesCount FROM ActivityRecords WHERE ActivityGroupId IS NOT NULL 
+UNION
+SELECT N'Leaf'   AS GroupName, MIN(StartDate) AS StartDate, MAX(EndDate) AS EndDate, COUNT(*) AS ActivityCount, COUNT(DISTINCT(ActivityNameId)) AS DistinctActivitiesCount FROM ActivityRecords WHERE ActivityGroupId IS NULL 
+";
+
+                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    yield return new SourceDbGroupStatisticsGroup {
+                        MinDate = (DateTime?)dataRecord[0],
+                        MaxDate = (DateTime?)dataRecord[1],
+                        ActivityCount = (int)dataRecord[2],
+                        DistinctActivitiesCount = (int)dataRecord[3]
+                    };
+                }
+            }
+        }
+    }
+}

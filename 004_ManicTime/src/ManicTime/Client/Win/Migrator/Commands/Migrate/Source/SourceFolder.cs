@@ -1,0 +1,53 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public class SourceFolder
+    {
+        private readonly int folderId;
+
+        private readonly string displayName;
+
+        private readonly int color;
+
+        private readonly string key;
+
+        public int FolderId
+        {
+            get
+            {
+                return folderId;
+            }
+        }
+
+        public string DisplayName
+        {
+            get
+            {
+                return displayName;
+            }
+        }
+
+        public int Color
+        {
+            get
+            {
+                return color;
+            }
+        }
+
+        public string Key
+        {
+            get
+            {
+                return key;
+            }
+        }
+
+        public SourceFolder(int folderId, string displayName, int color, string key)
+        {
+            this.folderId = folderId;
+            this.displayName = displayName;
+            this.color = color;
+            this.key = key;
+        }
+    }
+}

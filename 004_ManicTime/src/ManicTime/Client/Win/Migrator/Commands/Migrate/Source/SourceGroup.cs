@@ -1,0 +1,124 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public class SourceGroup
+    {
+        private readonly int groupId;
+
+        private readonly string displayName;
+
+        private readonly int color;
+
+        private readonly byte[] icon16;
+
+        private readonly byte[] icon32;
+
+        private readonly int? folderId;
+
+        private readonly string textData;
+
+        private readonly string key;
+
+        private readonly bool deleteWhenNotUsed;
+
+        private readonly bool skipColor;
+
+        public int GroupId
+        {
+            get
+            {
+                return groupId;
+            }
+        }
+
+        public string DisplayName
+        {
+            get
+            {
+                return displayName;
+            }
+        }
+
+        public int Color
+        {
+            get
+            {
+                return color;
+            }
+        }
+
+        public byte[] Icon16
+        {
+            get
+            {
+                return icon16;
+            }
+        }
+
+        public byte[] Icon32
+        {
+            get
+            {
+                return icon32;
+            }
+        }
+
+        public int? FolderId
+        {
+            get
+            {
+                return folderId;
+            }
+        }
+
+        public string TextData
+        {
+            get
+            {
+                return textData;
+            }
+        }
+
+        public string Key
+        {
+            get
+            {
+                return key;
+            }
+        }
+
+        public bool DeleteWhenNotUsed
+        {
+            get
+            {
+                return deleteWhenNotUsed;
+            }
+        }
+
+        public bool SkipColor
+        {
+            get
+            {
+                return skipColor;
+            }
+        }
+
+        public SourceGroup(int groupId, string displayName, int color, byte[] icon16, byte[] icon32, int? folderId, string textData, string key, bool deleteWhenNotUsed, bool skipColor)
+        {
+            this.groupId = groupId;
+            this.displayName = displayName;
+            this.color = color;
+            this.icon16 = icon16;
+            this.icon32 = icon32;
+            this.folderId = folderId;
+            this.textData = textData;
+            this.key = key;
+            this.deleteWhenNotUsed = deleteWhenNotUsed;
+            this.skipColor = skipColor;
+        }
+
+        public SourceGroup WithoutFolder()
+        {
+            return new SourceGroup(groupId, displayName, color, icon16, icon32, null, textData, key, deleteWhenNotUsed, skipColor);
+        }
+    }
+}

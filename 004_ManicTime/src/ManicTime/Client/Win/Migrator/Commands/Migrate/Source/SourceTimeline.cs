@@ -1,0 +1,108 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    public class SourceTimeline
+    {
+        private readonly int timelineId;
+
+        private readonly string typeName;
+
+        private readonly string displayName;
+
+        private readonly int displayOrder;
+
+        private readonly string genericTypeName;
+
+        private readonly string sourceTypeName;
+
+        private readonly string sourceAddress;
+
+        private readonly int updateInterval;
+
+        private readonly string textData;
+
+        public int TimelineId
+        {
+            get
+            {
+                return timelineId;
+            }
+        }
+
+        public string TypeName
+        {
+            get
+            {
+                return typeName;
+            }
+        }
+
+        public string DisplayName
+        {
+            get
+            {
+                return displayName;
+            }
+        }
+
+        public int DisplayOrder
+        {
+            get
+            {
+                return displayOrder;
+            }
+        }
+
+        public string GenericTypeName
+        {
+            get
+            {
+                return genericTypeName;
+            }
+        }
+
+        public string SourceTypeName
+        {
+            get
+            {
+                return sourceTypeName;
+            }
+        }
+
+        public string SourceAddress
+        {
+            get
+            {
+                return sourceAddress;
+            }
+        }
+
+        public int UpdateInterval
+        {
+            get
+            {
+                return updateInterval;
+            }
+        }
+
+        public string TextData
+        {
+            get
+            {
+                return textData;
+            }
+        }
+
+        public SourceTimeline(int timelineId, string typeName, string displayName, int displayOrder, string genericTypeName, string sourceTypeName, string sourceAddress, int updateInterval, string textData)
+        {
+            this.timelineId = timelineId;
+            this.typeName = typeName;
+            this.displayName = displayName;
+            this.displayOrder = displayOrder;
+            this.genericTypeName = genericTypeName;
+            this.sourceTypeName = sourceTypeName;
+            this.sourceAddress = sourceAddress;
+            this.updateInterval = updateInterval;
+            this.textData = textData;
+        }
+    }
+}

@@ -1,0 +1,61 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
+{
+    public class SourceDbGroupStatisticsGroup
+    {
+        private int groupStatisticsGroupId;
+
+        private int groupStatisticsId;
+
+        private int? groupId;
+
+        private int? folderId;
+
+        public int GroupStatisticsGroupId
+        {
+            get
+            {
+                return groupStatisticsGroupId;
+            }
+            set
+            {
+                groupStatisticsGroupId = value;
+            }
+        }
+
+        public int GroupStatisticsId
+        {
+            get
+            {
+                return groupStatisticsId;
+            }
+            set
+            {
+                groupStatisticsId = value;
+            }
+        }
+
+        public int? GroupId
+        {
+            get
+            {
+                return groupId;
+            }
+            set
+            {
+                groupId = value;
+            }
+        }
+
+        public int? FolderId
+        {
+            get
+            {
+                return folderId;
+            }
+            set
+            {
+                folderId = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
+{
+    public class SourceTagSourceInstanceDocument
+    {
+        private string serviceProviderId;
+
+        private string name;
+
+        private string[] startingTags;
+
+        private bool isApprovedTagSource;
+
+        private string serializedSettings;
+
+        private int documentId;
+
+        public string ServiceProviderId
+        {
+            get
+            {
+                return serviceProviderId;
+            }
+            set
+            {
+                serviceProviderId = value;
+            }
+        }
+
+        public string Name
+        {
+            get
+            {
+                return name;
+            }
+            set
+            {
+                name = value;
+            }
+        }
+
+        public string[] StartingTags
+        {
+            get
+            {
+                return startingTags;
+            }
+            set
+            {
+                startingTags = value;
+            }
+        }
+
+        public bool IsApprovedTagSource
+        {
+            get
+            {
+                return isApprovedTagSource;
+            }
+            set
+            {
+                isApprovedTagSource = value;
+            }
+        }
+
+        public string SerializedSettings
+        {
+            get
+            {
+                return serializedSettings;
+            }
+            set
+            {
+                serializedSettings = value;
+            }
+        }
+
+        public int DocumentId
+        {
+            get
+            {
+                return documentId;
+            }
+            set
+            {
+                documentId = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag
+{
+    public class LastStopwatchTag : TagNoteCombination
+    {
+        public LastStopwatchTag(string[] tags, string notes) : base(tags, notes)
+        {
+        }
+    }
+}

@@ -1,0 +1,43 @@
+namespace ManicTime.Client.Win.Migrator
+{
+    using ManicTime.Client.Win.Migrator.Commands.Migrate;
+    using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
+    using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+    using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.RecentSearch;
+    using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
+    using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
+    using ManicTime.Client.Win.Migrator.IO;
+    using Autofac;
+    using Oblatix.ManicTime.Shared.AppSettings;
+    using Shared.Storage.AppSettings;
+    using Shared.Storage.DocumentDb;
+    using Shared.Storage.QuickBooksSettings;
+    using Shared.Storage.Sqlite.DocumentDb;
+    using Shared.Storage.Sqlite.Sequences;
+    using Shared.Storage.Timesheets;
+
+    public class MigratorModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<ApplicationController>().SingleInstance();
+
+            builder.Register<IGlobalAppSettingsSnapshot>(c => c.Resolve<GlobalAppSettings>());
+            builder.Register<SqlDocumentDatabase>(ctx => ctx.Resolve<SqliteDocumentDatabaseProvider>().CreateDatabase(ctx.Resolve<SqliteSequence>())).SingleInstance();
+
+            builder.RegisterType<LastActiveTagDatabase>().SingleInstance();
+            builder.RegisterType<SettingsDatabase>().SingleInstance();
+            builder.RegisterType<TimesheetDatabase>().SingleInstance();
+            builder.RegisterType<QuickBooksSettingsDatabase>().SingleInstance();
+
+            builder.RegisterType<TargetCoreDatabase>().SingleInstance();
+            builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+            builder.RegisterType<RecentSearchesDatabase>().SingleInstance();
+            builder.RegisterType<TagSourceInstanceDatabase>().SingleInstance();
+            builder.RegisterType<StatisticsDatabase>().SingleInstance();
+
+            builder.RegisterType<DpapiStringProtector>().As<IProgressSink>();
+            builder.RegisterType<ProgressReport>().SingleInstance();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace ManicTime.Client.Win.Migrator
+{
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Oblatix.ManicTime.Shared;
+    using Oblatix.ManicTime.Shared.AppSettings;
+
+    public class MigratorSettingsSourceSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
+    {
+        public MigratorSettingsSourceSource(DynamicSettings settings)
+            : base(settings)
+        {
+        }
+
+        public Task UpdateAsync(DynamicSettings settings, CancellationToken cancellationToken)
+        {
+            this.Update(settings);
+            return Task.FromResult(false);
+        }
+    }
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
+using Shared.Storage;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
+
+internal partial class MigrationStartupService : IStartupService
+{
+    private void UpdateSourceSettings(ref DynamicSettings settings, CancellationToken cancellationToken)
+    {
+        using (TraceScope.Begin(StringTable.Get(25633), null))
+        {
+            var filesEndTime = databaseReader.GetFilesEndTime(StringTable.Get(25623), cancellationToken);
+            if (filesEndTime.HasValue && filesEndTime != 0)
+            {
+                settings = settings.SetValue(StringTable.Get(25601), filesEndTime.Value);
+            }
+        }
+    }
+
+    private void MigrateSettingsValues(MigrationInfo migrationInfo, ref DynamicSettings settings, CancellationToken cancellationToken)
+    {
+        using (TraceScope.Begin(StringTable.Get(25723), null))
+        {
+            var tuple = databaseReader.GetAllValues(startupContext, migrationInfo, cancellationToken);
+            var endTime = tuple.Item1;
+            SettingsServerDto[] values = tuple.Item2;
+            if (!values.Any())
+            {
+                return;
+            }
+
+            migrationInfo.SetSettingsEndTime(endTime);
+            var setting = values.First(x => x.Secret == 0);
+            var updatedValues = values.Except(new[] { setting }).ToArray();
+            settings = settings.SetValue(StringTable.Get(25693), setting);
+            settings = settings.SetValue(StringTable.Get(25704), updatedValues);
+        }
+    }
+
+    private Change[] CollectKeyedChanges(string schemaName, ChangeLogSchema schema, Dictionary<int, int> targetIdBySourceId, Dictionary<int, int> groupIdMap, Dictionary<int, string> groupNames, Dictionary<string, int> groupIdsByName, CancellationToken cancellationToken)
+    {
+        using (TraceScope.Begin(StringTable.Get(25670), null))
+        {
+            if (schemaName == ChangeLogSchemas.Document.Id.ToString())
+            {
+                var folderKeys = new[]
+                {
+                    DocumentFolderKeys.WebSites.ToString(), DocumentFolderKeys.Files.ToString()
+                };
+                var foldersById = databaseReader.GetFoldersByMigratedFolderKeys(folderKeys, cancellationToken)
+                    .ToDictionary(x => x.Id);
+                var keysWithoutData = folderKeys
+                    .Where(key => foldersById.Values.All(x => x.MigratedFolderKey != key))
+                    .Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
+                if (keysWithoutData.Any())
+                {
+                    throw new ManicTimeMigratorStopMigrateException(
+                        StringTable.Get(26017) + string.Join(StringTable.Get(26024), keysWithoutData) + StringTable.Get(26029));
+                }
+                var result = new List<Change>();
+                RandomSequence syncTag = null;
+                var syncCount = 0;
+                foreach (var folder in folderKeys.Select(key => foldersById.Values.First(x => x.MigratedFolderKey == key)))
+                {
+                    TryProcessFolder(schemaName, folder.Id, targetIdBySourceId, foldersById, result, ref syncTag, ref syncCount);
+                }
+                return result.ToArray();
+            }
+            if (schemaName == ChangeLogSchemas.ComputerUsage.Id.ToString())
+            {
+                var groupKeys = new[]
+                {
+                    ComputerUsageKeys.Active.ToString(), ComputerUsageKeys.Away.ToString(), ComputerUsageKeys.SessionLocked.ToString(), ComputerUsageKeys.PowerOff.ToString()
+                };
+                var groupsById = databaseReader.GetGroupsByMigratedGroupKeys(groupKeys, cancellationToken)
+                    .ToDictionary(x => x.Id);
+                var keysWithoutData = groupKeys
+                    .Where(key => groupsById.Values.All(x => x.MigratedGroupKey != key))
+                    .Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash)
+                    .ToArray();
+                if (keysWithoutData.Any())
+                {
+                    throw new ManicTimeMigratorStopMigrateException(
+                        StringTable.Get(26009) + string.Join(StringTable.Get(26024), keysWithoutData) + StringTable.Get(26029));
+                }
+                var result = new List<Change>();
+                RandomSequence syncTag = null;
+                var syncCount = 0;
+                var newTargetFolderIds = groupsById.Values.Where(x => x.FolderId.HasValue)
+                    .Select(x => x.FolderId.Value)
+                    .Distinct()
+                    .Where(x => targetIdBySourceId.ContainsKey(x))
+                    .ToArray();
+                var foldersById = new Dictionary<int, SourceFolder>();
+                if (newTargetFolderIds.Any())
+                {
+                    foldersById.AddRange(databaseReader.GetFolders(newTargetFolderIds, cancellationToken)
+                        .ToDictionary(x => x.Id));
+                }
+                foreach (var group in groupKeys.Select(key => groupsById.Values.First(x => x.MigratedGroupKey == key)))
+                {
+                    TryProcessGroup(schemaName, schema, group.Id, targetIdBySourceId, groupIdMap, groupNames,
+                        groupsById, foldersById, result, groupIdsByName, ref syncTag, ref syncCount);
+                }
+                return result.ToArray();
+            }
+            return new Change[0];
+        }
+    }
+
+    private Change[] CollectFolderTreeChanges(string schemaName, int folderId, Dictionary<int, int> targetIdBySourceId, RandomSequence syncTag, int syncCount, CancellationToken cancellationToken)
+    {
+        using (TraceScope.Begin(StringTable.Get(25985), null))
+        {
+            var sourceFolders = databaseReader.GetTrees(folderId, cancellationToken)
+                .ToArray();
+            var mappedFolderIds = sourceFolders.Select(x => x.Id).Distinct().Where(x => targetIdBySourceId.ContainsKey(x)).ToArray();
+            if (!mappedFolderIds.Any())
+            {
+                return new Change[0];
+            }
+            var result = new List<Change>();
+            foreach (var sourceFolder in sourceFolders)
+            {
+                TryProcessFolder(schemaName, sourceFolder.Id, targetIdBySourceId,
+                    sourceFolders.Where(x => mappedFolderIds.Contains(x.Id)).ToDictionary(x => x.Id), result, ref syncTag, ref syncCount);
+            }
+            return result.ToArray();
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Infrastructure;
+using Shared.Storage.Databases;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.Entities;
+
+internal partial class MigrationStartupService : IStartupService
+{
+    private async Task<Tuple<int, int>> InsertChangesToServer(ConcurrentQueue<Change> changeLogSource, IDatabaseTransaction transaction, string targetServerId, int sequenceNumberStart, bool ignoreLowerSequenceNumbers, int bufferSize, CancellationToken cancellationToken)
+    {
+        var serializedChanges = new List<Change[]>();
+        while (changeLogSource.Count >= (ignoreLowerSequenceNumbers ? 1 : bufferSize))
+        {
+            serializedChanges.Add(changeLogSource.DequeueRange(changeLogSource.Count >= bufferSize ? bufferSize : 1).ToArray());
+        }
+
+        var result = serializedChanges
+            .Select((changes, index) => new { index, changes })
+            .AsParallel()
+            .Select(x => new { x.index, x.changes, compressed = BinaryGZipCompressor.Compress(ChangeLogEntriesSerializer.Serialize(x.changes)) })
+            .OrderBy(x => x.index)
+            .ToArray();
+
+        var ignoredCount = 0;
+        foreach (var x in result)
+        {
+            await targetCoreDatabase.InsertChangeLogItem(transaction, targetServerId, ++sequenceNumberStart, x.compressed, cancellationToken).ConfigureAwait(false);
+            await targetCoreDatabase.InsertChangeLogItemSkipIgnore(transaction, targetServerId, x.changes.Last().SequenceNumber, sequenceNumberStart, cancellationToken).ConfigureAwait(false);
+
+            ignoredCount += x.changes.Count(c => c.Ignored == true);
+        }
+
+        return new Tuple<int, int>(sequenceNumberStart, ignoredCount);
+    }
+}

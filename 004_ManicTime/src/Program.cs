@@ -1,0 +1,96 @@
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using Autofac;
+using Oblatix.ManicTime.Common.Diagnostics;
+using Oblatix.ManicTime.Common.IO;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
+using ManicTime.Client.Win.Migrator.Helpers;
+using Newtonsoft.Json.Linq;
+using Shared;
+using Shared.Storage.AppSettings;
+using Shared.Storage.DocumentDb;
+using Shared.Storage.DocumentDb.SqlDocumentDatabaseImplementation;
+using Shared.Storage.QuickBooksSettings;
+using Shared.Storage.Sqlite.DocumentDb;
+using Shared.Storage.Sqlite.Sequences;
+using Shared.Storage.Timesheets;
+
+using System;
+using System.Diagnostics;
+using System.Threading;
+
+internal partial class Program
+{
+    private static readonly Stopwatch ApplicationRunningStopwatch;
+
+    private static bool PauseOnExit;
+
+    static Program()
+    {
+        ApplicationRunningStopwatch = Stopwatch.StartNew();
+    }
+
+    private static int Main(string[] args)
+    {
+        var cancellationTokenSource = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            cancellationTokenSource.Cancel();
+        };
+
+        // Configure resources assemblies loading. Required for localization to work properly.
+        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+        {
+            try
+            {
+                if (e.Name.StartsWith("Resources"))
+                {
+                    return GetResourceDirectory();
+                }
+
+                return null;
+            }
+            catch (Exception ex)
+            {
+                ApplicationLogger.Default.LogError("Failed to resolve assembly '{0}': {1}", e.Name, e.RequestingAssembly?.Location, ex);
+            }
+
+            return null;
+        };
+
+        var exitCode = RunAsync(args, cancellationTokenSource.Token).Result;
+
+        if (PauseOnExit)
+        {
+            GlobalServices.ApplicationResumeTime = () => ApplicationRunningStopwatch.Elapsed;
+            Console.WriteLine(string.Format("{0}", exitCode));
+            Console.ReadLine();
+        }
+
+        return exitCode;
+    }
+
+    private static Assembly GetResourceDirectory()
+    {
+        var assemblyDir = "x64";
+        string filename = "Oblatix.ManicTime.Resources.Browser.dll";
+        var file = new FileInfo(Path.Combine(assemblyDir, filename));
+        if (!file.Exists)
+        {
+            throw new InvalidOperationException(file.FullName);
+        }
+
+        if (FileHelper.IsBlocked(file.FullName))
+        {
+            FileHelper.Unblock(file.FullName);
+        }
+
+        return Assembly.LoadFrom(file.FullName);
+    }
+}

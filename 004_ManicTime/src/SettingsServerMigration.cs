@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
+
+internal static partial class SettingsServerMigration
+{
+    public static Tuple<int?, SettingsServerDto[]> MigrateSettings(SourceDatabaseReader reader, IProgressSink progress, MigrationInfo info, CancellationToken cancellationToken)
+    {
+        SourceServer[] servers = reader.GetServers(cancellationToken).ToArray();
+        SourceServerDocument[] documents = reader.GetServerDocuments(cancellationToken).ToArray();
+        SourceTimelineShare[] shares = reader.GetTimelineShares(cancellationToken).ToArray();
+        IEnumerable<SourceTimeline> timelines = reader.GetTimelines(cancellationToken);
+
+        if (!servers.Any())
+            return new Tuple<int?, SettingsServerDto[]>(null, new SettingsServerDto[0]);
+
+        SourceServer defaultServer = servers.FirstOrDefault(s => (int)s.ServerType == 3)
+                                     ?? servers.FirstOrDefault(s => s.IsEnabled)
+                                     ?? servers.First();
+
+        SettingsServerDto[] dtos = servers.Select(server =>
+        {
+            SourceServerDocument document = documents.FirstOrDefault(d => d.ServerId == server.Id);
+            SourceTimeline[] serverTimelines = shares
+                .Where(share => share.ServerId == server.Id)
+                .Select(share => timelines.Single(timeline => share.TimelineId == timeline.Id))
+                .ToArray();
+
+            SettingsServerDto dto = CreateServerDto(server, document, serverTimelines, ReferenceEquals(server, defaultServer), progress);
+            info.ServerIds.Add(server.Id, dto.Id);
+            return dto;
+        }).ToArray();
+
+        return new Tuple<int?, SettingsServerDto[]>(defaultServer.Id, dtos);
+    }
+}
