@@ -55,7 +55,7 @@ namespace Plugins.Acrobat
             return _documentInfo;
         }
 
-        private DocumentInfo Determine()
+        internal DocumentInfo Determine()
         {
             object acrobatApp = null;
             object activeDocument = null;
@@ -120,7 +120,7 @@ namespace Plugins.Acrobat
             return null;
         }
 
-        private static object Invoke(object instance, string member, BindingFlags flags, params object[] args)
+        internal static object Invoke(object instance, string member, BindingFlags flags, params object[] args)
         {
             // Invokes the member on the instance's runtime type with the given flags and no
             // binder.

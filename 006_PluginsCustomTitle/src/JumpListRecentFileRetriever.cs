@@ -37,6 +37,32 @@ namespace Plugins.CustomTitle
             _recentFileCache = new LruCache<int, string>(10, TimeSpan.FromMinutes(15));
         }
 
+        /// <summary>
+        /// The name of the file most recently used in the given folder, as the jump lists record it.
+        /// The process is remembered with the jump list that answered, which is asked first next
+        /// time. Found is false only when collection is on and no jump list knows the folder yet,
+        /// so the caller tries again later; with collection off nothing better is looked for.
+        /// </summary>
+        public (string Name, bool Found) GetBetterNameFromFile(string folderPath, int processId)
+        {
+            if (!IsEnabled)
+                return (null, true);
+            try
+            {
+                var cached = GetCachedDestination(processId);
+                var result = cached != null ? GetRecentFilePath(cached, folderPath) : GetRecentFilePath(folderPath);
+                if (result.LastUsedFilePath == null)
+                    return (null, false);
+                _recentFileCache.Add(processId, result.LastUsedApp);
+                return (Path.GetFileName(result.LastUsedFilePath), true);
+            }
+            catch (Exception e)
+            {
+                ExceptionLogger.Log(e);
+                return (null, false);
+            }
+        }
+
         private (string LastUsedFilePath, string LastUsedApp, DateTimeOffset? Timestamp) GetRecentFilePath(string folderPath)
         {
             RefreshDestinationsCache();

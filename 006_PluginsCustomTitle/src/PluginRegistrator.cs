@@ -51,7 +51,7 @@ namespace Plugins.CustomTitle
         {
             var collectRecentDocuments = appSettings.Get<bool?>(StringResources.GetString(7214));
             // A missing setting gives null, which counts as false, so collection stays off.
-            jumpListRetreiver.CollectRecentDocuments(collectRecentDocuments.GetValueOrDefault());
+            jumpListRetreiver.SetIsEnabled(collectRecentDocuments.GetValueOrDefault());
         }
 
         /// <summary>

@@ -18,9 +18,9 @@ namespace Plugins.CustomTitle
       this.timestamp = timestamp;
     }
 
-    public AutomaticDestination AutomaticDestination => automaticDestination;
+    public AutomaticDestination Destination => automaticDestination;
 
-    public DateTime Timestamp => timestamp;
+    public DateTime LastAccessTime => timestamp;
   }
 
   public class CustomTitleFileWatcher
