@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var newGroup = getNewGroup();
             newGroup.DisplayName = InvokeMember(category, "Name", BindingFlags.GetProperty).ToString();
             newGroup.DisplayKey = newGroup.DisplayName;
-            newGroup.Color = OutlookColors.FromCategoryColor((int)InvokeMember(category, "Color", BindingFlags.GetProperty));
+            newGroup.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(category, "Color", BindingFlags.GetProperty));
             newGroup.ImportedId = newGroup.DisplayName;
 
             outlookGroups.Add(newGroup);
@@ -224,7 +224,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     string.IsNullOrEmpty(folderPathPrefix)
                       ? name.ToString()
                       : $"{folderPathPrefix} \\\\ {name?.ToString()}",
-                  FolderId = entryId.ToString()
+                  Id = entryId.ToString()
                 });
           }
 

@@ -51,6 +51,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
       }
     }
 
+    /// <summary>The legacy list of calendar names, cleared once the calendars are stored as a list.</summary>
+    public string Calendars
+    {
+      get { return GetPropertyValueOrDefault<string>(nameof(Calendars)); }
+      set { this.Settings.SetValue(nameof(Calendars), value); }
+    }
+
+    public static class Properties
+    {
+      public const string Calendars = "OutlookCalendars";
+
+      public const string UseCategories = "UseCategories";
+    }
+
     public OutlookCalendarTimeline(
       TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
       : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)

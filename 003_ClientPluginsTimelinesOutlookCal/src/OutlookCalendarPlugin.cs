@@ -105,9 +105,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 return _defaultGroup;
 
             var firstCategoryName = categories.Split(';').First().Trim();
-            return this.FirstOrDefault(g => g.Text == firstCategoryName)
+            return this.FirstOrDefault(g => g.DisplayName == firstCategoryName)
                         ?? _defaultGroup;
         }
+    }
+
+    public static class OutlookColors
+    {
+        /// <summary>One of the Outlook colours, always the same for the same name whatever its case.</summary>
+        public static int FromName(string name) =>
+            OutlookGroups.MapOutlookColorToColor(name.ToLowerInvariant().Sum(c => (int)c) % 26);
     }
 
     public class OutlookCalendarActivityFetcher : IActivityFetcher
@@ -125,10 +132,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 var ct = (OutlookCalendarTimeline)timeline;
 
-                var outlookCalendars = ct.GetOutlookCalendars();
-                var isMultiUser = ct.IsMultiUser();
+                var outlookCalendars = ct.OutlookCalendars;
+                var isMultiUser = ct.UseCategories;
 
-                var activities = OutlookCalendarActivityLoader.LoadActivitiesForOutlookCalendars(
+                var activities = OutlookCalendarImporter.GetEvents(
                                                                                                     outlookCalendars,
                                                                                                     isMultiUser,
                                                                                                     () => _timelineEntityFactory.Create<Group>(ct),
@@ -164,10 +171,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         try
                         {
                             var t = (OutlookCalendarTimeline) to;
-                            var outlookCalendars = t.GetOutlookCalendars();
-                            var isMultiUser = t.IsMultiUser();
+                            var outlookCalendars = t.OutlookCalendars;
+                            var isMultiUser = t.UseCategories;
 
-                            var activities = OutlookCalendarActivityLoader.LoadActivitiesForOutlookCalendars(
+                            var activities = OutlookCalendarImporter.GetEvents(
                                                         outlookCalendars,
                                                         isMultiUser,
                                                         () => _timelineEntityFactory.Create<Group>(t),

@@ -11,7 +11,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Shared.DocumentTracking;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -23,9 +31,10 @@ namespace HostRunner
     {
         public static int Main(string[] args)
         {
-            if (args.Length == 0 || args[0] != "document")
+            if (args.Length == 0 || (args[0] != "document" && args[0] != "timeline"))
             {
-                Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> --process <name> --title <title> [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]");
+                Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> --process <name> --title <title> [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
+                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]...");
                 return 1;
             }
             var options = ParseOptions(args.Skip(1).ToArray(), out var settings);
@@ -35,6 +44,8 @@ namespace HostRunner
             var plugins = host.LoadPlugins();
             try
             {
+                if (args[0] == "timeline")
+                    return RunTimelineJob(host, options);
                 var application = new ApplicationInfo
                 {
                     ProcessName = options["process"],
@@ -50,6 +61,46 @@ namespace HostRunner
                 foreach (var plugin in plugins.OfType<IDisposable>())
                     plugin.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Prints what the plug-in registered, then creates a timeline of each registered type and
+        /// runs its day-view load (or its activity fetcher) for the range, printing the activities.
+        /// </summary>
+        static int RunTimelineJob(Host host, Dictionary<string, string> options)
+        {
+            var registry = host.Timelines;
+            foreach (var type in registry.TimelineTypes.Values)
+                Console.WriteLine($"timeline type: {type.TypeName} ({type.GetDisplayName()}), plug-in {type.PluginName}, read-only: {type.IsReadOnly}");
+            foreach (var source in registry.SourceTypes.Values)
+                Console.WriteLine($"source type: {source.Name} ({source.GetDisplayName()}), order {source.Order}");
+            foreach (var name in registry.DayViewLoaders.Keys.Union(registry.SourceEditors.Keys).Union(registry.ActivityFetchers.Keys))
+                Console.WriteLine($"source {name}: day-view loader {registry.DayViewLoaders.GetValueOrDefault(name)?.GetType().Name}, " +
+                                  $"editor {(registry.SourceEditors.ContainsKey(name) ? "yes" : "no")}, activity fetcher {registry.ActivityFetchers.GetValueOrDefault(name)?.GetType().Name}");
+
+            var from = DateTime.Parse(options["from"], System.Globalization.CultureInfo.InvariantCulture);
+            var to = DateTime.Parse(options["to"], System.Globalization.CultureInfo.InvariantCulture);
+            var fetch = options.TryGetValue("job", out var job) && job == "fetch";
+            var failed = false;
+            foreach (var typeName in registry.TimelineFactories.Keys)
+            {
+                var timeline = registry.CreateTimeline(typeName, null);
+                try
+                {
+                    var activities = fetch
+                        ? registry.ActivityFetchers[typeName].Enumerate(timeline, DateTimeHelper.ToDayNumber(from), DateTimeHelper.ToDayNumber(to), null, false).ToArray()
+                        : host.LoadDayView(typeName, timeline, from, to);
+                    Console.WriteLine($"{(fetch ? "fetched" : "day view")} {typeName}: {activities.Length} activities");
+                    foreach (var activity in activities)
+                        Console.WriteLine("  " + activity);
+                }
+                catch (Exception e)
+                {
+                    failed = true;
+                    Console.WriteLine($"{(fetch ? "fetch" : "day-view load")} {typeName} failed: {e.GetBaseException().Message}");
+                }
+            }
+            return failed ? 2 : 0;
         }
 
         static Dictionary<string, string> ParseOptions(string[] args, out List<KeyValuePair<string, string>> settings)
@@ -98,22 +149,40 @@ namespace HostRunner
         public PluginContext Context { get; }
         public ServiceRegistry Services { get; } = new ServiceRegistry();
 
-        object[] Instances => new object[] { AppSettings, Services, Context };
+        public TimelineRegistry Timelines { get; } = new TimelineRegistry();
 
-        public List<object> LoadPlugins() =>
-            Assembly.LoadFrom(_assemblyPath).GetTypes()
-                .Where(t => t.GetCustomAttribute<PluginAttribute>() != null)
-                .Select(Construct)
-                .ToList();
-
-        object Construct(Type type)
+        public List<object> LoadPlugins()
         {
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-            var arguments = constructor.GetParameters()
-                .Select(p => Instances.FirstOrDefault(p.ParameterType.IsInstanceOfType)
-                             ?? throw new InvalidOperationException("The host has no service of type " + p.ParameterType))
-                .ToArray();
-            return constructor.Invoke(arguments);
+            var builder = new ObjectBuilder(new object[] { AppSettings, Services, Context, Timelines, new Translator() });
+            Type[] types;
+            try
+            {
+                types = Assembly.LoadFrom(_assemblyPath).GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                // Types that need WPF do not load here; the others still do.
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            return types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(builder.Build).ToList();
+        }
+
+        /// <summary>Runs the registered day-view loader for one timeline and waits for its callback.</summary>
+        public Activity[] LoadDayView(string typeName, Timeline timeline, DateTime from, DateTime to)
+        {
+            var done = new System.Threading.ManualResetEventSlim();
+            Dictionary<Timeline, DayViewLoadResult> results = null;
+            Exception error = null;
+            Timelines.DayViewLoaders[typeName].BeginLoad(new Dictionary<Timeline, object> { { timeline, null } }, from, to, (r, e) =>
+            {
+                results = r;
+                error = e;
+                done.Set();
+            });
+            done.Wait();
+            if (error != null)
+                throw error;
+            return results[timeline].Activities;
         }
     }
 }

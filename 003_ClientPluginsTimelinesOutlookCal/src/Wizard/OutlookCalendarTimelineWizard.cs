@@ -152,7 +152,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 		public override void OnViewLoaded(bool isReloaded)
 		{
 			base.OnViewLoaded(isReloaded);
-			var outlookCalendars = OutlookCalendarDayViewLoader.ReadCalendars();
+			var outlookCalendars = OutlookCalendarImporter.GetAllCalendarFolders();
 			OutlookCalendars = outlookCalendars.Select(x => new OutlookCalendarModelItem() { OutlookCalendarFolder = x }).ToList();
 			if (OutlookCalendars.Count() == 1)
 				OutlookCalendars[0].IsChecked = true;
@@ -190,14 +190,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
 		private bool IsInTimeline(OutlookCalendarModelItem item)
 		{
-			return OutlookCalendarTimeline.GetCalendars((OutlookCalendarTimeline)Value.Timeline).Any(x => x.Name == item.OutlookCalendarFolder.Name);
+			return ((OutlookCalendarTimeline)Value.Timeline).OutlookCalendars.Any(x => x.Name == item.OutlookCalendarFolder.Name);
 		}
 
 		private int GetCalendarColor(string name)
 		{
 			if (Value.Timeline != null)
 			{
-				var calendar = OutlookCalendarTimeline.GetCalendars((OutlookCalendarTimeline)Value.Timeline).SingleOrDefault(x => x.Name == name);
+				var calendar = ((OutlookCalendarTimeline)Value.Timeline).OutlookCalendars.SingleOrDefault(x => x.Name == name);
 				if (calendar != null)
 					return calendar.Color;
 			}
@@ -210,7 +210,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			{
 				var calendars = OutlookCalendars.Where(x => x.IsChecked).Select<OutlookCalendarModelItem, OutlookCalendar>(x => {
 					OutlookCalendar calendar = new OutlookCalendar();
-					calendar.ReferenceId = x.OutlookCalendarFolder.ReferenceId;
+					calendar.OutlookCalendarId = x.OutlookCalendarFolder.Id;
 					calendar.Name = x.OutlookCalendarFolder.Name;
 					calendar.Color = GetCalendarColor(x.OutlookCalendarFolder.Name);
 					return calendar;
@@ -230,10 +230,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				}
 				timeline.Title = string.IsNullOrWhiteSpace(Title) ? Localizer.Default("Client_Timeline_OutlookCalendar") : Title;
 				timeline.DataUpdateInterval = TimeSpan.FromMinutes((string.IsNullOrWhiteSpace(UpdateInterval) ? 60 : Convert.ToInt32(UpdateInterval)));
-				OutlookCalendarTimeline.UpdateCalendars(timeline, calendars);
+				timeline.OutlookCalendars = calendars;
 				timeline.UseCategories = UseCategories;
 				timeline.Calendars = "";
-				OutlookCalendarTimeline.InitOrUpdateDatabaseItems(calendars, UseCategories,
+				OutlookCalendarImporter.GetEvents(calendars, UseCategories,
 					() => _timelineEntityFactory.Create<Group>(timeline),
 					() => _timelineEntityFactory.Create<Activity>(timeline),
 					Clock.Now().DateTime, Clock.Now().AddYears(1).DateTime);

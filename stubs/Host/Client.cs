@@ -1,0 +1,158 @@
+/*
+ * Stand-in for the desktop client's services that the plug-ins are handed (translator, object
+ * builder, service locator) and its wizard page base, view control and small helpers. Plain
+ * working behaviour; the WPF types compile here but do not run.
+ */
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Markup;
+using Finkit.ManicTime.Plugins.Timelines;
+
+[assembly: XmlnsDefinition("http://oblatix.com/ui/viewcontrol", "Finkit.ManicTime.Client.Main.Views")]
+
+namespace Finkit.ManicTime.Common
+{
+    /// <summary>There are no translations here: a key translates to itself.</summary>
+    public interface ITranslator
+    {
+        string Translate(string key);
+    }
+
+    public class Translator : ITranslator
+    {
+        public string Translate(string key) => key;
+    }
+
+    public static class Localizer
+    {
+        public static string Default(string key) => key;
+    }
+
+    public static class WebTopics
+    {
+        public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
+    }
+}
+
+namespace Finkit.ManicTime.Common.Core
+{
+    public static class Clock
+    {
+        public static DateTimeOffset Now() => DateTimeOffset.Now;
+    }
+
+    public static class ColorHelper
+    {
+        public static int FromRgb(byte red, byte green, byte blue) => unchecked((int)0xFF000000) | (red << 16) | (green << 8) | blue;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class EnumerableHelper
+    {
+        public static void Each<T>(IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.ObjectBuilding
+{
+    public interface IObjectBuilder
+    {
+        T Build<T>();
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Ioc
+{
+    using Finkit.ManicTime.Shared.ObjectBuilding;
+
+    public interface IServiceLocator
+    {
+        T GetInstance<T>();
+    }
+
+    /// <summary>
+    /// Builds a class through its widest constructor, each parameter taken from the host's
+    /// services or, for a class, built the same way.
+    /// </summary>
+    public class ObjectBuilder : IObjectBuilder, IServiceLocator
+    {
+        readonly List<object> _services;
+
+        public ObjectBuilder(IEnumerable<object> services)
+        {
+            _services = services.ToList();
+            _services.Add(this);
+        }
+
+        public T Build<T>() => (T)Build(typeof(T));
+
+        public T GetInstance<T>() => Build<T>();
+
+        public object Build(Type type)
+        {
+            var service = _services.FirstOrDefault(type.IsInstanceOfType);
+            if (service != null)
+                return service;
+            if (type.IsInterface || type.IsAbstract)
+                throw new InvalidOperationException("The host has no service of type " + type);
+            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            return constructor.Invoke(constructor.GetParameters().Select(p => Build(p.ParameterType)).ToArray());
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Client.Views
+{
+    public class TimelineEditorWizardState
+    {
+        public Timeline Timeline { get; set; }
+        public List<Timeline> NewTimelines { get; } = new List<Timeline>();
+        public List<Timeline> UpdatedTimelines { get; } = new List<Timeline>();
+    }
+
+    /// <summary>One page of a wizard: its state, header, help topic and the move to the next page.</summary>
+    public abstract class WizardModel<T> : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public T Value { get; set; }
+        public string Header { get; set; }
+        public string HelpTopic { get; set; }
+
+        public virtual bool IsLastPage => false;
+
+        public virtual void OnViewLoaded(bool isReloaded)
+        {
+        }
+
+        public abstract Task<bool> CanMoveToNextPage();
+
+        public abstract WizardModel<T> GetNextPage();
+
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    /// <summary>The client's timeline layers are UI; a new timeline's layer path is not kept here.</summary>
+    public static class EditLayerController
+    {
+        public static void CheckPath(Timeline timeline, string path)
+        {
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Client.Main.Views
+{
+    public class ViewControl : System.Windows.Controls.UserControl
+    {
+    }
+}
