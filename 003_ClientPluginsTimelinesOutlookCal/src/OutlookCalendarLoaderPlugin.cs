@@ -70,7 +70,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                               .AddButtonTitle("ManicTime.Plugins.ActivityLoader.CreateButtonTitle")
                                               .AddDescription(() => translator.Translate("ManicTime.Plugins.ActivityLoader.SourceText")));
 
-      sourceTypeRegistry.RegisterGroupUpdateCommand(
+      sourceTypeRegistry.RegisterActivityFetcher(
         TimelineTypeName, objectBuilder.Build<OutlookCalendarActivityFetcher>());
     }
   }

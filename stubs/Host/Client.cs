@@ -34,6 +34,61 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
+        public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
+    }
+
+    /// <summary>A command of a view: its action and whether it can be run now.</summary>
+    public class DelegateCommand
+    {
+        readonly Action _execute;
+
+        public DelegateCommand(Action execute) => _execute = execute;
+
+        public bool IsEnabled { get; set; } = true;
+
+        public void Execute()
+        {
+            if (IsEnabled)
+                _execute();
+        }
+    }
+
+    /// <summary>The client shows an error to the user; here it is logged.</summary>
+    public static class ErrorHandler
+    {
+        public static void Handle(Exception exception, object owner)
+        {
+            if (exception != null)
+                ExceptionLogger.Log(exception);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common.Localization
+{
+    using System.Globalization;
+    using System.Resources;
+
+    /// <summary>The client's localised strings; there are no translations here, so a name gives itself.</summary>
+    public static class R
+    {
+        public static ResourceManager ResourceManager { get; } = new NameResourceManager();
+
+        public static string GetString(string name) => ResourceManager.GetString(name);
+
+        class NameResourceManager : ResourceManager
+        {
+            public override string GetString(string name) => name;
+            public override string GetString(string name, CultureInfo culture) => name;
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class ThreadPoolUtility
+    {
+        public static void ScheduleOnThreadPool(Action action) => Task.Run(action);
     }
 }
 
@@ -73,6 +128,7 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
 namespace Finkit.ManicTime.Shared.Ioc
 {
     using Finkit.ManicTime.Shared.ObjectBuilding;
+    using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
     public interface IServiceLocator
     {
@@ -99,9 +155,15 @@ namespace Finkit.ManicTime.Shared.Ioc
 
         public object Build(Type type)
         {
-            var service = _services.FirstOrDefault(type.IsInstanceOfType);
+            var service = _services.FirstOrDefault(type.IsInstanceOfType)
+                          ?? _services.OfType<ServiceRegistry>().Select(r => r.Resolve(type, Construct)).FirstOrDefault(s => s != null);
             if (service != null)
                 return service;
+            return Construct(type);
+        }
+
+        object Construct(Type type)
+        {
             if (type.IsInterface || type.IsAbstract)
                 throw new InvalidOperationException("The host has no service of type " + type);
             var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
@@ -112,9 +174,20 @@ namespace Finkit.ManicTime.Shared.Ioc
 
 namespace Finkit.ManicTime.Client.Views
 {
+    public interface ITimelineFactory
+    {
+        Timeline CreateTimeline(string typeName, string genericTypeName);
+    }
+
+    public enum MessageButtons
+    {
+        Ok,
+        Cancel
+    }
+
     public class TimelineEditorWizardState
     {
-        public Timeline Timeline { get; set; }
+        public Timeline EditedTimeline { get; set; }
         public List<Timeline> NewTimelines { get; } = new List<Timeline>();
         public List<Timeline> UpdatedTimelines { get; } = new List<Timeline>();
     }
@@ -124,9 +197,13 @@ namespace Finkit.ManicTime.Client.Views
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public T Value { get; set; }
+        public T State { get; set; }
         public string Header { get; set; }
         public string HelpTopic { get; set; }
+        public bool IsBusy { get; set; }
+        public bool NextEnabled { get; set; } = true;
+        /// <summary>How the wizard was closed, once a page asked to close it.</summary>
+        public MessageButtons? CloseMessage { get; private set; }
 
         public virtual bool IsLastPage => false;
 
@@ -138,7 +215,17 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract WizardModel<T> GetNextPage();
 
-        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        /// <summary>Called when the user cancels the wizard.</summary>
+        protected virtual void OnCancel()
+        {
+        }
+
+        public void Cancel() => OnCancel();
+
+        protected void PostCloseMessage(MessageButtons button) => CloseMessage = button;
+
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null) =>
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
     /// <summary>The client's timeline layers are UI; a new timeline's layer path is not kept here.</summary>

@@ -17,6 +17,9 @@ namespace Finkit.ManicTime.Shared.Plugins
     public interface IServiceRegistry
     {
         void RegisterInstance<T>(T instance);
+
+        /// <summary>Registers one instance of T, built by the host when it is first asked for.</summary>
+        void RegisterInstance<T>();
     }
 
     public class PluginContext
@@ -39,6 +42,19 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
         public IReadOnlyList<KeyValuePair<Type, object>> Registrations => _registrations;
 
         public void RegisterInstance<T>(T instance) => _registrations.Add(new KeyValuePair<Type, object>(typeof(T), instance));
+
+        public void RegisterInstance<T>() => _registrations.Add(new KeyValuePair<Type, object>(typeof(T), null));
+
+        /// <summary>The instance registered for the type; one registered without an instance is built once.</summary>
+        public object Resolve(Type type, Func<Type, object> build)
+        {
+            var index = _registrations.FindLastIndex(r => r.Key == type);
+            if (index < 0)
+                return null;
+            if (_registrations[index].Value == null)
+                _registrations[index] = new KeyValuePair<Type, object>(type, build(type));
+            return _registrations[index].Value;
+        }
 
         public IEnumerable<T> GetAll<T>()
         {

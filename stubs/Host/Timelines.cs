@@ -12,6 +12,7 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Properties;
 
 namespace Finkit.ManicTime.Plugins.Timelines
 {
@@ -30,23 +31,21 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public string TypeName { get; }
         public bool IsReadOnly { get; private set; }
 
+        public bool IsPreferred { get; private set; }
+
         public TimelineType SetReadOnly(bool isReadOnly)
         {
             IsReadOnly = isReadOnly;
             return this;
         }
 
+        public TimelineType WithIsPreferred(bool isPreferred)
+        {
+            IsPreferred = isPreferred;
+            return this;
+        }
+
         public string GetDisplayName() => _getDisplayName();
-    }
-
-    /// <summary>The timeline's stored properties, by name.</summary>
-    public class TimelineSettings
-    {
-        readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
-        public void SetValue(string key, object value) => _values[key] = value;
-
-        public object GetValue(string key) => _values.TryGetValue(key, out var value) ? value : null;
     }
 
     public class Timeline
@@ -62,25 +61,29 @@ namespace Finkit.ManicTime.Plugins.Timelines
         }
 
         public TimelineType TimelineType { get; }
-        public string TimelineTypeName { get; }
+        public string TimelineTypeName { get; set; }
         public string GenericTypeName { get; }
-        public string Title { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public TimeSpan TimeZone { get; set; }
         public TimeSpan DataUpdateInterval { get; set; }
+        public TimelineSource Source { get; } = new TimelineSource();
         public TimelineSettings Settings { get; } = new TimelineSettings();
 
-        public string DisplayName => string.IsNullOrEmpty(Title) ? _getDefaultDisplayName(this) : Title;
+        public string DisplayName => string.IsNullOrEmpty(Name) ? _getDefaultDisplayName(this) : Name;
 
         protected T GetPropertyValueOrDefault<T>(string key) => Settings.GetValue(key) is T value ? value : default(T);
+    }
+
+    /// <summary>Where a timeline's data comes from; its key is unique to the timeline.</summary>
+    public class TimelineSource
+    {
+        public string Key { get; } = Guid.NewGuid().ToString("N");
     }
 
     public interface ITimelineEntityFactory
     {
         T Create<T>(Timeline timeline) where T : class;
-    }
-
-    public interface ITimelineFactory
-    {
-        Timeline CreateTimeline(string typeName, string genericTypeName);
     }
 
     public interface ITimelineTypeRegistry
@@ -98,6 +101,7 @@ namespace Finkit.ManicTime.Plugins.Groups
         public string DisplayName { get; set; }
         public string DisplayKey { get; set; }
         public int Color { get; set; }
+        public int TextColor { get; set; }
         public string ImportedId { get; set; }
     }
 }
@@ -119,6 +123,7 @@ namespace Finkit.ManicTime.Plugins.Activities
         public DateTime StartTime { get; set; }
         public DateTime EndTime { get; set; }
         public bool IsOngoing { get; set; }
+        public bool IsTimeVisible { get; set; } = true;
         public string ImportedId { get; set; }
         public Group Group { get; private set; }
 
@@ -196,10 +201,12 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public int Order { get; }
         public string HelpWebTopic { get; private set; }
         public string ButtonTitle { get; private set; }
+        public string Icon { get; private set; }
         public Func<string> GetDescription { get; private set; }
 
         public SourceType AddHelpWebTopic(string topic) { HelpWebTopic = topic; return this; }
         public SourceType AddButtonTitle(string title) { ButtonTitle = title; return this; }
+        public SourceType WithIcon(string icon) { Icon = icon; return this; }
         public SourceType AddDescription(Func<string> getDescription) { GetDescription = getDescription; return this; }
     }
 
@@ -208,13 +215,40 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         void RegisterSourceType(string typeName, IDayViewLoader dayViewLoader);
         void RegisterSourceType(SourceType sourceType);
         void RegisterSourceEditor(string typeName, Func<object> createEditor);
-        void RegisterGroupUpdateCommand(string typeName, IActivityFetcher activityFetcher);
+        void RegisterActivityFetcher(string typeName, IActivityFetcher activityFetcher);
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Properties
+{
+    /// <summary>The timeline's stored properties, by name.</summary>
+    public class TimelineSettings
+    {
+        readonly Dictionary<string, object> _values = new Dictionary<string, object>();
+
+        public void SetValue(string key, object value) => _values[key] = value;
+
+        public object GetValue(string key) => _values.TryGetValue(key, out var value) ? value : null;
+    }
+}
+
+namespace Finkit.ManicTime.Utils
+{
+    public static class GroupExtensions
+    {
+        /// <summary>Black on a light group colour, white on a dark one.</summary>
+        public static int GetTextColor(this Group group)
+        {
+            var brightness = (299 * ((group.Color >> 16) & 0xFF) + 587 * ((group.Color >> 8) & 0xFF) + 114 * (group.Color & 0xFF)) / 1000;
+            return brightness >= 128 ? unchecked((int)0xFF000000) : unchecked((int)0xFFFFFFFF);
+        }
     }
 }
 
 namespace Finkit.ManicTime.Client
 {
     using Finkit.ManicTime.Client.ActivityTimelines;
+    using Finkit.ManicTime.Client.Views;
 
     /// <summary>
     /// Keeps what the plug-ins register: timeline types and their timeline and entity factories,
@@ -236,7 +270,7 @@ namespace Finkit.ManicTime.Client
         public void RegisterSourceType(string typeName, IDayViewLoader dayViewLoader) => DayViewLoaders[typeName] = dayViewLoader;
         public void RegisterSourceType(SourceType sourceType) => SourceTypes[sourceType.Name] = sourceType;
         public void RegisterSourceEditor(string typeName, Func<object> createEditor) => SourceEditors[typeName] = createEditor;
-        public void RegisterGroupUpdateCommand(string typeName, IActivityFetcher activityFetcher) => ActivityFetchers[typeName] = activityFetcher;
+        public void RegisterActivityFetcher(string typeName, IActivityFetcher activityFetcher) => ActivityFetchers[typeName] = activityFetcher;
 
         /// <summary>
         /// A new timeline from the factory registered for the type name, else from the one whose

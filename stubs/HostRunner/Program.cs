@@ -34,10 +34,10 @@ namespace HostRunner
             if (args.Length == 0 || (args[0] != "document" && args[0] != "timeline"))
             {
                 Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> --process <name> --title <title> [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
-                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]...");
+                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]...");
                 return 1;
             }
-            var options = ParseOptions(args.Skip(1).ToArray(), out var settings);
+            var options = ParseOptions(args.Skip(1).ToArray(), out var settings, out var properties);
             var host = new Host(Path.GetFullPath(options["plugin"]), options.TryGetValue("data-dir", out var dataDir) ? dataDir : Path.Combine(Path.GetTempPath(), "HostRunner"));
             foreach (var setting in settings)
                 host.AppSettings.Set(setting.Key, setting.Value);
@@ -45,7 +45,7 @@ namespace HostRunner
             try
             {
                 if (args[0] == "timeline")
-                    return RunTimelineJob(host, options);
+                    return RunTimelineJob(host, options, properties);
                 var application = new ApplicationInfo
                 {
                     ProcessName = options["process"],
@@ -67,7 +67,7 @@ namespace HostRunner
         /// Prints what the plug-in registered, then creates a timeline of each registered type and
         /// runs its day-view load (or its activity fetcher) for the range, printing the activities.
         /// </summary>
-        static int RunTimelineJob(Host host, Dictionary<string, string> options)
+        static int RunTimelineJob(Host host, Dictionary<string, string> options, List<KeyValuePair<string, string>> properties)
         {
             var registry = host.Timelines;
             foreach (var type in registry.TimelineTypes.Values)
@@ -85,6 +85,8 @@ namespace HostRunner
             foreach (var typeName in registry.TimelineFactories.Keys)
             {
                 var timeline = registry.CreateTimeline(typeName, null);
+                foreach (var property in properties)
+                    Host.SetProperty(timeline, property.Key, property.Value);
                 try
                 {
                     var activities = fetch
@@ -103,17 +105,18 @@ namespace HostRunner
             return failed ? 2 : 0;
         }
 
-        static Dictionary<string, string> ParseOptions(string[] args, out List<KeyValuePair<string, string>> settings)
+        static Dictionary<string, string> ParseOptions(string[] args, out List<KeyValuePair<string, string>> settings, out List<KeyValuePair<string, string>> properties)
         {
             var options = new Dictionary<string, string>();
             settings = new List<KeyValuePair<string, string>>();
+            properties = new List<KeyValuePair<string, string>>();
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
                 var name = args[i].TrimStart('-');
-                if (name == "setting")
+                if (name == "setting" || name == "property")
                 {
                     var parts = args[i + 1].Split(new[] { '=' }, 2);
-                    settings.Add(new KeyValuePair<string, string>(parts[0], parts.Length > 1 ? parts[1] : null));
+                    (name == "setting" ? settings : properties).Add(new KeyValuePair<string, string>(parts[0], parts.Length > 1 ? parts[1] : null));
                 }
                 else
                     options[name] = args[i + 1];
@@ -165,6 +168,18 @@ namespace HostRunner
                 types = e.Types.Where(t => t != null).ToArray();
             }
             return types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(builder.Build).ToList();
+        }
+
+        /// <summary>
+        /// Sets a stored property of a timeline, as the host does when it reads a timeline back:
+        /// a list of text is given comma-separated.
+        /// </summary>
+        public static void SetProperty(Timeline timeline, string name, string value)
+        {
+            var property = timeline.GetType().GetProperty(name) ?? throw new ArgumentException("The timeline has no property " + name);
+            property.SetValue(timeline, property.PropertyType == typeof(string[])
+                ? value.Split(',')
+                : Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
         }
 
         /// <summary>Runs the registered day-view loader for one timeline and waits for its callback.</summary>

@@ -157,12 +157,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 			if (OutlookCalendars.Count() == 1)
 				OutlookCalendars[0].IsChecked = true;
 
-			if (Value.Timeline != null)
+			if (State.EditedTimeline != null)
 			{
 				EnumerableHelper.Each(OutlookCalendars.Where(IsInTimeline), x => x.IsChecked = true);
-				this.Title = string.IsNullOrWhiteSpace(Value.Timeline.Title) ? Localizer.Default("Client_Timeline_OutlookCalendar") : Value.Timeline.Title;
-				this.UpdateInterval = Value.Timeline.DataUpdateInterval.TotalMinutes.ToString();
-				this.UseCategories = ((OutlookCalendarTimeline)Value.Timeline).UseCategories;
+				this.Title = string.IsNullOrWhiteSpace(State.EditedTimeline.Name) ? Localizer.Default("Client_Timeline_OutlookCalendar") : State.EditedTimeline.Name;
+				this.UpdateInterval = State.EditedTimeline.DataUpdateInterval.TotalMinutes.ToString();
+				this.UseCategories = ((OutlookCalendarTimeline)State.EditedTimeline).UseCategories;
 			}
 			OnPropertyChanged(nameof(MultipleCalendars));
 		}
@@ -190,14 +190,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
 		private bool IsInTimeline(OutlookCalendarModelItem item)
 		{
-			return ((OutlookCalendarTimeline)Value.Timeline).OutlookCalendars.Any(x => x.Name == item.OutlookCalendarFolder.Name);
+			return ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars.Any(x => x.Name == item.OutlookCalendarFolder.Name);
 		}
 
 		private int GetCalendarColor(string name)
 		{
-			if (Value.Timeline != null)
+			if (State.EditedTimeline != null)
 			{
-				var calendar = ((OutlookCalendarTimeline)Value.Timeline).OutlookCalendars.SingleOrDefault(x => x.Name == name);
+				var calendar = ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars.SingleOrDefault(x => x.Name == name);
 				if (calendar != null)
 					return calendar.Color;
 			}
@@ -219,16 +219,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 					return false;
 
 				OutlookCalendarTimeline timeline;
-				if (Value.Timeline == null)
+				if (State.EditedTimeline == null)
 				{
 					timeline = (OutlookCalendarTimeline)_timelineFactory.CreateTimeline("c-Outlook-Calendar", "c-Outlook-Calendar");
 					EditLayerController.CheckPath(timeline, "c-Outlook-Calendar");
 				}
 				else
 				{
-					timeline = (OutlookCalendarTimeline)Value.Timeline;
+					timeline = (OutlookCalendarTimeline)State.EditedTimeline;
 				}
-				timeline.Title = string.IsNullOrWhiteSpace(Title) ? Localizer.Default("Client_Timeline_OutlookCalendar") : Title;
+				timeline.Name = string.IsNullOrWhiteSpace(Title) ? Localizer.Default("Client_Timeline_OutlookCalendar") : Title;
 				timeline.DataUpdateInterval = TimeSpan.FromMinutes((string.IsNullOrWhiteSpace(UpdateInterval) ? 60 : Convert.ToInt32(UpdateInterval)));
 				timeline.OutlookCalendars = calendars;
 				timeline.UseCategories = UseCategories;
@@ -237,10 +237,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 					() => _timelineEntityFactory.Create<Group>(timeline),
 					() => _timelineEntityFactory.Create<Activity>(timeline),
 					Clock.Now().DateTime, Clock.Now().AddYears(1).DateTime);
-				if (Value.Timeline == null)
-					Value.NewTimelines.Add(timeline);
+				if (State.EditedTimeline == null)
+					State.NewTimelines.Add(timeline);
 				else
-					Value.UpdatedTimelines.Add(timeline);
+					State.UpdatedTimelines.Add(timeline);
 			}
 			catch (Exception ex)
 			{

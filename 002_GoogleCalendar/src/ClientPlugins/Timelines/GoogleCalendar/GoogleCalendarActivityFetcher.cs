@@ -31,8 +31,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             int lastEndTime = endDate;
             while (lastEndTime >= startDate)
             {
-                Activity[] activities = googleCalendarImporter.GetActivities(GoogleCalendarTimeline.GetCalendarUri((GoogleCalendarTimeline)timeline), () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), GoogleCalendarTimeline.GetMonitorSettings((GoogleCalendarTimeline)timeline),
-                    DateTimeUtility.DateTimeToModelTime(lastEndTime),DateTimeUtility.DateTimeToModelTime(lastEndTime + 1));
+                Activity[] activities = googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).UserName, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow,
+                    DateTimeHelper.FromDayNumber(lastEndTime),DateTimeHelper.FromDayNumber(lastEndTime + 1));
                 foreach (Activity activity in activities)
                 {
                     yield return activity;

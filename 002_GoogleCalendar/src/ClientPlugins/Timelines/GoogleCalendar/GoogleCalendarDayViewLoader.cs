@@ -42,8 +42,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                             onLoadComplete(
                                 new[] {timeline}
                                     .ToDictionary(t => t, t => new DayViewLoadResult(
-                                                                   googleCalendarImporter.GetActivities(GoogleCalendarTimeline.GetCalendarUri((GoogleCalendarTimeline)t), 
-                                                                    () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), GoogleCalendarTimeline.GetMonitorSettings((GoogleCalendarTimeline)t),
+                                                                   googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)t).UserName, 
+                                                                    () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)t).CalendarsToShow,
                                                                     fromLocalTime, toLocalTime)
                                                                    , new Folder[] {},
                                                                    (object)null))

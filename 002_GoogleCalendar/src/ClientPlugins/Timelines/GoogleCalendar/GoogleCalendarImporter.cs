@@ -24,16 +24,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     var child = createGroup();
                     child.Color = group.Color;
                     child.TextColor = child.GetTextColor();
-                    child.Key = group.Id;
+                    child.ImportedId = group.Id;
                     child.DisplayName = group.Title;
                     return group.CalendarEvents.Where(e => !e.IsAllDay || (e.StartTime <= from && e.EndTime >= to))
                         .Select(ev =>
                         {
                             var result = createActivity();
-                            result.DisplayName = ev.Summary;
-                            result.Notes = ev.Description + (!string.IsNullOrWhiteSpace(ev.Location) ? " [" + ev.Location + "]" : "");
-                            result.Group = child;
-                            result.SourceId = ev.Id;
+                            result.Name = ev.Summary;
+                            result.Description = ev.Description + (!string.IsNullOrWhiteSpace(ev.Location) ? " [" + ev.Location + "]" : "");
+                            result.SetGroup(child);
+                            result.ImportedId = ev.Id;
                             if (ev.IsAllDay)
                             {
                                 result.StartTime = from;

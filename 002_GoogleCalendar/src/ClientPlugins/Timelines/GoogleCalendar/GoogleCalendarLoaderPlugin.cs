@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             serviceRegistry.RegisterInstance<GoogleCalendarImporter>();
 
             var dayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();
-            var timelineType = new TimelineType(pluginContext.PluginId, SourceTypeName, () => translator.T("flvn_mt_google_calendar"))
+            var timelineType = new TimelineType(pluginContext.PluginId, SourceTypeName, () => translator.Translate("flvn_mt_google_calendar"))
                 .WithIsPreferred(true);
             timelineTypeRegistry.RegisterTimelineType(timelineType);
 
@@ -36,11 +36,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 () => new SingleGroupActivity(null));
 
             sourceTypeRegistry.RegisterSourceType(SourceTypeName, dayViewLoader);
-            sourceTypeRegistry.RegisterWizard(SourceTypeName, serviceLocator.GetInstance<Wizard.AddGoogleCalendarTimelineViewModel>);
-            sourceTypeRegistry.RegisterStyle(new SourceType(SourceTypeName, () => translator.T("flvn_mt_google_calendar"), 59)
-                    .WithHelpUrl(WebTopics.HelpAddGoogleTimeline)
+            sourceTypeRegistry.RegisterSourceEditor(SourceTypeName, serviceLocator.GetInstance<Wizard.AddGoogleCalendarTimelineViewModel>);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.Translate("flvn_mt_google_calendar"), 59)
+                    .AddHelpWebTopic(WebTopics.HelpAddGoogleTimeline)
                     .WithIcon("T:Text")
-                    .WithDescription(() => translator.T("flvn_mt_google_calendar_desc")));
+                    .AddDescription(() => translator.Translate("flvn_mt_google_calendar_desc")));
             sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName,
                 objectBuilder.Build<GoogleCalendarActivityFetcher>());
         }

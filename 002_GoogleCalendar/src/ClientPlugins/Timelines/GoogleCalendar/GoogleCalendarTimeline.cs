@@ -9,13 +9,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public int GroupColor
         {
             get { return GetPropertyValueOrDefault<int>(nameof(GroupColor)); }
-            set { SetPropertyValue(nameof(GroupColor), value); }
+            set { Settings.SetValue(nameof(GroupColor), value); }
         }
 
         public string[] CalendarsToShow
         {
             get { return GetPropertyValueOrDefault<string[]>(nameof(CalendarsToShow)); }
-            set { SetPropertyValue(nameof(CalendarsToShow), value); }
+            set { Settings.SetValue(nameof(CalendarsToShow), value); }
+        }
+
+        /// <summary>The Google account whose calendars the timeline shows.</summary>
+        public string UserName
+        {
+            get { return GetPropertyValueOrDefault<string>(nameof(UserName)); }
+            set { Settings.SetValue(nameof(UserName), value); }
         }
 
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName,

@@ -142,7 +142,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// <summary>
         /// True if connection to Google Calendar was successful
         /// </summary>
-        public bool ConnectionSuccessful => (State.TimelineInfo != null || credential != null) && Error == null;
+        public bool ConnectionSuccessful => (State.EditedTimeline != null || credential != null) && Error == null;
 
         /// <summary>
         /// Creates the wizard page
@@ -153,8 +153,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.googleCalendarService = googleCalendarService;
             AuthorizeCommand = new DelegateCommand(Authorize);
             Title = R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline");
-            PageTitle = R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline");
-            HelpAddress = WebTopics.HelpAddGoogleTimeline;
+            Header = R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline");
+            HelpTopic = WebTopics.HelpAddGoogleTimeline;
         }
 
         /// <summary>
@@ -163,12 +163,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         public override async void OnViewLoaded(bool isReloaded)
         {
             base.OnViewLoaded(isReloaded);
-            var isNewTimeline = State.TimelineInfo == null;
+            var isNewTimeline = State.EditedTimeline == null;
             if (!isNewTimeline)
             {
-                Title = string.IsNullOrWhiteSpace(State.TimelineInfo.Name)
+                Title = string.IsNullOrWhiteSpace(State.EditedTimeline.Name)
                     ? R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline")
-                    : State.TimelineInfo.Name;
+                    : State.EditedTimeline.Name;
                 await LoadCalendarList();
             }
             AuthorizeCommand.IsEnabled = isNewTimeline;
@@ -212,7 +212,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// </summary>
         private async Task LoadCalendarList()
         {
-            var timeline = (GoogleCalendarTimeline)State.TimelineInfo;
+            var timeline = (GoogleCalendarTimeline)State.EditedTimeline;
             if (timeline == null)
             {
                 CalendarList = await googleCalendarService.GetCalendarListAsync(user);
@@ -220,11 +220,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             else
             {
                 CalendarList = await googleCalendarService.GetCalendarListAsync(timeline.UserName);
-                if (timeline.Calendars != null)
+                if (timeline.CalendarsToShow != null)
                 {
                     EnumerableHelper.Each(CalendarList, c =>
                     {
-                        if (timeline.Calendars.Contains(c.Id))
+                        if (timeline.CalendarsToShow.Contains(c.Id))
                         {
                             c.IsSelected = true;
                         }
@@ -258,20 +258,20 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             NextEnabled = false;
             GoogleCalendarTimeline timeline;
-            if (State.TimelineInfo == null)
+            if (State.EditedTimeline == null)
             {
                 if (credential == null)
                 {
                     return false;
                 }
-                timeline = (GoogleCalendarTimeline)timelineFactory.Create("GoogleCalendar", "GoogleCalendarTimeline");
+                timeline = (GoogleCalendarTimeline)timelineFactory.CreateTimeline("GoogleCalendar", "GoogleCalendarTimeline");
                 timeline.TimelineTypeName = "GoogleCalendar";
                 timeline.Description = "";
                 timeline.UserName = user;
             }
             else
             {
-                timeline = (GoogleCalendarTimeline)State.TimelineInfo;
+                timeline = (GoogleCalendarTimeline)State.EditedTimeline;
             }
             timeline.Name = string.IsNullOrWhiteSpace(Title)
                 ? R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline")
@@ -285,8 +285,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 NextEnabled = true;
                 return false;
             }
-            timeline.Calendars = selectedCalendars.Select(c => c.Id).ToArray();
-            if (State.TimelineInfo == null)
+            timeline.CalendarsToShow = selectedCalendars.Select(c => c.Id).ToArray();
+            if (State.EditedTimeline == null)
             {
                 State.NewTimelines.Add(timeline);
             }
