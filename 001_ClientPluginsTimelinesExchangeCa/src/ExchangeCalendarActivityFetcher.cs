@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Oblatix.ManicTime.Client.Plugins;
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
     {
-      foreach (Activity activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), new DateTime(startDate, DateTimeKind.Utc), new DateTime(endDate, DateTimeKind.Utc), this.office365CalenderService, this.passwordEncryptor.Decrypt))
+      foreach (Activity activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, () => this.timelineEntityFactory.Create<Group>(timeline), () => this.timelineEntityFactory.Create<Activity>(timeline), DateTimeHelper.FromDayNumber(startDate), DateTimeHelper.FromDayNumber(endDate + 1), this.office365CalenderService, this.passwordEncryptor.Decrypt))
           yield return activity;
     }
   }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Client.Exchange365WebService;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Client.Exchange365WebService;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Shared.Storage.Descriptor;
 using System.Net.Http;
@@ -25,12 +25,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       object username;
       if (((CredentialsDescriptor) timeline).Descriptor.TryGetValue("password", out password) && ((CredentialsDescriptor) timeline).Descriptor.TryGetValue("username", out username))
       {
-        CalendarItemType[] items = Office365CredentialsCalendarService.GetCalendarItems((string) username, decryptPassword((string) password), from, to).ToArray();
+        CalendarItemType[] items = LegacyApi.ExcangeCalendarService.GetCalendarItems((string) username, decryptPassword((string) password), from, to).ToArray();
         return ExchangeCalendarImporter.convertFrom365Items(getNewActivity, getNewGroup, items, from, to);
       }
-      if (timeline.CalendarName != null)
+      if (timeline.ExchangeCalendarId != null)
       {
-        Office365CalendarItem[] office365CalenderService1 = office365CalenderService.GetCalendarItems(from, to, timeline).ToArray();
+        Office365CalendarItem[] office365CalenderService1 = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
         return ExchangeCalendarImporter.convertFrom365Items(getNewActivity, getNewGroup, office365CalenderService1, from, to);
       }
       throw new Exception("Shouldnt happen...");
@@ -44,10 +44,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       DateTime to)
     {
       Group newGroup = getNewGroup();
-      newGroup.Name = "Exchange Calendar";
-      newGroup.ExternalId = "Exchange Calendar";
+      newGroup.DisplayName = "Exchange Calendar";
+      newGroup.ImportedId = "Exchange Calendar";
       newGroup.Color = (100 << 16) | (100 << 8) | 0;
-      newGroup.DisplayName = newGroup.Name;
       List<Activity> tempAct = new List<Activity>();
       for (int index = 0; index < items.Length; ++index)
       {
@@ -55,18 +54,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         if (apoint.IsAllDay && from.Date > apoint.TimeStart.Value)
           continue;
         Activity instance = getNewActivity();
-        instance.ExternalId = apoint.ItemId;
+        instance.ImportedId = apoint.ItemId;
         string organiser = apoint.Organization.RFC822;
         string str1 = !string.IsNullOrEmpty(organiser) ? "\n" + organiser : "";
         string str2 = apoint.MailRequired != null && apoint.MailRequired.Count() > 0 ? "\n \nRequired: " + string.Join(";", apoint.MailRequired) : "";
         instance.Description = apoint.Subject + str1 + str2;
         instance.Name = apoint.Subject;
-        instance.Group = newGroup;
+        instance.SetGroup(newGroup);
         if (apoint.IsAllDay)
         {
           instance.StartTime = from;
           instance.EndTime = to;
-          instance.IsTimeMarker = false;
+          instance.IsTimeVisible = false;
         }
         else
         {
@@ -88,10 +87,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       DateTime to)
     {
       Group newGroup = getNewGroup();
-      newGroup.Name = "Exchange Calendar";
-      newGroup.ExternalId = "Exchange Calendar";
+      newGroup.DisplayName = "Exchange Calendar";
+      newGroup.ImportedId = "Exchange Calendar";
       newGroup.Color = (100 << 16) | (100 << 8) | 0;
-      newGroup.DisplayName = newGroup.Name;
       List<Activity> tempAct = new List<Activity>();
       for (int index = 0; index < items.Length; ++index)
       {
@@ -99,18 +97,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         if (apoint.IsAllDayEvent && from.Date > apoint.Start.ToLocalTime())
           continue;
         Activity instance = getNewActivity();
-        instance.ExternalId = apoint.ItemId.Id;
+        instance.ImportedId = apoint.ItemId.Id;
         string location = apoint.Location;
         string str1 = !string.IsNullOrEmpty(location) ? "\n" + location : "";
         string str2 = apoint.RequiredAttendees != null && apoint.RequiredAttendees.Length != 0 ? "\n \nRequired: " + string.Join(";", apoint.RequiredAttendees) : "";
         instance.Description = apoint.Subject + str1 + str2;
         instance.Name = apoint.Subject;
-        instance.Group = newGroup;
+        instance.SetGroup(newGroup);
         if (apoint.IsAllDayEvent)
         {
           instance.StartTime = from;
           instance.EndTime = to;
-          instance.IsTimeMarker = false;
+          instance.IsTimeVisible = false;
         }
         else
         {

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             this.translator = translator;
 
-            var exchangeCalendarTimelineType = new TimelineType(pluginContext, ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => this.translator.Translate(ExchangeCalendarName));
+            var exchangeCalendarTimelineType = new TimelineType(pluginContext.PluginName, ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => this.translator.Translate(ExchangeCalendarName));
 
             serviceRegistry.RegisterInstance<Office365Authentication>();
             serviceRegistry.RegisterInstance<Office365Credentials>();
@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName,() => this.translator.Translate("ManicTime.Plugin.ExchangeCalendar.Name")),
                 activityLoader);
 
-            sourceTypeRegistry.RegisterEditSourceTimelineFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, serviceLocator.GetInstance<AddExchangeCalendarSourceTimelineViewModel>);
+            sourceTypeRegistry.RegisterSourceEditor(ExchangeCalendarLoaderPluginConstants.SourceTypeName, serviceLocator.GetInstance<AddExchangeCalendarSourceTimelineViewModel>);
             sourceTypeRegistry.RegisterApplicationSetup(
               new ApplicationSetup(
                 new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName,

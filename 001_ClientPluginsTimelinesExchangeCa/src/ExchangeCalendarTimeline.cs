@@ -9,37 +9,37 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public int Color
         {
             get { return GetPropertyValueOrDefault<int>("color"); }
-            set { SetPropertyValue("color", value); }
+            set { Settings.SetValue("color", value); }
         }
 
         public string AccessToken
         {
             get { return GetPropertyValueOrDefault<string>("accessToken"); }
-            set { SetPropertyValue("accessToken", value); }
+            set { Settings.SetValue("accessToken", value); }
         }
 
         public int[] SerializedTokenCache
         {
             get { return GetPropertyValueOrDefault<int[]>("serializedTokenCache"); }
-            set { SetPropertyValue("serializedTokenCache", value); }
+            set { Settings.SetValue("serializedTokenCache", value); }
         }
 
         public string ValidUntilUtc
         {
             get { return GetPropertyValueOrDefault<string>("validUntilUtc"); }
-            set { SetPropertyValue("validUntilUtc", value); }
+            set { Settings.SetValue("validUntilUtc", value); }
         }
 
         public string Authority
         {
             get { return GetPropertyValueOrDefault<string>("authority"); }
-            set { SetPropertyValue("authority", value); }
+            set { Settings.SetValue("authority", value); }
         }
 
         public string ExchangeCalendarId
         {
             get { return GetPropertyValueOrDefault<string>("exchangeCalendarId"); }
-            set { SetPropertyValue("exchangeCalendarId", value); }
+            set { Settings.SetValue("exchangeCalendarId", value); }
         }
 
         public ExchangeCalendarTimeline(TimelineType timelineType, String typeName, String genericTypeName, Func<Timeline, String> getDefaultDisplayName)

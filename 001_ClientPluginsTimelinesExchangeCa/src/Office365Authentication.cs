@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         new Uri("https://redirect.example/"),
         promptBehavior).ConfigureAwait(false);
 
-      globalCredentials.Save(authenticationContext, result);
+      globalCredentials.SetGlobalCredentials(authenticationContext, result);
     }
 
     public async Task RefreshTokenSilentlyAsync()
@@ -40,7 +40,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
           await AuthenticateAsync().ConfigureAwait(false);
         }
 
-        var tokenCache = new TokenCache(globalCredentials.SerializedTokenCache);
+        var tokenCache = new TokenCache(globalCredentials.TokenCache);
 
         var authenticationContext = new AuthenticationContext(
           globalCredentials.Authority,
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
           "https://resource.example/",
           "00000000-0000-0000-0000-000000000000").ConfigureAwait(false);
 
-        globalCredentials.Save(authenticationContext, result);
+        globalCredentials.SetGlobalCredentials(authenticationContext, result);
       }
       catch (AdalException ex)
       {

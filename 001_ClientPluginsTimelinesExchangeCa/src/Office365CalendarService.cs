@@ -37,7 +37,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var authHeader = new AuthenticationHeaderValue("Bearer", _globCredentials.AccessToken);
 
-            const string requestUriFormat = "https://outlook.office.com/api/v2.0/Me/calendarView" + "?$select=Subject,Location,WebLink" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
+            // The service's address can be pointed elsewhere with the OFFICE365_API_ADDRESS setting.
+            var requestUriFormat = (Environment.GetEnvironmentVariable("OFFICE365_API_ADDRESS") ?? "https://outlook.office.com") + "/api/v2.0/Me/calendarView" + "?$select=Subject,Location,WebLink" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
 
             string content;
             using (var httpClient = new HttpClient())
@@ -61,10 +62,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
         {
-            timeline.UserAccessToken = _globCredentials.AccessToken;
-            timeline.UserAccessTokenExpiryDateTime = _globCredentials.ValidUntil.ToString();
-            timeline.TokenCacheSerialized = _globCredentials.TokenCache.Select(b => (int)b).ToArray();
-            timeline.UserAuthenticationDate = _globCredentials.Authority;
+            timeline.AccessToken = _globCredentials.AccessToken;
+            timeline.ValidUntilUtc = _globCredentials.ValidUntil.ToString();
+            timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(b => (int)b).ToArray();
+            timeline.Authority = _globCredentials.Authority;
 
             var updatedTimeline = _timelines.UpdateTimeline(timeline, CancellationToken.None).Result;
             timeline.UpdateDate = updatedTimeline.UpdateDate;
@@ -77,9 +78,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 return;
 
             if (_globCredentials.TokenCache == null || _globCredentials.Authority == null)
-                await _authentication.GenerateGlobalCredentials().ConfigureAwait(false);
+                await _authentication.AuthenticateAsync().ConfigureAwait(false);
             else
-                await _authentication.CheckGlobalCredentials().ConfigureAwait(false);
+                await _authentication.RefreshTokenSilentlyAsync().ConfigureAwait(false);
 
             if (timeline != null)
                 SaveCredentialsToTimeline(timeline);

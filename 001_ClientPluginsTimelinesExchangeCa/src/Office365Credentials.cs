@@ -44,16 +44,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             try
             {
-                ValidUntil = DateTimeOffset.Parse(timeline.UserAccessTokenExpiryDateTime);
+                ValidUntil = DateTimeOffset.Parse(timeline.ValidUntilUtc);
             }
             catch (FormatException)
             {
                 ValidUntil = DateTimeOffset.MinValue;
             }
 
-            AccessToken = timeline.UserAccessToken;
-            Authority = timeline.UserAuthenticationDate;
-            TokenCache = timeline.TokenCacheSerialized.Select(x => (byte)x)
+            AccessToken = timeline.AccessToken;
+            Authority = timeline.Authority;
+            TokenCache = timeline.SerializedTokenCache.Select(x => (byte)x)
                 .ToArray();
         }
     }

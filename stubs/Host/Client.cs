@@ -35,6 +35,15 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddOutlookTimeline = "HelpAddOutlookTimeline";
         public const string HelpAddGoogleTimeline = "HelpAddGoogleTimeline";
+        public const string HelpAddExchangeTimeline = "HelpAddExchangeTimeline";
+    }
+
+    public static class Desktop
+    {
+        public static class ApplicationFeatures
+        {
+            public const int BasicFeatureLevel = 1;
+        }
     }
 
     /// <summary>A command of a view: its action and whether it can be run now.</summary>
@@ -69,18 +78,46 @@ namespace Finkit.ManicTime.Common.Localization
     using System.Globalization;
     using System.Resources;
 
-    /// <summary>The client's localised strings; there are no translations here, so a name gives itself.</summary>
+    /// <summary>There are no translations here: a name gives itself.</summary>
+    public class NameResourceManager : ResourceManager
+    {
+        public override string GetString(string name) => name;
+        public override string GetString(string name, CultureInfo culture) => name;
+    }
+}
+
+namespace Finkit.ManicTime.Common
+{
+    using System.Resources;
+    using Finkit.ManicTime.Common.Localization;
+
+    /// <summary>The client's localised strings.</summary>
     public static class R
     {
         public static ResourceManager ResourceManager { get; } = new NameResourceManager();
 
         public static string GetString(string name) => ResourceManager.GetString(name);
+    }
+}
 
-        class NameResourceManager : ResourceManager
-        {
-            public override string GetString(string name) => name;
-            public override string GetString(string name, CultureInfo culture) => name;
-        }
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    using System.Security.Cryptography;
+    using System.Text;
+
+    public interface IPasswordEncryptor
+    {
+        string Decrypt(string encrypted);
+    }
+
+    /// <summary>Keeps stored passwords protected for the current user (DPAPI), as base64 text.</summary>
+    public class PasswordEncryptor : IPasswordEncryptor
+    {
+        public string Encrypt(string password) =>
+            Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+
+        public string Decrypt(string encrypted) =>
+            Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(encrypted), null, DataProtectionScope.CurrentUser));
     }
 }
 
@@ -166,7 +203,10 @@ namespace Finkit.ManicTime.Shared.Ioc
         {
             if (type.IsInterface || type.IsAbstract)
                 throw new InvalidOperationException("The host has no service of type " + type);
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            // The widest constructor whose parameters the host can give: no plain values.
+            var constructor = type.GetConstructors()
+                .Where(c => c.GetParameters().All(p => !p.ParameterType.IsValueType && p.ParameterType != typeof(string) && !p.ParameterType.IsArray))
+                .OrderByDescending(c => c.GetParameters().Length).First();
             return constructor.Invoke(constructor.GetParameters().Select(p => Build(p.ParameterType)).ToArray());
         }
     }

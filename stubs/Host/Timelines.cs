@@ -13,6 +13,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Properties;
+using Shared.Storage.Descriptor;
 
 namespace Finkit.ManicTime.Plugins.Timelines
 {
@@ -48,7 +49,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public string GetDisplayName() => _getDisplayName();
     }
 
-    public class Timeline
+    public class Timeline : CredentialsDescriptor
     {
         readonly Func<Timeline, string> _getDefaultDisplayName;
 
@@ -67,6 +68,8 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public string Description { get; set; }
         public TimeSpan TimeZone { get; set; }
         public TimeSpan DataUpdateInterval { get; set; }
+        /// <summary>When the host last stored the timeline.</summary>
+        public DateTime UpdateDate { get; set; }
         public TimelineSource Source { get; } = new TimelineSource();
         public TimelineSettings Settings { get; } = new TimelineSettings();
 
@@ -79,11 +82,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
     public class TimelineSource
     {
         public string Key { get; } = Guid.NewGuid().ToString("N");
-    }
-
-    public interface ITimelineEntityFactory
-    {
-        T Create<T>(Timeline timeline) where T : class;
     }
 
     public interface ITimelineTypeRegistry
@@ -137,12 +135,17 @@ namespace Finkit.ManicTime.Plugins.Activities
     /// <summary>An activity of a timeline whose activities all start in one group.</summary>
     public class SingleGroupActivity : Activity
     {
-        public SingleGroupActivity(Group group) => SetGroup(group);
+        public SingleGroupActivity(Group group = null) => SetGroup(group);
     }
 }
 
 namespace Finkit.ManicTime.Plugins
 {
+    public interface ITimelineEntityFactory
+    {
+        T Create<T>(Timeline timeline) where T : class;
+    }
+
     public static class DateTimeHelper
     {
         /// <summary>Days are numbered from 1 January of year 1.</summary>
@@ -189,7 +192,7 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
 {
     public class SourceType
     {
-        public SourceType(string name, Func<string> getDisplayName, int order)
+        public SourceType(string name, Func<string> getDisplayName, int order = 0)
         {
             Name = name;
             GetDisplayName = getDisplayName;
@@ -202,20 +205,62 @@ namespace Finkit.ManicTime.Client.ActivityTimelines
         public string HelpWebTopic { get; private set; }
         public string ButtonTitle { get; private set; }
         public string Icon { get; private set; }
+        public string HelpUrl { get; private set; }
         public Func<string> GetDescription { get; private set; }
 
         public SourceType AddHelpWebTopic(string topic) { HelpWebTopic = topic; return this; }
         public SourceType AddButtonTitle(string title) { ButtonTitle = title; return this; }
-        public SourceType WithIcon(string icon) { Icon = icon; return this; }
         public SourceType AddDescription(Func<string> getDescription) { GetDescription = getDescription; return this; }
+        public SourceType WithIcon(string icon) { Icon = icon; return this; }
+        public SourceType OnlineHelp(string topic, string url) { HelpWebTopic = topic; HelpUrl = url; return this; }
+    }
+
+    /// <summary>A source type offered when the application is set up, with the text of its choice.</summary>
+    public class ApplicationSetup
+    {
+        public ApplicationSetup(SourceType sourceType, Func<string> getTitle)
+        {
+            SourceType = sourceType;
+            GetTitle = getTitle;
+        }
+
+        public SourceType SourceType { get; }
+        public Func<string> GetTitle { get; }
     }
 
     public interface ISourceTypeRegistry
     {
         void RegisterSourceType(string typeName, IDayViewLoader dayViewLoader);
         void RegisterSourceType(SourceType sourceType);
+        void RegisterSourceType(SourceType sourceType, IDayViewLoader dayViewLoader);
+        void RegisterApplicationSetup(ApplicationSetup applicationSetup);
         void RegisterSourceEditor(string typeName, Func<object> createEditor);
         void RegisterActivityFetcher(string typeName, IActivityFetcher activityFetcher);
+    }
+}
+
+namespace Shared.Storage.Descriptor
+{
+    /// <summary>Named values stored with an entity that hold its credentials.</summary>
+    public class CredentialsDescriptor
+    {
+        public Dictionary<string, object> Descriptor { get; } = new Dictionary<string, object>();
+    }
+}
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    /// <summary>The client's messages to its timeline store: an update stores the timeline and stamps it.</summary>
+    public class TimelinesMessageClient
+    {
+        public Task<Timeline> UpdateTimeline(Timeline timeline, CancellationToken cancellationToken)
+        {
+            timeline.UpdateDate = DateTime.Now;
+            return Task.FromResult(timeline);
+        }
     }
 }
 
@@ -249,6 +294,7 @@ namespace Finkit.ManicTime.Client
 {
     using Finkit.ManicTime.Client.ActivityTimelines;
     using Finkit.ManicTime.Client.Views;
+    using Finkit.ManicTime.Plugins;
 
     /// <summary>
     /// Keeps what the plug-ins register: timeline types and their timeline and entity factories,
@@ -263,12 +309,20 @@ namespace Finkit.ManicTime.Client
         public Dictionary<string, SourceType> SourceTypes { get; } = new Dictionary<string, SourceType>();
         public Dictionary<string, Func<object>> SourceEditors { get; } = new Dictionary<string, Func<object>>();
         public Dictionary<string, IActivityFetcher> ActivityFetchers { get; } = new Dictionary<string, IActivityFetcher>();
+        public List<ApplicationSetup> ApplicationSetups { get; } = new List<ApplicationSetup>();
 
         public void RegisterTimelineType(TimelineType timelineType) => TimelineTypes[timelineType.TypeName] = timelineType;
         public void RegisterTimelineFactory(string typeName, Func<Timeline> factory) => TimelineFactories[typeName] = factory;
         public void RegisterTimelineEntityFactory(string typeName, Func<object> factory) => EntityFactories[typeName] = factory;
         public void RegisterSourceType(string typeName, IDayViewLoader dayViewLoader) => DayViewLoaders[typeName] = dayViewLoader;
         public void RegisterSourceType(SourceType sourceType) => SourceTypes[sourceType.Name] = sourceType;
+        public void RegisterApplicationSetup(ApplicationSetup applicationSetup) => ApplicationSetups.Add(applicationSetup);
+
+        public void RegisterSourceType(SourceType sourceType, IDayViewLoader dayViewLoader)
+        {
+            RegisterSourceType(sourceType);
+            RegisterSourceType(sourceType.Name, dayViewLoader);
+        }
         public void RegisterSourceEditor(string typeName, Func<object> createEditor) => SourceEditors[typeName] = createEditor;
         public void RegisterActivityFetcher(string typeName, IActivityFetcher activityFetcher) => ActivityFetchers[typeName] = activityFetcher;
 

@@ -12,8 +12,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -34,7 +36,7 @@ namespace HostRunner
             if (args.Length == 0 || (args[0] != "document" && args[0] != "timeline"))
             {
                 Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> --process <name> --title <title> [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
-                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]...");
+                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]... [--edit yes]");
                 return 1;
             }
             var options = ParseOptions(args.Skip(1).ToArray(), out var settings, out var properties);
@@ -74,6 +76,8 @@ namespace HostRunner
                 Console.WriteLine($"timeline type: {type.TypeName} ({type.GetDisplayName()}), plug-in {type.PluginName}, read-only: {type.IsReadOnly}");
             foreach (var source in registry.SourceTypes.Values)
                 Console.WriteLine($"source type: {source.Name} ({source.GetDisplayName()}), order {source.Order}");
+            foreach (var setup in registry.ApplicationSetups)
+                Console.WriteLine($"application setup: {setup.SourceType.Name} ({setup.GetTitle()})");
             foreach (var name in registry.DayViewLoaders.Keys.Union(registry.SourceEditors.Keys).Union(registry.ActivityFetchers.Keys))
                 Console.WriteLine($"source {name}: day-view loader {registry.DayViewLoaders.GetValueOrDefault(name)?.GetType().Name}, " +
                                   $"editor {(registry.SourceEditors.ContainsKey(name) ? "yes" : "no")}, activity fetcher {registry.ActivityFetchers.GetValueOrDefault(name)?.GetType().Name}");
@@ -87,6 +91,8 @@ namespace HostRunner
                 var timeline = registry.CreateTimeline(typeName, null);
                 foreach (var property in properties)
                     Host.SetProperty(timeline, property.Key, property.Value);
+                if (options.ContainsKey("edit"))
+                    host.OpenEditor(typeName, timeline);
                 try
                 {
                     var activities = fetch
@@ -153,10 +159,11 @@ namespace HostRunner
         public ServiceRegistry Services { get; } = new ServiceRegistry();
 
         public TimelineRegistry Timelines { get; } = new TimelineRegistry();
+        public PasswordEncryptor PasswordEncryptor { get; } = new PasswordEncryptor();
 
         public List<object> LoadPlugins()
         {
-            var builder = new ObjectBuilder(new object[] { AppSettings, Services, Context, Timelines, new Translator() });
+            var builder = new ObjectBuilder(new object[] { AppSettings, Services, Context, Timelines, new Translator(), PasswordEncryptor });
             Type[] types;
             try
             {
@@ -177,9 +184,28 @@ namespace HostRunner
         public static void SetProperty(Timeline timeline, string name, string value)
         {
             var property = timeline.GetType().GetProperty(name) ?? throw new ArgumentException("The timeline has no property " + name);
-            property.SetValue(timeline, property.PropertyType == typeof(string[])
-                ? value.Split(',')
+            property.SetValue(timeline, property.PropertyType.IsArray
+                ? ToArray(value.Split(','), property.PropertyType.GetElementType())
                 : Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        static Array ToArray(string[] values, Type elementType)
+        {
+            var array = Array.CreateInstance(elementType, values.Length);
+            for (var i = 0; i < values.Length; i++)
+                array.SetValue(Convert.ChangeType(values[i], elementType, System.Globalization.CultureInfo.InvariantCulture), i);
+            return array;
+        }
+
+        /// <summary>
+        /// Opens the timeline in its registered editor, as the host does when the user edits it:
+        /// the editor's page loads with the timeline as the edited one.
+        /// </summary>
+        public void OpenEditor(string typeName, Timeline timeline)
+        {
+            var editor = (WizardModel<TimelineEditorWizardState>)Timelines.SourceEditors[typeName]();
+            editor.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+            editor.OnViewLoaded(false);
         }
 
         /// <summary>Runs the registered day-view loader for one timeline and waits for its callback.</summary>

@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
                 }
                 _timeInterval = value;
-                NotifyOfPropertyChange(() => UpdateInterval);
+                OnPropertyChanged(nameof(UpdateInterval));
             }
         }
         public string Title
@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
                 }
                 _title = value;
-                NotifyOfPropertyChange(() => Title);
+                OnPropertyChanged(nameof(Title));
             }
         }
         public bool ConnectionStatusVisible
@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 _connectionStatusVisibility = value;
-                NotifyOfPropertyChange(() => ConnectionStatusVisible);
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
             }
         }
         public bool IsAuthSuccess
@@ -63,7 +63,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     return;
                 }
                 _authenticationStatus = value;
-                this.NotifyOfPropertyChange(() => this.IsAuthSuccess);
+                OnPropertyChanged(nameof(IsAuthSuccess));
             }
         }
 
@@ -78,7 +78,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 _exception = value;
-                this.NotifyOfPropertyChange(() => this.Error);
+                OnPropertyChanged(nameof(Error));
             }
         }
 
@@ -106,15 +106,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             _office365CalenderService = office365CalenderService;
             _passwordEncryptor = iPasswordEncryptor;
 
-            DisplayName = R.GetString("AddExchangeCalendarSourceTimelineViewModel.Title");
+            Header = R.GetString("AddExchangeCalendarSourceTimelineViewModel.Title");
             Title = R.GetString("AddExchangeCalendarSourceTimelineViewModel.Title");
             UpdateInterval = DefaultUpdateInterval;
-            HelpUrl = WebTopics.HelpAddExchangeTimeline;
+            HelpTopic = WebTopics.HelpAddExchangeTimeline;
             IsAuthSuccess = false;
 
             TestConnectionCommand = new DelegateCommand(TestConnection) { IsEnabled = true };
 
-            if (_credentials.Credentials != null)
+            if (_credentials.AccessToken != null)
             {
                 TestConnection();
             }
@@ -129,12 +129,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             if (State.EditedTimeline != null)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.Name) ? R.GetString("AddExchangeCalendarSourceTimelineViewModel.Title") : State.EditedTimeline.Name;
-                var ts = State.EditedTimeline.Interval;
+                var ts = State.EditedTimeline.DataUpdateInterval;
                 UpdateInterval = ts.TotalMinutes.ToString();
                 exchangeTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-                if (exchangeTimeline.Credentials != null)
+                if (exchangeTimeline.AccessToken != null)
                 {
-                    _credentials.SetCredentials(exchangeTimeline);
+                    _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
                 }
             }
         }
@@ -145,7 +145,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ConnectionStatusVisible = false;
             try
             {
-                await _authentication.GetAuthenticationResault().ConfigureAwait(false);
+                await _authentication.RefreshTokenSilentlyAsync().ConfigureAwait(false);
 
                 await _office365CalenderService.GetCalendarItems(Clock.Now().DateTime, Clock.Now().DateTime, null);
                 IsAuthSuccess = true;
