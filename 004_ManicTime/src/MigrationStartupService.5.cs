@@ -1,6 +1,6 @@
-using Oblatix.ManicTime.Shared.DeviceInformation;
-using Oblatix.ManicTime.Shared.StartupServices;
-using Oblatix.ManicTime.Shared.SystemInformation;
+using Finkit.ManicTime.Shared.DeviceInformation;
+using Finkit.ManicTime.Shared.StartupServices;
+using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql.Timelines;
@@ -24,7 +24,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-internal partial class MigrationStartupService : Oblatix.ManicTime.Shared.StartupServices.IStartupService
+internal partial class MigrationStartupService : Finkit.ManicTime.Shared.StartupServices.IStartupService
 {
   internal sealed partial class DelegateCache
   {

@@ -4,10 +4,10 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Autofac;
-using Oblatix.ManicTime.Common.Diagnostics;
-using Oblatix.ManicTime.Common.IO;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Common.Diagnostics;
+using Finkit.ManicTime.Common.IO;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
 using ManicTime.Client.Win.Migrator.Helpers;
 using Newtonsoft.Json.Linq;
@@ -79,7 +79,7 @@ internal partial class Program
     private static Assembly GetResourceDirectory()
     {
         var assemblyDir = "x64";
-        string filename = "Oblatix.ManicTime.Resources.Browser.dll";
+        string filename = "Finkit.ManicTime.Resources.Browser.dll";
         var file = new FileInfo(Path.Combine(assemblyDir, filename));
         if (!file.Exists)
         {

@@ -8,7 +8,7 @@ namespace ManicTime.Client.Win.Migrator
     using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
     using ManicTime.Client.Win.Migrator.IO;
     using Autofac;
-    using Oblatix.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.AppSettings;
     using Shared.Storage.AppSettings;
     using Shared.Storage.DocumentDb;
     using Shared.Storage.QuickBooksSettings;

@@ -2,8 +2,8 @@ namespace ManicTime.Client.Win.Migrator
 {
     using System.Threading;
     using System.Threading.Tasks;
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.AppSettings;
 
     public class MigratorSettingsSourceSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
     {

@@ -1,4 +1,4 @@
-namespace CyveTor.Client.Win.Migrator.CommandLineParsing
+namespace ManicTime.Client.Win.Migrator.CommandLineParsing
 {
     public static class CommandLineParameters
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 
-namespace CyveTor.Client.Win.Migrator.CommandLineParsing
+namespace ManicTime.Client.Win.Migrator.CommandLineParsing
 {
     public class CommandLineParser
     {

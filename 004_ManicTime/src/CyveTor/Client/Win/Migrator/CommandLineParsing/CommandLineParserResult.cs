@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 
-namespace CyveTor.Client.Win.Migrator.CommandLineParsing
+namespace ManicTime.Client.Win.Migrator.CommandLineParsing
 {
     public class CommandLineParserResult
     {

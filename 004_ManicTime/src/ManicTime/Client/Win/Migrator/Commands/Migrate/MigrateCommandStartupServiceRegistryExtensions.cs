@@ -1,6 +1,6 @@
 using Finkit.ManicTime.Shared.StartupServices;
-using ManicTime.Client.Win.Migrator.Shared.Storage;
-using ManicTime.Client.Win.Migrator.Shared.Storage.DatabaseInitialization;
+using Shared.Storage;
+using Shared.Storage.DatabaseInitialization;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 {

@@ -8,7 +8,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Extensions;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Infrastructure.ConsoleWriting;
-using ManicTime.Client.Win.Migrator.Shared.Storage.Sqlite;
+using Shared.Storage.Sqlite;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 {

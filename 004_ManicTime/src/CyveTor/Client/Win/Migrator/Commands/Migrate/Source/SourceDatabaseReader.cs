@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
-using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
-using CyveTor.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
 using Newtonsoft.Json;
 
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
     public partial class SourceDatabaseReader
     {

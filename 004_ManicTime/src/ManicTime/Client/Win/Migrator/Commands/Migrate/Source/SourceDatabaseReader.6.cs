@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Oblatix.ManicTime.Common;
+using Finkit.ManicTime.Common;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 using Shared.DataAccess.Query;
 using Shared.Storage;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Linq;
 using System.Threading;
-using Oblatix.ManicTime.Common.Database;
+using Finkit.ManicTime.Common.Database;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
 using Newtonsoft.Json;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;

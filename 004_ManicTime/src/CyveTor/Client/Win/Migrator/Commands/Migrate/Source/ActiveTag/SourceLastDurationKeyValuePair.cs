@@ -1,7 +1,7 @@
 using System;
 
 
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag
 {
     public class SourceLastDurationKeyValuePair
     {

@@ -1,4 +1,4 @@
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag
 {
     public class SourceLastStopwatchTag
     {

@@ -1,4 +1,4 @@
-namespace CyveTor.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags
 {
     public class SourcePinnedTagsDocument
     {
