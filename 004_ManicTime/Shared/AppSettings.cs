@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
@@ -11,8 +15,33 @@ namespace Finkit.ManicTime.Shared.AppSettings
         bool TryGetValue(string key, out string value);
     }
 
+    /// <summary>The names of the settings that the programs read.</summary>
+    public class GlobalAppSettingKey
+    {
+        public static readonly GlobalAppSettingKey DatabaseFileName = new GlobalAppSettingKey("DatabaseFileName");
+        public static readonly GlobalAppSettingKey DatabasePassword = new GlobalAppSettingKey("DatabasePassword");
+        public static readonly GlobalAppSettingKey DatabaseProvider = new GlobalAppSettingKey("DatabaseProvider");
+        public static readonly GlobalAppSettingKey ConnectionString = new GlobalAppSettingKey("ConnectionString");
+        public static readonly GlobalAppSettingKey WorkDirectory = new GlobalAppSettingKey("WorkDirectory");
+        public static readonly GlobalAppSettingKey LogsDirectory = new GlobalAppSettingKey("LogsDirectory");
+
+        GlobalAppSettingKey(string key) => Key = key;
+
+        public string Key { get; }
+    }
+
     public static class GlobalAppSettingsSnapshotExtensions
     {
+        public static object GetValueOrNull(this IGlobalAppSettingsSnapshot snapshot, string key) =>
+            snapshot.TryGetValue(key, out var value) ? value : null;
+
+        /// <summary>The databases lie in the data folder.</summary>
+        public static string GetDatabasesDirectoryPath(this IGlobalAppSettingsSnapshot snapshot) => snapshot.DataPath;
+
+        /// <summary>The work folder: the setting, else "Work" in the data folder.</summary>
+        public static string GetWorkDirectoryPath(this IGlobalAppSettingsSnapshot snapshot) =>
+            (string)snapshot.GetValueOrNull(GlobalAppSettingKey.WorkDirectory.Key) ?? Path.Combine(snapshot.DataPath, "Work");
+
         /// <summary>A missing key gives the type's default value.</summary>
         public static T Get<T>(this IGlobalAppSettingsSnapshot snapshot, string key)
         {
@@ -28,13 +57,22 @@ namespace Finkit.ManicTime.Shared.AppSettings
     /// </summary>
     public class GlobalAppSettings : IGlobalAppSettingsSnapshot
     {
-        readonly Dictionary<string, string> _values = new Dictionary<string, string>();
+        Dictionary<string, string> _values = new Dictionary<string, string>();
         event Action<IGlobalAppSettingsSnapshot> Changed;
 
         public GlobalAppSettings(string dataPath)
         {
             DataPath = dataPath;
+            if (File.Exists(FilePath))
+                using (var stream = File.OpenRead(FilePath))
+                    _values = (Dictionary<string, string>)Serializer.ReadObject(stream);
         }
+
+        /// <summary>Where saved settings are kept: in the data folder.</summary>
+        public string FilePath => Path.Combine(DataPath ?? "", "AppSettings.json");
+
+        static readonly DataContractJsonSerializer Serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>),
+            new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 
         public string DataPath { get; }
 
@@ -52,6 +90,23 @@ namespace Finkit.ManicTime.Shared.AppSettings
         {
             lock (_values)
                 _values[key] = value;
+            Changed?.Invoke(this);
+        }
+
+        /// <summary>Changes made through the updater take effect, and are kept in the settings file, on save.</summary>
+        public Task<GlobalAppSettingsUpdater> GetGlobalAppSettingsUpdaterAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new GlobalAppSettingsUpdater(this));
+
+        internal void Save(IDictionary<string, string> changes)
+        {
+            lock (_values)
+            {
+                foreach (var change in changes)
+                    _values[change.Key] = change.Value;
+                Directory.CreateDirectory(DataPath);
+                using (var stream = File.Create(FilePath))
+                    Serializer.WriteObject(stream, _values);
+            }
             Changed?.Invoke(this);
         }
 
@@ -75,6 +130,27 @@ namespace Finkit.ManicTime.Shared.AppSettings
             Action _end;
             public Subscription(Action end) { _end = end; }
             public void Dispose() { _end?.Invoke(); _end = null; }
+        }
+    }
+
+    public class GlobalAppSettingsUpdater : IDisposable
+    {
+        readonly GlobalAppSettings _settings;
+        readonly Dictionary<string, string> _changes = new Dictionary<string, string>();
+
+        internal GlobalAppSettingsUpdater(GlobalAppSettings settings) => _settings = settings;
+
+        public void SetString(string key, string value) => _changes[key] = value;
+
+        public Task SaveAsync(CancellationToken cancellationToken)
+        {
+            _settings.Save(_changes);
+            _changes.Clear();
+            return Task.CompletedTask;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
