@@ -23,7 +23,6 @@ namespace Finkit.ManicTime.Shared.AppSettings
         public static readonly GlobalAppSettingKey DatabaseProvider = new GlobalAppSettingKey("DatabaseProvider");
         public static readonly GlobalAppSettingKey ConnectionString = new GlobalAppSettingKey("ConnectionString");
         public static readonly GlobalAppSettingKey WorkDirectory = new GlobalAppSettingKey("WorkDirectory");
-        public static readonly GlobalAppSettingKey LogsDirectory = new GlobalAppSettingKey("LogsDirectory");
 
         GlobalAppSettingKey(string key) => Key = key;
 

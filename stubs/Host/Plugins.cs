@@ -39,8 +39,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
     {
         readonly List<KeyValuePair<Type, object>> _registrations = new List<KeyValuePair<Type, object>>();
 
-        public IReadOnlyList<KeyValuePair<Type, object>> Registrations => _registrations;
-
         public void RegisterInstance<T>(T instance) => _registrations.Add(new KeyValuePair<Type, object>(typeof(T), instance));
 
         public void RegisterInstance<T>() => _registrations.Add(new KeyValuePair<Type, object>(typeof(T), null));
