@@ -18,3 +18,10 @@ public static class ResourceArrays
 {
     public static int GetInt(int id) => id;
 }
+
+public static class IntConstants
+{
+    public static int Get(int id) => id;
+
+    public static int Value(int id) => Get(id);
+}

@@ -17,7 +17,7 @@ internal partial class MigrationStartupService : IStartupService
     {
         using (TraceScope.Begin(StringTable.Get(25633), null))
         {
-            var filesEndTime = databaseReader.GetFilesEndTime(StringTable.Get(25623), cancellationToken);
+            var filesEndTime = databaseReader.GetSequenceValue(StringTable.Get(25623), cancellationToken);
             if (filesEndTime.HasValue && filesEndTime != 0)
             {
                 settings = settings.SetValue(StringTable.Get(25601), filesEndTime.Value);
@@ -29,7 +29,7 @@ internal partial class MigrationStartupService : IStartupService
     {
         using (TraceScope.Begin(StringTable.Get(25723), null))
         {
-            var tuple = databaseReader.GetAllValues(startupContext, migrationInfo, cancellationToken);
+            var tuple = SettingsServerMigration.MigrateSettings(databaseReader, startupContext, migrationInfo, cancellationToken);
             var endTime = tuple.Item1;
             SettingsServerDto[] values = tuple.Item2;
             if (!values.Any())
@@ -37,7 +37,7 @@ internal partial class MigrationStartupService : IStartupService
                 return;
             }
 
-            migrationInfo.SetSettingsEndTime(endTime);
+            migrationInfo.SetPrimaryServer(endTime);
             var setting = values.First(x => x.Secret == 0);
             var updatedValues = values.Except(new[] { setting }).ToArray();
             settings = settings.SetValue(StringTable.Get(25693), setting);
@@ -55,7 +55,7 @@ internal partial class MigrationStartupService : IStartupService
                 {
                     DocumentFolderKeys.WebSites.ToString(), DocumentFolderKeys.Files.ToString()
                 };
-                var foldersById = databaseReader.GetFoldersByMigratedFolderKeys(folderKeys, cancellationToken)
+                var foldersById = databaseReader.GetFolders(folderKeys, cancellationToken)
                     .ToDictionary(x => x.Id);
                 var keysWithoutData = folderKeys
                     .Where(key => foldersById.Values.All(x => x.MigratedFolderKey != key))
@@ -80,7 +80,7 @@ internal partial class MigrationStartupService : IStartupService
                 {
                     ComputerUsageKeys.Active.ToString(), ComputerUsageKeys.Away.ToString(), ComputerUsageKeys.SessionLocked.ToString(), ComputerUsageKeys.PowerOff.ToString()
                 };
-                var groupsById = databaseReader.GetGroupsByMigratedGroupKeys(groupKeys, cancellationToken)
+                var groupsById = databaseReader.GetGroups(groupKeys, cancellationToken)
                     .ToDictionary(x => x.Id);
                 var keysWithoutData = groupKeys
                     .Where(key => groupsById.Values.All(x => x.MigratedGroupKey != key))
@@ -120,7 +120,7 @@ internal partial class MigrationStartupService : IStartupService
     {
         using (TraceScope.Begin(StringTable.Get(25985), null))
         {
-            var sourceFolders = databaseReader.GetTrees(folderId, cancellationToken)
+            var sourceFolders = databaseReader.ReadSourceFolder(folderId, cancellationToken)
                 .ToArray();
             var mappedFolderIds = sourceFolders.Select(x => x.Id).Distinct().Where(x => targetIdBySourceId.ContainsKey(x)).ToArray();
             if (!mappedFolderIds.Any())

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.EntityHashes;
 using Finkit.ManicTime.Shared.Helpers;
@@ -36,7 +35,7 @@ internal partial class MigrationStartupService : IStartupService
         var groupLists = new Dictionary<int, SourceGroupList>();
         if (activityGroupListIds.Any())
         {
-            databaseReader.ReadGroupLists(activityGroupListIds, cancellationToken)
+            databaseReader.GetGroupLists(activityGroupListIds, cancellationToken)
                 .Each(groupList => groupLists.Add(groupList.Id, groupList));
             var missingIds = activityGroupListIds.Where(x => !groupLists.ContainsKey(x)).ToArray();
             if (missingIds.Any())
@@ -53,7 +52,7 @@ internal partial class MigrationStartupService : IStartupService
         var sourceGroups = new Dictionary<int, SourceGroup>();
         if (activityGroupIds.Any())
         {
-            databaseReader.ReadGroups(activityGroupIds, cancellationToken)
+            databaseReader.GetGroups(activityGroupIds, cancellationToken)
                 .Each(group => sourceGroups.Add(group.Id, group));
             var missingIds = activityGroupIds.Where(x => !sourceGroups.ContainsKey(x)).ToArray();
             if (missingIds.Any())
@@ -69,7 +68,7 @@ internal partial class MigrationStartupService : IStartupService
         var sourceFolders = new Dictionary<int, SourceFolder>();
         if (groupFolderIds.Any())
         {
-            databaseReader.ReadFolders(groupFolderIds, cancellationToken)
+            databaseReader.GetFolders(groupFolderIds, cancellationToken)
                 .Each(folder => sourceFolders.Add(folder.Id, folder));
             var missingIds = groupFolderIds.Where(x => !sourceFolders.ContainsKey(x)).ToArray();
             if (missingIds.Any())

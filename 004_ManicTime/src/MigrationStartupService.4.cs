@@ -13,7 +13,7 @@ partial class MigrationStartupService : IStartupService
     {
         return timelines
             .OrderBy(src => src.IsDefault ? 0 : 1)
-            .ThenBy(src => src.Priority);
+            .ThenBy(src => src.DisplayOrder);
     }
 
     public Task StopAsync(CancellationToken cancellationToken)
@@ -23,7 +23,7 @@ partial class MigrationStartupService : IStartupService
 
     public async Task<StartupServiceStartResult> StartAsync(CancellationToken cancellationToken)
     {
-        var migrationInfo = MigrationInfo.Create();
+        var migrationInfo = new MigrationInfo();
 
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
         await MigrateSettingsAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
@@ -37,12 +37,12 @@ partial class MigrationStartupService : IStartupService
 
     private async Task InitializeAsync(CancellationToken cancellationToken)
     {
-        using (Logg.BeginScope("MigratorStartupService Started()", null))
+        using (TraceScope.Begin("MigratorStartupService Started()", null))
         {
-            var sourceDatabaseSettings = databaseReader.GetSourceDatabaseSettings(cancellationToken);
+            var sourceDatabaseSettings = databaseReader.GetDatabaseSettings(cancellationToken);
             if (sourceDatabaseSettings == null)
             {
-                ConsoleWriter.WriteLine("Migrator: Service does not run (sourceDatabaseSettings is null).");
+                Console.WriteLine("Migrator: Service does not run (sourceDatabaseSettings is null).");
                 return;
             }
 

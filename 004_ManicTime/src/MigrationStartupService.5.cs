@@ -1,11 +1,8 @@
 using Finkit.ManicTime.Shared.DeviceInformation;
 using Finkit.ManicTime.Shared.StartupServices;
-using Finkit.ManicTime.Shared.SystemInformation;
 using Shared.Storage;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql.Timelines;
-using Shared.Storage.Serialization;
-using Shared.Storage.Serialization.Dtos;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes;
@@ -45,12 +42,12 @@ internal partial class MigrationStartupService : Finkit.ManicTime.Shared.Startup
 
     internal bool IsValidActivityId(SourceActivity activity)
     {
-      return activity.ActivityId != null;
+      return activity.ActivityId != 0;
     }
 
     internal int GetActivityId(SourceActivity activity)
     {
-      return activity.ActivityId.Value;
+      return activity.ActivityId;
     }
 
     internal bool IsValidActivityKey(SourceActivity activity)
@@ -70,22 +67,22 @@ internal partial class MigrationStartupService : Finkit.ManicTime.Shared.Startup
 
     internal bool IsValidGroup(SourceGroup group)
     {
-      return group.GroupId != null;
+      return group.GroupId != 0;
     }
 
     internal int GetGroupId(SourceGroup group)
     {
-      return group.GroupId.Value;
+      return group.GroupId;
     }
 
     internal int GetTimelineResultCode(SourceTimeline timeline)
     {
-      return timeline.TimelineType == StringTable.Get(25885) ? 0 : IntConstants.Get(4);
+      return timeline.TypeName == StringTable.Get(25885) ? 0 : IntConstants.Get(4);
     }
 
     internal int GetApplicationResultCode(SourceTimeline timeline)
     {
-      return timeline.SchemaName == ChangeLogSchemas.Application.Schema.Name ? 0 : IntConstants.Get(4);
+      return timeline.GenericTypeName == ChangeLogSchemas.Application.Schema.Name ? 0 : IntConstants.Get(4);
     }
   }
 

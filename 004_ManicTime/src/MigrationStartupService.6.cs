@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
-using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.StartupServices;
@@ -29,9 +28,9 @@ partial class MigrationStartupService : IStartupService
             CancellationToken = cancellationToken
         };
 
-        using (Track.Call(StringTable.Get(26305), null))
+        using (TraceScope.Begin(StringTable.Get(26305), null))
         {
-            Track.String(StringTable.Get(26170), timeline.Id.ToString());
+            TraceScope.Value(StringTable.Get(26170), timeline.Id.ToString());
 
             if (itemCount == 0)
             {
@@ -78,19 +77,19 @@ partial class MigrationStartupService : IStartupService
             changeLogs.Each(steps);
 
             {
-                var readScope = Track.Call(StringTable.Get(26145), null);
+                var readScope = TraceScope.Begin(StringTable.Get(26145), null);
                 Task saveTask = null;
 
                 try
                 {
-                    var activityBatches = databaseReader.GetActivities(filterTimeline: sourceTimeline.Id, cancellationToken: cancellationToken).Batch(IntConstants.Get(17));
+                    var activityBatches = databaseReader.GetActivities(timelineId: sourceTimeline.Id, cancellationToken: cancellationToken).Batch(IntConstants.Get(17));
 
                     foreach (var batch in activityBatches)
                     {
                         readScope.Dispose();
                         readScope = null;
 
-                        using (Track.Call(StringTable.Get(26131), null))
+                        using (TraceScope.Begin(StringTable.Get(26131), null))
                         {
                             var activityChanges = ProcessActivities(sourceTimeline.Guid, timeline.Id, batch, tagIdMaps, placeIdMaps, activityIdMaps,
                                 placeNames, tagIids, placeIids, idMap, lastHashcode, maxChangeLogId, cancellationToken);
@@ -103,7 +102,7 @@ partial class MigrationStartupService : IStartupService
                             activityChanges.Each(steps);
                         }
 
-                        using (Track.Call(StringTable.Get(26141), null))
+                        using (TraceScope.Begin(StringTable.Get(26141), null))
                         {
                             if (saveTask != null)
                             {
@@ -113,7 +112,7 @@ partial class MigrationStartupService : IStartupService
 
                         saveTask = Task.Run(() => context.SaveAsync(), cancellationToken);
 
-                        readScope = Track.Call(StringTable.Get(26145), null);
+                        readScope = TraceScope.Begin(StringTable.Get(26145), null);
                     }
                 }
                 finally
@@ -121,7 +120,7 @@ partial class MigrationStartupService : IStartupService
                     readScope?.Dispose();
                 }
 
-                using (Track.Call(StringTable.Get(26141), null))
+                using (TraceScope.Begin(StringTable.Get(26141), null))
                 {
                     if (saveTask != null)
                     {
@@ -130,7 +129,7 @@ partial class MigrationStartupService : IStartupService
                 }
             }
 
-            using (Track.Call(StringTable.Get(26326), null))
+            using (TraceScope.Begin(StringTable.Get(26326), null))
             {
                 var saveResult = await SaveChanges(transaction, context.Changes, context.ChangeCount, context.ChangeLog.Id,
                     context.ChangeLog.ChangeLog.TimelineKey, true, cancellationToken).ConfigureAwait(false);

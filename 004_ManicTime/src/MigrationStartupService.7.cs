@@ -4,11 +4,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.IO;
-using Finkit.ManicTime.Common.LoggingDomain;
-using Finkit.ManicTime.Common.LoggingDomain.Extensions;
-using Finkit.ManicTime.Common.LoggingDomain.Trace;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
@@ -18,14 +13,13 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
 using MigrationInfo = ManicTime.Client.Win.Migrator.Commands.Migrate.MigrationInfo;
 using Shared.Storage;
-using Shared.Storage.Extensions;
 using Shared.Storage.Timesheets;
 
 internal partial class MigrationStartupService : IStartupService
 {
 	private async Task MigrateTimesheetAsync(MigrationInfo migrationPaths, CancellationToken cancellationToken)
 	{
-		using (new TraceDuration("Import timesheet"))
+		using (TraceScope.Begin("Import timesheet"))
 		{
 			Console.WriteLine("Migrating timesheets");
 
@@ -42,7 +36,7 @@ internal partial class MigrationStartupService : IStartupService
 
 	private async Task MigrateActiveTagModelAsync(CancellationToken cancellationToken)
 	{
-		using (new TraceDuration("Import active tag"))
+		using (TraceScope.Begin("Import active tag"))
 		{
 			Console.WriteLine("Migrating active tag");
 
@@ -74,7 +68,7 @@ internal partial class MigrationStartupService : IStartupService
 
 	private async Task MigrateStatisticsGroups(CancellationToken cancellationToken)
 	{
-		using (new TraceDuration("Save statistics groups"))
+		using (TraceScope.Begin("Save statistics groups"))
 		{
 			Console.WriteLine("Migrating statistics groups");
 

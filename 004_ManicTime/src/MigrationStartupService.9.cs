@@ -9,7 +9,6 @@ using ManicTime.Client.Win.Migrator.Infrastructure;
 using Shared.Storage.Databases;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
-using Shared.Storage.Timelines.Entities;
 
 internal partial class MigrationStartupService : IStartupService
 {

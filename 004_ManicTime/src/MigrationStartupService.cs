@@ -4,16 +4,13 @@ using System.Threading;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DeviceInformation;
-using Finkit.ManicTime.Shared.Extensions;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.RecentSearch;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagShortcuts;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
@@ -36,11 +33,11 @@ internal partial class MigrationStartupService : IStartupService
 
 	private readonly RecentSearchesDatabase recentSearchesDatabase;
 
-	private const double MaxProgressPercent = 95;
+	internal const double MaxProgressPercent = 95;
 
 	public MigrationStartupService(
 		MigrateConfiguration configuration,
-		SqliteSqlDatabaseProvider targetSqlDatabaseProvider,
+		ISqliteDatabaseProvider targetSqlDatabaseProvider,
 		TargetCoreDatabase targetCoreDatabase,
 		IDeviceInfoReader deviceInfoReader,
 		ITimelineService timelineService,

@@ -4,17 +4,14 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using Autofac;
-using Finkit.ManicTime.Common.Diagnostics;
-using Finkit.ManicTime.Common.IO;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using ManicTime.Client.Win.Migrator.Infrastructure;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
-using ManicTime.Client.Win.Migrator.Helpers;
 using Newtonsoft.Json.Linq;
 using Shared;
 using Shared.Storage.AppSettings;
 using Shared.Storage.DocumentDb;
-using Shared.Storage.DocumentDb.SqlDocumentDatabaseImplementation;
 using Shared.Storage.QuickBooksSettings;
 using Shared.Storage.Sqlite.DocumentDb;
 using Shared.Storage.Sqlite.Sequences;
@@ -58,7 +55,7 @@ internal partial class Program
             }
             catch (Exception ex)
             {
-                ApplicationLogger.Default.LogError("Failed to resolve assembly '{0}': {1}", e.Name, e.RequestingAssembly?.Location, ex);
+                Log.Info("Failed to resolve assembly '{0}': {1}", e.Name, e.RequestingAssembly?.Location, ex);
             }
 
             return null;

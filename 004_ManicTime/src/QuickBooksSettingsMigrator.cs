@@ -6,7 +6,7 @@ internal class QuickBooksSettingsMigrator
 {
     public static QuickBooksSettings Migrate(SourceDatabaseReader reader, CancellationToken ct)
     {
-        var sourceQuickBooksExportSettings = reader.GetDbQuickBooksExportSettings(ct);
+        var sourceQuickBooksExportSettings = reader.GetQuickBooksExportSettings(ct);
 
         if (sourceQuickBooksExportSettings == null)
             return null;

@@ -15,7 +15,7 @@ internal class RecentSearchMigrator
         MigrationInfo info,
         CancellationToken ct)
     {
-        var recentSearchesDto = reader.GetDbRecentSearchesDto(ct);
+        var recentSearchesDto = reader.GetRecentSearches(ct);
 
         if (recentSearchesDto == null) return null;
 
@@ -27,7 +27,7 @@ internal class RecentSearchMigrator
 
     private static RecentSearch ConvertRecentSearch(MigrationInfo info, SourceRecentSearch sourceRecentSearch)
     {
-        var viewTimeline = ((IDictionary<int, ViewTimeline>)info.ViewTimelines)
+        var viewTimeline = ((IDictionary<int, ViewTimeline>)info.SourceTimelineIdToTargetTimelineMap)
             .GetValueOrDefault(sourceRecentSearch.TimelineId);
 
         if (viewTimeline == null) return null;

@@ -28,11 +28,11 @@ internal static partial class SettingsServerMigration
             SourceServerDocument document = documents.FirstOrDefault(d => d.ServerId == server.Id);
             SourceTimeline[] serverTimelines = shares
                 .Where(share => share.ServerId == server.Id)
-                .Select(share => timelines.Single(timeline => share.TimelineId == timeline.Id))
+                .Select(share => timelines.Single(timeline => share.TimelineId == timeline.TimelineId))
                 .ToArray();
 
             SettingsServerDto dto = CreateServerDto(server, document, serverTimelines, ReferenceEquals(server, defaultServer), progress);
-            info.ServerIds.Add(server.Id, dto.Id);
+            info.SourceServerIdToTargetServerIdMap.Add(server.Id, dto.Id);
             return dto;
         }).ToArray();
 

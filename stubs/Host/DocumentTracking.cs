@@ -71,11 +71,6 @@ namespace Finkit.ManicTime.Shared.DocumentTracking
         public int CallOrder { get; set; }
     }
 
-    public static class DocumentTypes
-    {
-        public const string File = "File";
-    }
-
     public static class ManicTimePluginLogger
     {
         public static void LogException(Exception exception) => ExceptionLogger.Log(exception);

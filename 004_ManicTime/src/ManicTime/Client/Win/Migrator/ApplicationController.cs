@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Shared.StartupServices;
 using ManicTime.Client.Win.Migrator.CommandLineParsing;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
 
 namespace ManicTime.Client.Win.Migrator {
 	public class ApplicationController {
@@ -20,10 +21,10 @@ namespace ManicTime.Client.Win.Migrator {
 		}
 
 		public async Task<int> RunAsync(CancellationToken cancellationToken) {
-			if (_commandLineParserResult.CommandName == "migrate") {
-				_startupServiceRegistry.CreateDatabaseIfDatabaseExists();
+			if (_commandLineParserResult.Command == "migrate") {
+				_startupServiceRegistry.AddMigrateCommandStartupServices();
 			} else {
-				Log.Error("ManicTime migrator", "Unknown command: " + _commandLineParserResult.CommandName);
+				Log.Error("ManicTime migrator", "Unknown command: " + _commandLineParserResult.Command);
 				return 1;
 			}
 			try {

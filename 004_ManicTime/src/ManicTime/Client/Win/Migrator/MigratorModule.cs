@@ -6,7 +6,6 @@ namespace ManicTime.Client.Win.Migrator
     using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.RecentSearch;
     using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
     using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
-    using ManicTime.Client.Win.Migrator.IO;
     using Autofac;
     using Finkit.ManicTime.Shared.AppSettings;
     using Shared.Storage.AppSettings;

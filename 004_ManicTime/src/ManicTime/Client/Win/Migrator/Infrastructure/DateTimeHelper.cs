@@ -78,6 +78,10 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure
             return DateTimeOffset.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AdjustToUniversal);
         }
 
+        public static DateTime GetLatter(this DateTime time, DateTime other) => time > other ? time : other;
+
+        public static DateTime GetEarlier(this DateTime time, DateTime other) => time < other ? time : other;
+
         public static TimeSpan GetDateDuration(this DateTime date, DateTime startTime, DateTime endTime)
         {
             var date1 = date.Date;

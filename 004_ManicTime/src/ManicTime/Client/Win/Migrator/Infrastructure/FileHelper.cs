@@ -5,6 +5,11 @@ using System.Threading.Tasks;
 
 namespace ManicTime.Client.Win.Migrator.Infrastructure {
     public static class FileHelper {
+        /// <summary>A downloaded file carries a zone mark in its alternate data stream until it is unblocked.</summary>
+        public static bool IsBlocked(string fileName) => File.Exists(fileName + ":Zone.Identifier");
+
+        public static void Unblock(string fileName) => File.Delete(fileName + ":Zone.Identifier");
+
         public static async Task CopyAsync(
             string sourceFileName,
             string destinationFileName,

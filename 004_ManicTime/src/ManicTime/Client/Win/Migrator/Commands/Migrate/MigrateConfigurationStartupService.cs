@@ -5,8 +5,9 @@ using System.Threading.Tasks;
 using Autofac;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Extensions;
 using Finkit.ManicTime.Shared.StartupServices;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Infrastructure;
 using ManicTime.Client.Win.Migrator.Infrastructure.ConsoleWriting;
 using Shared.Storage.Sqlite;
 
@@ -53,7 +54,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 
 			if (!File.Exists(_databaseFilePath))
 			{
-				Writer.Write(new ConsoleEntry.Error(string.Concat("Database ", _databaseFilePath, " was not found.")));
+				MigratorConsoleWriter.Write(new ConsoleEntry.Error(string.Concat("Database ", _databaseFilePath, " was not found.")));
 				return StartupServiceStartResult.Failed;
 			}
 
@@ -64,17 +65,17 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 			builder.RegisterInstance(migrateConfiguration);
 			builder.Update(_container);
 
-			Writer.Write(new ConsoleEntry.Info("Migrating database"));
-			using (Writer.BeginSection("Backup source", null))
+			MigratorConsoleWriter.Write(new ConsoleEntry.Info("Migrating database"));
+			using (TraceScope.Begin("Backup source", null))
 			{
-				var progressReporter = _progressReport.Reporter(new FileInfo(_databaseFilePath).Length, true);
+				var progressReporter = _progressReport.GetReporter(new FileInfo(_databaseFilePath).Length, 100 - MigrationStartupService.MaxProgressPercent);
 
 				if (!Directory.Exists(snapshot.GetWorkDirectoryPath()))
 				{
 					Directory.CreateDirectory(snapshot.GetWorkDirectoryPath());
 				}
 
-				await FileCopier.CopyAsync(_databaseFilePath, _preservedDatabaseFilePath, true, progressReporter, cancellationToken).ConfigureAwait(false);
+				await FileHelper.CopyAsync(_databaseFilePath, _preservedDatabaseFilePath, true, progressReporter, cancellationToken).ConfigureAwait(false);
 			}
 			cancellationToken.ThrowIfCancellationRequested();
 
@@ -85,10 +86,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 
 			var connectionString = _sqliteConnectionStringFactory.Create(_preservedDatabaseCoreFilePath, "", true);
 
-			using (var appSettingsUpdater = await _appSettings.CreateUpdaterAsync(CancellationToken.None).ConfigureAwait(false))
+			using (var appSettingsUpdater = await _appSettings.GetGlobalAppSettingsUpdaterAsync(CancellationToken.None).ConfigureAwait(false))
 			{
-				appSettingsUpdater.Set(GlobalAppSettingKey.DatabaseProvider.Key, "Sqlite");
-				appSettingsUpdater.Set(GlobalAppSettingKey.ConnectionString.Key, connectionString);
+				appSettingsUpdater.SetString(GlobalAppSettingKey.DatabaseProvider.Key, "Sqlite");
+				appSettingsUpdater.SetString(GlobalAppSettingKey.ConnectionString.Key, connectionString);
 				await appSettingsUpdater.SaveAsync(cancellationToken).ConfigureAwait(false);
 			}
 
@@ -97,27 +98,27 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate
 
 		private void ValidateSourceDatabase(MigrateConfiguration migrateConfiguration, CancellationToken cancellationToken)
 		{
-			new SourceDatabaseReader(migrateConfiguration.SourceDatabasePath, migrateConfiguration.DatabasePassword).Validate(cancellationToken);
+			new SourceDatabaseReader(migrateConfiguration.SourceDatabasePath, migrateConfiguration.DatabasePassword).AssertPassword(cancellationToken);
 		}
 
 		public Task StopAsync(CancellationToken cancellationToken)
 		{
-			if (MigrationResult.IsSuccessful)
+			if (MigrationResult.Completed)
 			{
 				var snapshot = _appSettings.GetSnapshot();
-				Writer.Write(new ConsoleEntry.Info("Moving migrated database"));
+				MigratorConsoleWriter.Write(new ConsoleEntry.Info("Moving migrated database"));
 				File.Move(_preservedDatabaseCoreFilePath, _databaseCoreFilePath);
 
 				var isDefaultDatabaseFileName = string.IsNullOrEmpty((string)snapshot.GetValueOrNull(GlobalAppSettingKey.DatabaseFileName.Key));
 				if (isDefaultDatabaseFileName)
 				{
-					Writer.Write(new ConsoleEntry.Info("Deleting source database"));
+					MigratorConsoleWriter.Write(new ConsoleEntry.Info("Deleting source database"));
 					File.Delete(_databaseFilePath);
 				}
-				Writer.Write(new ConsoleEntry.Info("Migration finished"));
+				MigratorConsoleWriter.Write(new ConsoleEntry.Info("Migration finished"));
 			}
 
-			_progressReport.EndProgress();
+			_progressReport.ReportCompleted();
 			return Task.FromResult(true);
 		}
 

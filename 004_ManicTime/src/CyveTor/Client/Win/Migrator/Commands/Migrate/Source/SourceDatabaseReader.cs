@@ -1,4 +1,5 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Threading;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
@@ -20,13 +21,13 @@ SELECT
 FROM
   [tagsourceinstances]";
 
-            using (PerformanceLog.Measure(nameof(GetTagSources), null))
+            using (TraceScope.Begin(nameof(GetTagSources), null))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
                 using (var connection = OpenConnection(cancellationToken))
                 {
-                    foreach (var row in connection.QueryRows(query))
+                    foreach (var row in connection.Query(query))
                     {
                         var document = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(
                             Convert.ToString(row[0], null),
@@ -40,7 +41,7 @@ FROM
             }
         }
 
-        public IEnumerable<SourceTagShortcut> GetTagShortcuts(CancellationToken cancellationToken)
+        public IEnumerable<SourceTagShortcut> GetTagShortcutDocuments(CancellationToken cancellationToken)
         {
             const string query = @"
 SELECT
@@ -48,13 +49,13 @@ SELECT
 FROM
   [tagshortcuts]";
 
-            using (PerformanceLog.Measure(nameof(GetTagShortcuts), null))
+            using (TraceScope.Begin(nameof(GetTagShortcutDocuments), null))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
                 using (var connection = OpenConnection(cancellationToken))
                 {
-                    foreach (var row in connection.QueryRows(query))
+                    foreach (var row in connection.Query(query))
                     {
                         yield return JsonConvert.DeserializeObject<SourceTagShortcut>(
                             Convert.ToString(row[0], null),
@@ -73,13 +74,13 @@ SELECT
 FROM
   [timezones]";
 
-            using (PerformanceLog.Measure(nameof(GetTimeZones), null))
+            using (TraceScope.Begin(nameof(GetTimeZones), null))
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
                 using (var connection = OpenConnection(cancellationToken))
                 {
-                    foreach (var row in connection.QueryRows(query))
+                    foreach (var row in connection.Query(query))
                     {
                         yield return JsonConvert.DeserializeObject<SourceTimeSheet>(
                             Convert.ToString(row[0], null),

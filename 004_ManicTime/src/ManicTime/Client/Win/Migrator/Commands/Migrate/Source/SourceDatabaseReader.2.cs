@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Common;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.RecentSearch;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
@@ -10,7 +9,6 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.QuickBooksExport;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
 using Finkit.ManicTime.Shared.Database;
-using Finkit.Shared.Infrastructure.Logging;
 using Newtonsoft.Json;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
@@ -20,7 +18,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public SourceLastPomodoroTag GetLastPomodoroTag(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -38,7 +36,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public SourceRecentSearches GetRecentSearches(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -56,7 +54,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public SourceQuickBooksExportSettings GetQuickBooksExportSettings(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -81,7 +79,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 // language=sql
                 const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectTagSourceInstances";
 
-                using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                using (var enumerator = connection.Query(sql).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -111,7 +109,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 // language=sql
                 const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectTagSourceCaches";
 
-                using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                using (var enumerator = connection.Query(sql).GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {
@@ -132,7 +130,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceServer> GetServers(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -141,7 +139,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     // language=sql
                     const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectServers";
 
-                    using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                    using (var enumerator = connection.Query(sql).GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
@@ -163,7 +161,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceServerDocument> GetServerDocuments(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -172,7 +170,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     // language=sql
                     const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectServerDocuments";
 
-                    using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                    using (var enumerator = connection.Query(sql).GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
@@ -199,7 +197,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceTimelineShare> GetTimelineShares(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -208,7 +206,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     // language=sql
                     const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectTimelineShares";
 
-                    using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                    using (var enumerator = connection.Query(sql).GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
@@ -235,7 +233,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceFreshBooksDailyTimeEntryPerProjectDocument> GetFreshBooksDailyTimeEntryPerProjectDocuments(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -244,7 +242,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                     // language=sql
                     const string sql = "ManicTime/Api/SourceDatabaseReader/_SelectFreshBooksDailyTimeEntryPerProject";
 
-                    using (var enumerator = connection.ExecuteReader(sql).GetEnumerator())
+                    using (var enumerator = connection.Query(sql).GetEnumerator())
                     {
                         while (enumerator.MoveNext())
                         {
@@ -270,7 +268,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             string sequenceName,
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin(new { sequenceName }))
+            using (TraceScope.Begin(data: new { sequenceName }))
             {
                 using (var connection = this.OpenConnection(cancellationToken))
                 {
@@ -292,7 +290,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         private SqlCeConnection OpenConnection(
             CancellationToken cancellationToken)
         {
-            using (LogUtility.MethodBegin())
+            using (TraceScope.Begin())
             {
                 cancellationToken.ThrowIfCancellationRequested();
 

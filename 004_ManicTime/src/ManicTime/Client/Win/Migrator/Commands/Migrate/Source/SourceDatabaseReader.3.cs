@@ -1,20 +1,20 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Threading;
-using Shared.Communication.Logs;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
     public partial class SourceDatabaseReader
     {
-        private IEnumerable<SourceFolder> ReadSourceFolder(
+        internal IEnumerable<SourceFolder> ReadSourceFolder(
             int folderId,
             CancellationToken cancellationToken)
         {
-            using (Logger.BeginScope("[SourceDatabaseReader] Reading source folders.", null))
+            using (TraceScope.Begin("[SourceDatabaseReader] Reading source folders.", null))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using (var sqlCeConnection = GetConnection(cancellationToken))
+                using (var sqlCeConnection = OpenConnection(cancellationToken))
                 {
                     const string SELECT =
                         "SELECT sf.SourceFolderId,sf.Path,sfd.SourceFolderDefinitionId,sfd.Path FROM SourceFolder sf RIGHT JOIN SourceFolderDefinition sfd ON sf.SourceFolderDefinitionId=sfd.SourceFolderDefinitionId WHERE sfd.DisabledAt IS NULL AND sf.SourceFolderId={0}";
@@ -40,10 +40,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             int[] ids,
             CancellationToken cancellationToken)
         {
-            using (Logger.BeginScope("[SourceDatabaseReader] Reading source folders.", null))
+            using (TraceScope.Begin("[SourceDatabaseReader] Reading source folders.", null))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using (var sqlCeConnection = GetConnection(cancellationToken))
+                using (var sqlCeConnection = OpenConnection(cancellationToken))
                 {
                     var query = string.Concat(
                         "SELECT sf.SourceFolderId,sf.Path,sfd.SourceFolderDefinitionId,sfd.Path FROM SourceFolder sf RIGHT JOIN SourceFolderDefinition sfd ON sf.SourceFolderDefinitionId=sfd.SourceFolderDefinitionId WHERE sfd.DisabledAt IS NULL AND sf.SourceFolderId IN (",

@@ -1,7 +1,6 @@
-using Finkit.ManicTime.Common.Reporting;
 using Finkit.ManicTime.Shared;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Service;
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -14,13 +13,13 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         {
             cancellationToken.ThrowIfCancellationRequested();
             using var disposable = SharedInstanceHolder177.duf("GetFolders", null);
-            using var connection = CreateReadOnlyConnection(cancellationToken);
+            using var connection = OpenConnection(cancellationToken);
 
             var sql = "SELECT Id, Name, Created, Updated FROM Folder WHERE Name IN ("
                       + string.Join(",", folderNames.Select(name => "'" + name?.Replace("'", "''") + "'"))
                       + ")";
 
-            foreach (var row in connection.Execute(sql))
+            foreach (var row in connection.Query(sql))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceFolder((string)row[0], (string)row[1], (DateTime?)row[2], (DateTime?)row[3]);
@@ -31,7 +30,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         {
             cancellationToken.ThrowIfCancellationRequested();
             using var disposable = SharedInstanceHolder177.duf("GetGroups", null);
-            using var connection = CreateReadOnlyConnection(cancellationToken);
+            using var connection = OpenConnection(cancellationToken);
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
 
@@ -41,7 +40,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                           LEFT JOIN [Group] p ON g.ParentId = p.Id
                           WHERE g.Id IN (" + string.Join(",", groupIds) + ")";
 
-            foreach (var row in connection.Execute(sql))
+            foreach (var row in connection.Query(sql))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 yield return new SourceGroup(
@@ -62,7 +61,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         {
             cancelToken.ThrowIfCancellationRequested();
             using var disposable = SharedInstanceHolder177.duf("GetGroups", null);
-            using var connection = CreateReadOnlyConnection(cancelToken);
+            using var connection = OpenConnection(cancelToken);
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
 
@@ -74,7 +73,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                       + string.Join(",", groupNames.Select(name => "'" + name?.Replace("'", "''") + "'"))
                       + ")";
 
-            foreach (var row in connection.Execute(sql))
+            foreach (var row in connection.Query(sql))
             {
                 cancelToken.ThrowIfCancellationRequested();
                 yield return new SourceGroup(

@@ -1,9 +1,9 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Common.Sql;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
@@ -11,7 +11,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceGroupList> SelectGroupLists(CancellationToken cancellationToken, params int[] groupListIds)
         {
-            using (Disposable.From("SelectGroupLists", null))
+            using (TraceScope.Begin("SelectGroupLists", null))
             using (SqlCeConnection databaseConnection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -33,7 +33,7 @@ WHERE
     AND GL.GroupListId IN (" + string.Join(",", groupListIds) + ")";
 
                 Dictionary<int, int[]> groupListItemDictionary = databaseConnection
-                    .ExecuteDataReader(groupListItemQuery)
+                    .Query(groupListItemQuery)
                     .Select(objects => new
                     {
                         GroupListId = (int)objects[0],
@@ -57,7 +57,7 @@ WHERE
     GL.GroupListName IS NOT NULL
     AND GL.GroupListId IN (" + string.Join(",", groupListIds) + ")";
 
-                foreach (object[] objects in databaseConnection.ExecuteDataReader(groupListQuery))
+                foreach (object[] objects in databaseConnection.Query(groupListQuery))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     if (groupListItemDictionary.ContainsKey((int)objects[0]))
@@ -93,10 +93,10 @@ ORDER BY
     CoordinatesId ASC
 ", groupId);
 
-                IDisposable disposable = Disposable.From("SelectActivities", null);
+                IDisposable disposable = TraceScope.Begin("SelectActivities", null);
                 try
                 {
-                    foreach (object[] values in databaseConnection.ExecuteDataReader(query))
+                    foreach (object[] values in databaseConnection.Query(query))
                     {
                         disposable?.Dispose();
                         disposable = null;

@@ -1,12 +1,10 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Threading;
-using Finkit.ManicTime.Common;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
-using Shared.DataAccess.Query;
 using Shared.Storage;
-using Shared.Storage.Extensions;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
@@ -14,13 +12,13 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceDbGroupStatistics> GetStatisticsByGroups(CancellationToken cancellationToken)
         {
-            using (Performance.Measure("Reading source statistics", null))
-            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            using (TraceScope.Begin("Reading source statistics", null))
+            using (SqlCeConnection sqlConnection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate FROM ActivityRecords WHERE ActivityGroupId IS NOT NULL";
 
-                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                foreach (object[] dataRecord in sqlConnection.Query(sql))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbGroupStatistics {
@@ -33,13 +31,13 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
      
         public IEnumerable<SourceDbTopStatistics> GetStatisticsByTopLevel(CancellationToken cancellationToken)
         {
-            using (Performance.Measure("Reading source statistics", null))
-            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            using (TraceScope.Begin("Reading source statistics", null))
+            using (SqlCeConnection sqlConnection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate FROM ActivityRecords WHERE ActivityGroupId IS NULL";
 
-                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                foreach (object[] dataRecord in sqlConnection.Query(sql))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbTopStatistics {
@@ -54,8 +52,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceDbGroupStatisticsGroup> GetStatisticsGroup(CancellationToken cancellationToken)
         {
-            using (Performance.Measure("Reading source statistics groups", null))
-            using (SqlCeConnection sqlConnection = SqlCeConnectionFactory.Create(DbConnection, cancellationToken))
+            using (TraceScope.Begin("Reading source statistics groups", null))
+            using (SqlCeConnection sqlConnection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string sql = @"
@@ -66,7 +64,7 @@ UNION
 SELECT N'Leaf'   AS GroupName, MIN(StartDate) AS StartDate, MAX(EndDate) AS EndDate, COUNT(*) AS ActivityCount, COUNT(DISTINCT(ActivityNameId)) AS DistinctActivitiesCount FROM ActivityRecords WHERE ActivityGroupId IS NULL 
 ";
 
-                foreach (object[] dataRecord in sqlConnection.RunQueryReader(sql))
+                foreach (object[] dataRecord in sqlConnection.Query(sql))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbGroupStatisticsGroup {

@@ -1,8 +1,8 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Threading;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
-using ManicTime.Client.Win.Migrator.Tools.Database;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
@@ -11,23 +11,23 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceDbStatistics> ReadSourceDbStatistics(CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using (PerformanceLog.Measure("Reading statistics", null))
+            using (TraceScope.Begin("Reading statistics", null))
             using (var conn = OpenConnection(cancellationToken))
             {
                 var cmdText = $"SELECT {String.Join(", ", SourceDbStatistics.Columns)} FROM {SourceDbStatistics.TableName}";
 
-                foreach (var row in conn.ReadRows(cmdText))
+                foreach (var row in conn.Query(cmdText))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbStatistics
                     {
-                        Id = row[0].ReadString(),
-                        Cls = row[1].ReadInt32Nullable(null),
-                        Text = row[2].ReadString(),
-                        Name = row[3].ReadText(),
-                        Priority = row[4].ReadInt32Nullable(null),
-                        Icon = row[5].ReadString(),
-                        IsDisabled = row[6].ReadBoolean(),
+                        Id = row[0].AsStringOrNull(),
+                        Cls = row[1].AsIntegerOrNull(),
+                        Text = row[2].AsStringOrNull(),
+                        Name = row[3].AsStringOrNull(),
+                        Priority = row[4].AsIntegerOrNull(),
+                        Icon = row[5].AsStringOrNull(),
+                        IsDisabled = row[6].AsBoolean(),
                     };
                 }
             }
@@ -36,24 +36,24 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceDbStatisticsGroup> ReadSourceDbStatisticsGroup(CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using (PerformanceLog.Measure("Reading statistics groups", null))
+            using (TraceScope.Begin("Reading statistics groups", null))
             using (var conn = OpenConnection(cancellationToken))
             {
                 var cmdText = $"SELECT {String.Join(", ", SourceDbStatisticsGroup.Columns)} FROM {SourceDbStatisticsGroup.TableName}";
 
-                foreach (var row in conn.ReadRows(cmdText))
+                foreach (var row in conn.Query(cmdText))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbStatisticsGroup
                     {
-                        Id = row[0].ReadString(),
-                        Cls = row[1].ReadInt32Nullable(null),
-                        Text = row[2].ReadString(),
-                        Name = row[3].ReadString(),
-                        IsDisabled = row[4].ReadBoolean(),
-                        Icon = row[5].ReadString(),
-                        ParentId = row[6].ReadString(),
-                        IsSecondaryLocation = row[7].ReadBoolean(),
+                        Id = row[0].AsStringOrNull(),
+                        Cls = row[1].AsIntegerOrNull(),
+                        Text = row[2].AsStringOrNull(),
+                        Name = row[3].AsStringOrNull(),
+                        IsDisabled = row[4].AsBoolean(),
+                        Icon = row[5].AsStringOrNull(),
+                        ParentId = row[6].AsStringOrNull(),
+                        IsSecondaryLocation = row[7].AsBoolean(),
                     };
                 }
             }

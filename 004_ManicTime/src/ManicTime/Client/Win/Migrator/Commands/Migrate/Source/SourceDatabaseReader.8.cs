@@ -1,7 +1,7 @@
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Threading;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.DataTypesConvertors;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource;
 using Newtonsoft.Json;
@@ -25,11 +25,11 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 "[ServerModified], \n" +
                 "[Value] \n" +
                 "FROM [" + _localDocumentSchema + "].[TagSourceInstanceCache]";
-            using var connection = CreateLocalDocumentDbConnection(cancellationToken);
-            foreach (var row in ExecuteQuery(connection, query, Array.Empty<KeyValuePair<string, object>>()))
+            using var connection = OpenConnection(cancellationToken);
+            foreach (var row in connection.Query(query, Array.Empty<KeyValuePair<string, object>>()))
                 yield return JsonConvert
-                    .DeserializeObject<SourceTagSourceInstanceCacheDocument>(ToSe.String(row[7]), new JsonSerializerSettings())
-                    .Set(ToSe.GuidFromBytes(row[0]));
+                    .DeserializeObject<SourceTagSourceInstanceCacheDocument>(row[7].AsString(), new JsonSerializerSettings())
+                    .Set(row[0].AsGuid());
         }
 
         public IEnumerable<SourceServer> ReadServers(CancellationToken cancellationToken)
@@ -44,17 +44,17 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 "[IdentityCreation], \n" +
                 "[ApproveServerTags] \n" +
                 "FROM [" + _localDocumentSchema + "].[Server]";
-            using var connection = CreateLocalDocumentDbConnection(cancellationToken);
-            foreach (var row in ExecuteQuery(connection, query, Array.Empty<KeyValuePair<string, object>>()))
+            using var connection = OpenConnection(cancellationToken);
+            foreach (var row in connection.Query(query, Array.Empty<KeyValuePair<string, object>>()))
                 yield return new SourceServer
                 {
-                    Uuid = ToSe.GuidFromBytes(row[0]),
-                    Name = ToSe.String(row[1]),
-                    SecretKey = ToSe.NullableString(row[2]),
-                    EncryptionKey = ToSe.NullableString(row[3]),
-                    MachineIdentity = ToSe.NullableString(row[4]),
-                    IdentityCreation = ToSe.NullableDateTime(row[5]),
-                    ApproveServerTags = (ApproveServerTagsType)ToSe.Int(row[6])
+                    Uuid = row[0].AsGuid(),
+                    Name = row[1].AsString(),
+                    SecretKey = row[2].AsStringOrNull(),
+                    EncryptionKey = row[3].AsStringOrNull(),
+                    MachineIdentity = row[4].AsStringOrNull(),
+                    IdentityCreation = row[5].AsDateTimeOrNull(),
+                    ApproveServerTags = (ApproveServerTagsType)row[6].AsInteger()
                 };
         }
     }

@@ -1,10 +1,10 @@
 using Autofac;
 using System;
+using Finkit.ManicTime.Shared.Database;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Common.Database;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.FreshBooks;
 using Newtonsoft.Json;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
@@ -19,12 +19,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
     {
         public IEnumerable<SourceTimelineShare> TimelineShares(CancellationToken cancellationToken)
         {
-            using (PerformanceLog.Measure(nameof(TimelineShares), null))
-            using (SqlCeConnection connection = CreateServerConnection(cancellationToken))
+            using (TraceScope.Begin(nameof(TimelineShares), null))
+            using (SqlCeConnection connection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var commandQuery = @"SELECT YearCreated, WeekNumber, TimelineId, OwnerTimelineId, GrantedTimelineId FROM TimelineShare ORDER BY YearCreated, WeekNumber, TimelineId";
-                foreach (var record in connection.SelectRecords(commandQuery))
+                foreach (var record in connection.Query(commandQuery))
                 {
                     yield return new SourceTimelineShare
                     {
@@ -41,12 +41,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceFreshBooksDailyTimeEntryPerProjectDocument> FreshBooksDailyTimeEntryPerProject(CancellationToken cancellationToken)
         {
-            using (PerformanceLog.Measure(nameof(FreshBooksDailyTimeEntryPerProject), null))
-            using (SqlCeConnection connection = CreateServerConnection(cancellationToken))
+            using (TraceScope.Begin(nameof(FreshBooksDailyTimeEntryPerProject), null))
+            using (SqlCeConnection connection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var commandQuery = @"SELECT [key], [value], [RangeStart] FROM [ServerDocument] WHERE [Type] = 'FreshBooksDailyTimeEntryPerProject'";
-                foreach (var record in connection.SelectRecords(commandQuery))
+                foreach (var record in connection.Query(commandQuery))
                 {
                     var value = Convert.ToString(record[0], null);
                     var document = JsonConvert.DeserializeObject<SourceFreshBooksDailyTimeEntryPerProjectDocument>(value, new JsonSerializerSettings());
@@ -60,12 +60,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceServerDocument> ServerDocuments(CancellationToken cancellationToken)
         {
-            using (PerformanceLog.Measure(nameof(ServerDocuments), null))
-            using (SqlCeConnection connection = CreateServerConnection(cancellationToken))
+            using (TraceScope.Begin(nameof(ServerDocuments), null))
+            using (SqlCeConnection connection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var commandQuery = @"SELECT [key], [value], [RangeStart], [Type] FROM [ServerDocument]";
-                foreach (var record in connection.SelectRecords(commandQuery))
+                foreach (var record in connection.Query(commandQuery))
                 {
                     var value = Convert.ToString(record[0]);
                     var document = JsonConvert.DeserializeObject<SourceServerDocument>(value, new JsonSerializerSettings());

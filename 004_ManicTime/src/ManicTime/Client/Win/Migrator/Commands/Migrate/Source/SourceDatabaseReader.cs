@@ -3,16 +3,14 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Linq;
 using System.Threading;
-using Finkit.ManicTime.Common.ThrowHelpers;
 using Finkit.ManicTime.Shared.Database;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Common;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Plugins.ExchangeCalendar.Dto;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
+using Dapper;
 using Newtonsoft.Json;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
@@ -28,8 +26,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourceDatabaseSettings GetDatabaseSettings(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying settings");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying settings");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -40,8 +38,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceTimeline> GetTimelines(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying timelines");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying timelines");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -64,8 +62,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceFolder> GetFolders(int timelineId, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying folders");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying folders");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -100,8 +98,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceFolder> GetFolders(int[] folderIds, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress($"Querying {folderIds.Length} folder(s)");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin($"Querying {folderIds.Length} folder(s)");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -133,8 +131,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceFolder> GetFolders(string[] folderKeys, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress($"Querying {folderKeys.Length} folder(s)");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin($"Querying {folderKeys.Length} folder(s)");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -166,8 +164,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceGroup> GetGroups(int[] groupIds, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress($"Querying {groupIds.Length} group(s)");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin($"Querying {groupIds.Length} group(s)");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -195,8 +193,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceGroup> GetGroups(string[] groupKeys, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress($"Querying {groupKeys.Length} group(s)");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin($"Querying {groupKeys.Length} group(s)");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -224,8 +222,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceGroupList> GetGroupLists(int[] groupListIds, CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress($"Querying {groupListIds.Length} grouplist(s)");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin($"Querying {groupListIds.Length} grouplist(s)");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -249,8 +247,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public int CountActivities(int timelineId, CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying activities count");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying activities count");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -261,7 +259,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceActivity> GetActivities(int timelineId, CancellationToken cancellationToken)
         {
-            var builder = new SourceActivityBuilder(timelineId);
+            var builder = new SourceActivityBuilder(timelineId, connectionString);
             using var reader = builder.CreateReader(cancellationToken);
             while (reader.Read())
             {
@@ -271,15 +269,15 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public void AssertPassword(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
         }
 
         public IEnumerable<SourceDbGroupStatistics> GetGroupStatistics(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying statistics");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying statistics");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -304,8 +302,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceDbTopStatistics> GetTopStatistics(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying statistics");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying statistics");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -327,8 +325,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceDbGroupStatisticsGroup> GetGroupStatisticsGroup(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying groups");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying groups");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -348,8 +346,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceDbStatistics> GetStatistics(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying statistics");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying statistics");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -369,8 +367,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceDbStatisticsGroup> GetStatisticsGroups(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying groups");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying groups");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -390,8 +388,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceTimeSheet> GetTimesheets(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying timesheet entries");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying timesheet entries");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -416,8 +414,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public IEnumerable<SourceTagShortcut> GetTagShortcuts(CancellationToken cancellationToken)
         {
-            using var connection = GetConnection(cancellationToken);
-            using var progress = Slow.Progress("Querying tag shortcuts");
+            using var connection = OpenConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying tag shortcuts");
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -439,8 +437,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourcePinnedTag[] GetPinnedTags(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying pinned tags");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying pinned tags");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -452,8 +450,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourceLastActiveTagController GetLastActiveTagController(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying active tag");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying active tag");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -465,8 +463,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourceLastStopwatchTag GetLastStopwatchTag(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying stopwatch tag");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying stopwatch tag");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -478,8 +476,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourceLastTimerDurations GetLastTimerDurations(CancellationToken cancellationToken)
         {
-            using var progress = Slow.Progress("Querying timer durations");
-            using var connection = GetConnection(cancellationToken);
+            using var progress = TraceScope.Begin("Querying timer durations");
+            using var connection = OpenConnection(cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -120,5 +120,17 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         {
             return new SourceGroup(groupId, displayName, color, icon16, icon32, null, textData, key, deleteWhenNotUsed, skipColor);
         }
-    }
+    
+        public static class Alias
+        {
+            public const string Id = "Id", Key = "GroupKey", Attributes = "Attributes", ClassConfig = "ClassConfig", Plugin = "Plugin",
+                GroupList = "GroupList", ParentKey = "ParentKey";
+        }
+
+        public SourceGroup(System.Data.IDataRecord record)
+            : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.ClassConfig] as string, (record[Alias.Attributes] as int?) ?? 0, null, null,
+                null, record[Alias.Plugin] as string, record[Alias.Key] as string, false, false)
+        {
+        }
+}
 }

@@ -49,5 +49,22 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.color = color;
             this.groupIds = groupIds;
         }
-    }
+    
+        public static class Alias
+        {
+            public const string Id = "Id", Key = "GroupListKey", Attributes = "Attributes", ClassConfig = "ClassConfig";
+        }
+
+        /// <summary>A group list's key is the ids of its groups, in order, separated by commas.</summary>
+        public SourceGroupList(System.Data.IDataRecord record)
+            : this(System.Convert.ToInt32(record[Alias.Id]), false, record[Alias.Attributes] as int?,
+                System.Array.ConvertAll(((string)record[Alias.Key]).Split(','), int.Parse))
+        {
+        }
+
+        public SourceGroupList(int groupListId, string name, bool useTotal, int[] groupIds)
+            : this(groupListId, false, null, groupIds)
+        {
+        }
+}
 }

@@ -104,5 +104,35 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.updateInterval = updateInterval;
             this.textData = textData;
         }
-    }
+    
+        public static class Alias
+        {
+            public const string Id = "id", Key = "key", Name = "name", TimeZone = "timeZone";
+        }
+
+        /// <summary>A timeline as the timeline table lists it. Its key starts with the name of its schema, then an underscore.</summary>
+        public SourceTimeline(int id, string key, string name, string timeZone)
+            : this(id, key, name, 0, key?.Split('_')[0], null, null, 0, null)
+        {
+            Key = key;
+            TimeZone = timeZone;
+        }
+
+        public string Key { get; }
+
+        public string TimeZone { get; }
+
+        public Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchema Schema =>
+            System.Linq.Enumerable.FirstOrDefault(Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemas.All, schema => schema.Name == GenericTypeName)
+            ?? Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemas.Generic;
+
+        /// <summary>The computer usage timeline is the default one.</summary>
+        public bool IsDefault => Schema == Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemas.ComputerUsage;
+
+        public bool IsDeleted { get; set; }
+
+        public string CreateTime { get; set; }
+
+        public string LastWriteTime { get; set; }
+}
 }

@@ -43,5 +43,24 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
                 tagSourceInstanceId = value;
             }
         }
-    }
+    
+        public SourceTagSourceInstanceCacheDocument()
+        {
+        }
+
+        public SourceTagSourceInstanceCacheDocument(int id, int tagSourceInstanceId, string timestamp, string document)
+        {
+            Newtonsoft.Json.JsonConvert.PopulateObject(document ?? "{}", this);
+            this.tagSourceInstanceId = tagSourceInstanceId;
+            this.timestamp = timestamp;
+        }
+
+        public System.Guid TagSourceUuid { get; private set; }
+
+        public SourceTagSourceInstanceCacheDocument Set(System.Guid tagSourceUuid)
+        {
+            TagSourceUuid = tagSourceUuid;
+            return this;
+        }
+}
 }

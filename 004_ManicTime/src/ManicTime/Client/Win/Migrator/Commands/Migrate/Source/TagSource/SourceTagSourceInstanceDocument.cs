@@ -85,5 +85,23 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
                 documentId = value;
             }
         }
-    }
+    
+        public SourceTagSourceInstanceDocument()
+        {
+        }
+
+        public SourceTagSourceInstanceDocument(int documentId, int serverId, int isApproved, string serviceProviderId, int displayOrder, string document)
+        {
+            Newtonsoft.Json.JsonConvert.PopulateObject(document ?? "{}", this);
+            this.documentId = documentId;
+            this.serviceProviderId = serviceProviderId;
+            isApprovedTagSource = isApproved != 0;
+        }
+
+        public int Id
+        {
+            get => documentId;
+            set => documentId = value;
+        }
+}
 }

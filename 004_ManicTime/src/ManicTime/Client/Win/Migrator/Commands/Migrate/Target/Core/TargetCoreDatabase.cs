@@ -3,19 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ManicTime.Core.Common.Timelines;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql.Timelines;
-using Shared.Storage.Databases.Sql.Timelines.Dao;
 using Shared.Storage.Databases.Sql.Timelines.Dto;
 using Shared.Storage.DocumentDb;
 using Autofac;
-using ManicTime.Client.Win.Migrator.Commands.Migrate.Configuration;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
-using ManicTime.Core.Common.Users;
-using Shared.Storage.Databases.Sql.Filesystem;
-using Shared.Storage.Databases.Sql.Providers;
-using Shared.Storage.Databases.Sqlite;
 using Newtonsoft.Json.Linq;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
@@ -29,22 +22,23 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 
 		public async Task<SqlChangeLog> GetChangeLogAsync(IDatabaseTransaction transaction, string changeLogKey, CancellationToken cancellationToken)
 		{
-			using (SourceServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				var fs = (await docDb.GetAsync<ChangeLogDto>(transaction, DocumentQuery.All, changeLogKey).ConfigureAwait(false)).SingleOrDefault();
-				SqlChangeLog v = fs == null ? null : new SqlChangeLog {Key = fs.Id, Uid = fs.Uid};
+				SqlChangeLog v = fs == null ? null : new SqlChangeLog {Key = fs.Id, Uid = fs.Uid, ChangeLog = fs.ChangeLog};
 				return v;
 			}
 		}
 
 		public async Task<SqlChangeLog> UpdateChangeLogAsync(IDatabaseTransaction transaction, SqlChangeLog changeLog, CancellationToken cancellationToken)
 		{
-			using (SourceServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				var fs = await docDb.UpdateAsync(transaction, new ChangeLogDto
 				{
 					Id = changeLog.Key,
-					Uid = changeLog.Uid
+					Uid = changeLog.Uid,
+					ChangeLog = changeLog.ChangeLog
 				}, cancellationToken).ConfigureAwait(false);
 				SqlChangeLog v = fs == null ? null : new SqlChangeLog {Key = fs.Id, Uid = fs.Uid};
 				return v;
@@ -53,7 +47,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 
 		public Task CreateEnvironmentDocumentAsync(IDatabaseTransaction transaction, string environmentId, CancellationToken cancellationToken)
 		{
-			using (TargetServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				return docDb.CreateAsync(transaction, new TimelineRef
 				{
@@ -71,15 +65,15 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 			if (!EnsureStepConfiguration(sourceTimeline, timelineKey, migrationInfo, out uuid, out changeLogkey, out databaseId, out additionalInfo))
 				return Task.FromResult<ViewTimeline>(null);;
 
-			using (TargetServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				var viewTimeline = new ViewTimeline
 				{
-					Name = sourceTimeline.Name,
+					Name = sourceTimeline.DisplayName,
 					Uuid = uuid,
 					ClientId = databaseId,
-					ClientPriority = sourceTimeline.ClientId,
-					CustomData = string.IsNullOrEmpty(sourceTimeline.CustomData) ? null : sourceTimeline.CustomData,
+					ClientPriority = sourceTimeline.DisplayOrder,
+					CustomData = string.IsNullOrEmpty(sourceTimeline.TextData) ? null : sourceTimeline.TextData,
 					IsDeleted = sourceTimeline.IsDeleted,
 					FirstTimestamp = sourceTimeline.CreateTime,
 					LastChangeLogKey = changeLogkey,
@@ -93,7 +87,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 
 		public Task CreateContentRowAsync(IDatabaseTransaction transaction, string changeLogKey, int contentId, byte[] content, CancellationToken cancellationToken)
 		{
-			using (TargetServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				var table = sqlTimelineDatabases.GetTimelineContentTable(changeLogKey);
 				return transaction.InsertAsync(table, new[]
@@ -105,7 +99,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 
 		public Task CreateChangeRowAsync(IDatabaseTransaction transaction, string changeLogkey, int lastSequence, int contentId, CancellationToken cancellationToken)
 		{
-			using (TargetServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				string sql = $"INSERT INTO Change_{changeLogkey} (Sequence, CreateTime, JoinCutType, ContentId) VALUES (@Sequence, datetime('now'), 0, @ContentId)";
 				return transaction.ExecuteNonQueryAsync(sql, new[] {DbQueryParameter.Create("Sequence", lastSequence), DbQueryParameter.Create("ContentId", contentId)}, cancellationToken);
@@ -114,7 +108,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 
 		public async Task SetSequenceAsync(IDatabaseTransaction transaction, string name, int value, CancellationToken cancellationToken)
 		{
-			using (TargetServer.ExtensibilityPoint())
+			using (TraceScope.Begin())
 			{
 				if (0 == await transaction.ExecuteNonQueryAsync("UPDATE Sequence SET Value = @Value WHERE Name = @Name", new[] {DbQueryParameter.Create("Name", name), DbQueryParameter.Create("Value", value)}, cancellationToken).ConfigureAwait(false))
 				{

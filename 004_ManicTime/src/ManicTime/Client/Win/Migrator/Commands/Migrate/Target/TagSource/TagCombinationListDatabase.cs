@@ -13,12 +13,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource
         {
             this.documentDatabase = documentDatabase;
             this.documentDatabase.Configure(DocumentConfiguration.Create<TagCombinationListDto>()
-                .WithDocumentName(nameof(TagCombinationListDto))
-                .WithIdGetter(i => i.TagCombinationListId, false)
+                .WithName(nameof(TagCombinationListDto))
+                .WithId(i => i.TagCombinationListId, false)
                 .WithGeneratedId()
-                .WithSearchKeyGetter(i => i.Timestamp, s => s.ToLower())
+                .WithUniqueKey(i => i.Timestamp, s => s.ToLower())
                 .WithForeignKeyGetter(i => i.Timestamp)
-                .WithIdSetter((i, metadata) =>
+                .WithMetadata((i, metadata) =>
                 {
                     i.TagCombinationListId = Convert.ToInt32(metadata.Id);
                     i.CacheTimestamp = metadata.Timestamp;

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
+using ManicTime.Client.Win.Migrator.Commands.Migrate;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+using Shared.Storage.Timelines;
+using Shared.Storage.Timelines.ChangeLogs;
+using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
+
+// The parts that the decompiled state machines of MigrationStartupService.5.cs lack: each MoveNext
+// awaits the method body that its state machine stands for.
+internal partial class MigrationStartupService
+{
+    private sealed class OrderClosure
+    {
+    }
+
+    private sealed class TimelineFilter
+    {
+    }
+
+    private sealed class SystemEnvironment
+    {
+    }
+
+    private Task<Tuple<SourceTimeline, Timeline, ViewTimeline>[]> ReadSourceTimelinesAsync(MigrationInfo info, CancellationToken token)
+    {
+        var stateMachine = default(ReadSourceTimelinesState);
+        stateMachine.Owner = this;
+        stateMachine.Info = info;
+        stateMachine.Token = token;
+        stateMachine.Builder = AsyncTaskMethodBuilder<Tuple<SourceTimeline, Timeline, ViewTimeline>[]>.Create();
+        stateMachine.State = -1;
+        stateMachine.Builder.Start(ref stateMachine);
+        return stateMachine.Builder.Task;
+    }
+
+    private partial struct ReadSourceTimelinesState
+    {
+        private ConfiguredTaskAwaitable<Tuple<SourceTimeline, Timeline, ViewTimeline>[]>.ConfiguredTaskAwaiter bodyAwaiter;
+
+        void IAsyncStateMachine.MoveNext()
+        {
+            try
+            {
+                if (State != 0)
+                {
+                    bodyAwaiter = Owner.ReadSourceTimelinesBodyAsync(Info, Token).ConfigureAwait(false).GetAwaiter();
+                    if (!bodyAwaiter.IsCompleted)
+                    {
+                        State = 0;
+                        Builder.AwaitUnsafeOnCompleted(ref bodyAwaiter, ref this);
+                        return;
+                    }
+                }
+                State = -2;
+                Builder.SetResult(bodyAwaiter.GetResult());
+            }
+            catch (Exception exception)
+            {
+                State = -2;
+                Builder.SetException(exception);
+            }
+        }
+    }
+
+    private partial struct TimelineMigrationStateMachine
+    {
+        private ConfiguredTaskAwaitable<Tuple<ChangeLog, EntityKeyItem[]>>.ConfiguredTaskAwaiter bodyAwaiter;
+
+        void IAsyncStateMachine.MoveNext()
+        {
+            try
+            {
+                if (State != 0)
+                {
+                    bodyAwaiter = Owner.Migrate(Timeline, Transaction, SourceTimeline, IdMap, ItemCount, BatchSize, CancellationToken).ConfigureAwait(false).GetAwaiter();
+                    if (!bodyAwaiter.IsCompleted)
+                    {
+                        State = 0;
+                        MethodBuilder.AwaitUnsafeOnCompleted(ref bodyAwaiter, ref this);
+                        return;
+                    }
+                }
+                State = -2;
+                MethodBuilder.SetResult(bodyAwaiter.GetResult());
+            }
+            catch (Exception exception)
+            {
+                State = -2;
+                MethodBuilder.SetException(exception);
+            }
+        }
+
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+            MethodBuilder.SetStateMachine(stateMachine);
+        }
+    }
+
+    private async Task<Tuple<SourceTimeline, Timeline, ViewTimeline>[]> ReadSourceTimelinesBodyAsync(MigrationInfo info, CancellationToken cancellationToken)
+    {
+        var results = new List<Tuple<SourceTimeline, Timeline, ViewTimeline>>();
+        foreach (var sourceTimeline in OrderTimelines(databaseReader.GetTimelines(cancellationToken).ToArray()))
+        {
+            using (var transaction = await sqlDatabase.BeginTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                var timeline = await timelineService.CreateTimelineAsync(transaction, sourceTimeline.Key, sourceTimeline.Schema, cancellationToken).ConfigureAwait(false);
+                var viewTimeline = await targetCoreDatabase.CreateViewTimelineAsync(transaction, sourceTimeline, timeline.Key, info, cancellationToken).ConfigureAwait(false);
+                transaction.Commit();
+                if (viewTimeline == null)
+                    continue;
+                info.SourceTimelineIdToTargetTimelineMap[sourceTimeline.TimelineId] = viewTimeline;
+                results.Add(Tuple.Create(sourceTimeline, timeline, viewTimeline));
+            }
+        }
+        return results.ToArray();
+    }
+}
