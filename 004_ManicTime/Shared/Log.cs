@@ -14,6 +14,8 @@ public static class Log
 
     public static void Error(Exception exception) => Write("ERROR", exception.ToString());
 
+    public static void Fail(string message) => Write("ERROR", message);
+
     static void Write(string level, string message) => Console.Error.WriteLine(level + " " + message);
 }
 

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+using ManicTime.Client.Win.Migrator.Infrastructure.ConsoleWriting;
+using Shared.Storage.Timelines.ChangeLogs.Schema;
 using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
@@ -15,6 +17,9 @@ using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 // awaits the method body that its state machine stands for.
 internal partial class MigrationStartupService
 {
+    /// <summary>How many changes go into one change-log item.</summary>
+    private const int ChangeBufferSize = 500;
+
     private sealed class OrderClosure
     {
     }
@@ -119,5 +124,75 @@ internal partial class MigrationStartupService
             }
         }
         return results.ToArray();
+    }
+
+    private async Task MigrateTimelinesAsync(Tuple<SourceTimeline, Timeline, ViewTimeline>[] timelines, CancellationToken cancellationToken)
+    {
+        var counts = timelines.Select(timeline => databaseReader.CountActivities(timeline.Item1.TimelineId, cancellationToken)).ToArray();
+        var totalCount = Math.Max(1, counts.Sum());
+        var activityIdMap = new Dictionary<int, int>();
+        for (var i = 0; i < timelines.Length; i++)
+        {
+            MigratorConsoleWriter.Write(new ConsoleEntry.Info("Migrating timeline " + timelines[i].Item1.DisplayName));
+            using (var transaction = await sqlDatabase.BeginTransactionAsync(cancellationToken).ConfigureAwait(false))
+            {
+                var result = await Migrate(timelines[i].Item2, transaction, timelines[i].Item1, activityIdMap, counts[i], totalCount, cancellationToken).ConfigureAwait(false);
+                if (result != null)
+                    await changeLogEntityKeyIndexDatabase.SaveAsync(transaction, timelines[i].Item2.Key, result.Item2, cancellationToken).ConfigureAwait(false);
+                transaction.Commit();
+            }
+        }
+    }
+
+    private void FinishMigration(bool completed)
+    {
+        MigrationResult.Completed = completed;
+        progressReport.ReportCompleted();
+    }
+
+    private bool TryProcessGroup(
+        string sourceServer,
+        ChangeLogSchema schema,
+        int sourceId,
+        Dictionary<int, int> folderIds,
+        Dictionary<int, int> groupIds,
+        Dictionary<int, string> titles,
+        Dictionary<int, SourceGroup> groups,
+        Dictionary<int, SourceFolder> folders,
+        List<Change> list,
+        Dictionary<string, int> groupHashes,
+        ref RandomSequence randomSequence,
+        ref int maxId)
+    {
+        if (!groups.TryGetValue(sourceId, out var sourceGroup))
+        {
+            return groupIds.ContainsKey(sourceId);
+        }
+
+        if (sourceGroup.FolderId.HasValue &&
+            !TryProcessFolder(sourceServer, sourceGroup.FolderId.Value, folderIds, folders, list, ref randomSequence, ref maxId))
+        {
+            sourceGroup = sourceGroup.WithoutFolder();
+        }
+
+        var entityValues = SourceEntityValues.FromGroup(sourceServer, sourceGroup, folderIds);
+        var groupKey = Convert.ToString(entityValues.GetValue<object>(schema.Entities[EntityTypes.Group].KeyField));
+        groups.Remove(sourceGroup.GroupId);
+        titles[sourceGroup.GroupId] = sourceGroup.DisplayName;
+        if (groupKey != null && groupHashes.TryGetValue(groupKey, out var existingId))
+        {
+            groupIds[sourceGroup.GroupId] = existingId;
+            return true;
+        }
+
+        randomSequence = randomSequence.Next();
+        var change = Change.Create(randomSequence, EntityTypes.Group, ++maxId, entityValues);
+        list.Add(change);
+        if (groupKey != null)
+        {
+            groupHashes[groupKey] = change.EntityId;
+        }
+        groupIds[sourceGroup.GroupId] = change.EntityId;
+        return true;
     }
 }

@@ -20,7 +20,7 @@ internal partial class MigrationStartupService : IStartupService
             var filesEndTime = databaseReader.GetSequenceValue(StringTable.Get(25623), cancellationToken);
             if (filesEndTime.HasValue && filesEndTime != 0)
             {
-                settings = settings.SetValue(StringTable.Get(25601), filesEndTime.Value);
+                settings = settings.Set(StringTable.Get(25601), filesEndTime.Value);
             }
         }
     }
@@ -38,10 +38,10 @@ internal partial class MigrationStartupService : IStartupService
             }
 
             migrationInfo.SetPrimaryServer(endTime);
-            var setting = values.First(x => x.Secret == 0);
+            var setting = values.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[endTime.Value]);
             var updatedValues = values.Except(new[] { setting }).ToArray();
-            settings = settings.SetValue(StringTable.Get(25693), setting);
-            settings = settings.SetValue(StringTable.Get(25704), updatedValues);
+            settings = settings.Set(StringTable.Get(25693), setting);
+            settings = settings.Set(StringTable.Get(25704), updatedValues);
         }
     }
 
@@ -56,9 +56,9 @@ internal partial class MigrationStartupService : IStartupService
                     DocumentFolderKeys.WebSites.ToString(), DocumentFolderKeys.Files.ToString()
                 };
                 var foldersById = databaseReader.GetFolders(folderKeys, cancellationToken)
-                    .ToDictionary(x => x.Id);
+                    .ToDictionary(x => x.FolderId);
                 var keysWithoutData = folderKeys
-                    .Where(key => foldersById.Values.All(x => x.MigratedFolderKey != key))
+                    .Where(key => foldersById.Values.All(x => x.Key != key))
                     .Select(DocumentFolderKeys.GetDisplayKeyFromKeyHash).ToArray();
                 if (keysWithoutData.Any())
                 {
@@ -68,9 +68,9 @@ internal partial class MigrationStartupService : IStartupService
                 var result = new List<Change>();
                 RandomSequence syncTag = null;
                 var syncCount = 0;
-                foreach (var folder in folderKeys.Select(key => foldersById.Values.First(x => x.MigratedFolderKey == key)))
+                foreach (var folder in folderKeys.Select(key => foldersById.Values.First(x => x.Key == key)))
                 {
-                    TryProcessFolder(schemaName, folder.Id, targetIdBySourceId, foldersById, result, ref syncTag, ref syncCount);
+                    TryProcessFolder(schemaName, folder.FolderId, targetIdBySourceId, foldersById, result, ref syncTag, ref syncCount);
                 }
                 return result.ToArray();
             }
@@ -81,9 +81,9 @@ internal partial class MigrationStartupService : IStartupService
                     ComputerUsageKeys.Active.ToString(), ComputerUsageKeys.Away.ToString(), ComputerUsageKeys.SessionLocked.ToString(), ComputerUsageKeys.PowerOff.ToString()
                 };
                 var groupsById = databaseReader.GetGroups(groupKeys, cancellationToken)
-                    .ToDictionary(x => x.Id);
+                    .ToDictionary(x => x.GroupId);
                 var keysWithoutData = groupKeys
-                    .Where(key => groupsById.Values.All(x => x.MigratedGroupKey != key))
+                    .Where(key => groupsById.Values.All(x => x.Key != key))
                     .Select(ComputerUsageKeys.GetDisplayKeyFromKeyHash)
                     .ToArray();
                 if (keysWithoutData.Any())
@@ -103,11 +103,11 @@ internal partial class MigrationStartupService : IStartupService
                 if (newTargetFolderIds.Any())
                 {
                     foldersById.AddRange(databaseReader.GetFolders(newTargetFolderIds, cancellationToken)
-                        .ToDictionary(x => x.Id));
+                        .ToDictionary(x => x.FolderId));
                 }
-                foreach (var group in groupKeys.Select(key => groupsById.Values.First(x => x.MigratedGroupKey == key)))
+                foreach (var group in groupKeys.Select(key => groupsById.Values.First(x => x.Key == key)))
                 {
-                    TryProcessGroup(schemaName, schema, group.Id, targetIdBySourceId, groupIdMap, groupNames,
+                    TryProcessGroup(schemaName, schema, group.GroupId, targetIdBySourceId, groupIdMap, groupNames,
                         groupsById, foldersById, result, groupIdsByName, ref syncTag, ref syncCount);
                 }
                 return result.ToArray();
@@ -120,9 +120,9 @@ internal partial class MigrationStartupService : IStartupService
     {
         using (TraceScope.Begin(StringTable.Get(25985), null))
         {
-            var sourceFolders = databaseReader.ReadSourceFolder(folderId, cancellationToken)
+            var sourceFolders = databaseReader.GetFolders(folderId, cancellationToken)
                 .ToArray();
-            var mappedFolderIds = sourceFolders.Select(x => x.Id).Distinct().Where(x => targetIdBySourceId.ContainsKey(x)).ToArray();
+            var mappedFolderIds = sourceFolders.Select(x => x.FolderId).Distinct().Where(x => targetIdBySourceId.ContainsKey(x)).ToArray();
             if (!mappedFolderIds.Any())
             {
                 return new Change[0];
@@ -130,8 +130,8 @@ internal partial class MigrationStartupService : IStartupService
             var result = new List<Change>();
             foreach (var sourceFolder in sourceFolders)
             {
-                TryProcessFolder(schemaName, sourceFolder.Id, targetIdBySourceId,
-                    sourceFolders.Where(x => mappedFolderIds.Contains(x.Id)).ToDictionary(x => x.Id), result, ref syncTag, ref syncCount);
+                TryProcessFolder(schemaName, sourceFolder.FolderId, targetIdBySourceId,
+                    sourceFolders.Where(x => mappedFolderIds.Contains(x.FolderId)).ToDictionary(x => x.FolderId), result, ref syncTag, ref syncCount);
             }
             return result.ToArray();
         }

@@ -36,7 +36,7 @@ internal partial class MigrationStartupService : IStartupService
         if (activityGroupListIds.Any())
         {
             databaseReader.GetGroupLists(activityGroupListIds, cancellationToken)
-                .Each(groupList => groupLists.Add(groupList.Id, groupList));
+                .Each(groupList => groupLists.Add(groupList.GroupListId, groupList));
             var missingIds = activityGroupListIds.Where(x => !groupLists.ContainsKey(x)).ToArray();
             if (missingIds.Any())
             {
@@ -53,7 +53,7 @@ internal partial class MigrationStartupService : IStartupService
         if (activityGroupIds.Any())
         {
             databaseReader.GetGroups(activityGroupIds, cancellationToken)
-                .Each(group => sourceGroups.Add(group.Id, group));
+                .Each(group => sourceGroups.Add(group.GroupId, group));
             var missingIds = activityGroupIds.Where(x => !sourceGroups.ContainsKey(x)).ToArray();
             if (missingIds.Any())
             {
@@ -69,7 +69,7 @@ internal partial class MigrationStartupService : IStartupService
         if (groupFolderIds.Any())
         {
             databaseReader.GetFolders(groupFolderIds, cancellationToken)
-                .Each(folder => sourceFolders.Add(folder.Id, folder));
+                .Each(folder => sourceFolders.Add(folder.FolderId, folder));
             var missingIds = groupFolderIds.Where(x => !sourceFolders.ContainsKey(x)).ToArray();
             if (missingIds.Any())
             {
@@ -108,7 +108,7 @@ internal partial class MigrationStartupService : IStartupService
             changes.Add(change);
             if (schema.Info.Name == ChangeLogSchemas.Application.Info.Name)
             {
-                activityIds[sourceActivity.Id] = change.EntityId;
+                activityIds[sourceActivity.ActivityId] = change.EntityId;
             }
         }
 
@@ -152,8 +152,8 @@ internal partial class MigrationStartupService : IStartupService
         if (groupListHashes.ContainsKey(groupListKey))
         {
             var value = groupListHashes[groupListKey];
-            groupLists.Remove(sourceGroupList.Id);
-            groupListIds[sourceGroupList.Id] = value;
+            groupLists.Remove(sourceGroupList.GroupListId);
+            groupListIds[sourceGroupList.GroupListId] = value;
             return true;
         }
 
@@ -161,8 +161,8 @@ internal partial class MigrationStartupService : IStartupService
         var item2 = Change.Create(randomSequence, EntityTypes.GroupList, ++maxId, entityValues);
         list.Add(item2);
         groupListHashes[groupListKey] = item2.EntityId;
-        groupLists.Remove(sourceGroupList.Id);
-        groupListIds[sourceGroupList.Id] = item2.EntityId;
+        groupLists.Remove(sourceGroupList.GroupListId);
+        groupListIds[sourceGroupList.GroupListId] = item2.EntityId;
         return true;
     }
 
@@ -184,8 +184,8 @@ internal partial class MigrationStartupService : IStartupService
         var changeLog = Change.Create(randomSequence, EntityTypes.Folder, ++maxId,
             SourceEntityValues.FromFolder(sourceServer, sourceFolder));
         list.Add(changeLog);
-        folders.Remove(sourceFolder.Id);
-        folderIds[sourceFolder.Id] = changeLog.EntityId;
+        folders.Remove(sourceFolder.FolderId);
+        folderIds[sourceFolder.FolderId] = changeLog.EntityId;
         return true;
     }
 

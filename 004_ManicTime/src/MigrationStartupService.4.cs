@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Principal;
@@ -26,10 +27,15 @@ partial class MigrationStartupService : IStartupService
         var migrationInfo = new MigrationInfo();
 
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
-        await MigrateSettingsAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
-        await ReadSourceTimelinesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
-        await MigrateTimelinesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
-        await MigrateRecentSearchesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateSettings(migrationInfo, cancellationToken).ConfigureAwait(false);
+        var timelines = await ReadSourceTimelinesAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateTimelinesAsync(timelines, cancellationToken).ConfigureAwait(false);
+        await MigrateRecentSearches(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateTimesheetAsync(migrationInfo, cancellationToken).ConfigureAwait(false);
+        await MigrateActiveTagModelAsync(cancellationToken).ConfigureAwait(false);
+        await MigrateStatisticsGroups(cancellationToken).ConfigureAwait(false);
+        await MigrateQuickBooksSettings(cancellationToken).ConfigureAwait(false);
+        await MigrateTagSources(migrationInfo, cancellationToken).ConfigureAwait(false);
 
         FinishMigration(true);
         return default(StartupServiceStartResult);

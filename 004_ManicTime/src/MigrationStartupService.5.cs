@@ -52,12 +52,12 @@ internal partial class MigrationStartupService : Finkit.ManicTime.Shared.Startup
 
     internal bool IsValidActivityKey(SourceActivity activity)
     {
-      return activity.ActivityKey != null;
+      return activity.ActivityId != 0;
     }
 
     internal int GetActivityKey(SourceActivity activity)
     {
-      return activity.ActivityKey.Value;
+      return activity.ActivityId;
     }
 
     internal IEnumerable<int> GetGroupIds(SourceGroupList groupList)
@@ -189,7 +189,7 @@ internal partial class MigrationStartupService : Finkit.ManicTime.Shared.Startup
             ConfiguredTaskAwaitable<Tuple<int, int>>.ConfiguredTaskAwaiter awaiter;
             if (state != 0)
             {
-              awaiter = context.Owner.WriteChangesAsync(context.Transaction, context.PendingChanges, context.ChangeLogId, context.SqlChangeLog.TableName, context.SqlChangeLog.Schema.Name, false, context.Token).ConfigureAwait(false).GetAwaiter();
+              awaiter = context.Owner.InsertChangesToServer(context.PendingChanges, context.Transaction, context.SqlChangeLog.Key, context.ChangeLogId, false, ChangeBufferSize, context.Token).ConfigureAwait(false).GetAwaiter();
               if (!awaiter.IsCompleted)
               {
                 State = state = 0;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -25,7 +26,7 @@ partial class MigrationStartupService : IStartupService
             Timeline = timeline,
             Owner = this,
             Transaction = transaction,
-            CancellationToken = cancellationToken
+            Token = cancellationToken
         };
 
         using (TraceScope.Begin(StringTable.Get(26305), null))
@@ -37,24 +38,24 @@ partial class MigrationStartupService : IStartupService
                 return null;
             }
 
-            context.ProgressStep = progressReport.CreateStep(itemCount, IntConstants.Value(3) * itemCount / totalCount);
+            context.ProgressCallback = progressReport.GetReporter(itemCount, IntConstants.Value(3) * itemCount / totalCount);
 
-            context.ChangeLog = await targetCoreDatabase.GetChangeLog(transaction, timeline.Key, cancellationToken).ConfigureAwait(false);
+            context.SqlChangeLog = await targetCoreDatabase.GetChangeLogAsync(transaction, timeline.Key, cancellationToken).ConfigureAwait(false);
 
             var tagIdMaps = new Dictionary<int, int>();
             var placeIdMaps = new Dictionary<int, int>();
             var activityIdMaps = new Dictionary<int, int>();
             var placeNames = new Dictionary<int, string>();
-            context.Changes = new List<Change>();
+            context.PendingChanges = new ConcurrentQueue<Change>();
             var tagIids = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var placeIids = new Dictionary<string, int>();
-            context.ChangeCount = 0;
-            context.ProcessedCount = 0;
-            context.EntityKeyItems = new List<EntityKeyItem>();
+            context.ChangeLogId = 0;
+            context.ProcessedBytes = 0;
+            context.EntityKeys = new List<EntityKeyItem>();
 
-            Action<Change> steps = context.Step;
+            Action<Change> steps = context.EnqueueChange;
 
-            var modifiedChanges = ProcessTags(sourceTimeline.Guid, timeline.Id, tagIdMaps, placeIdMaps, placeNames, tagIids, cancellationToken);
+            var modifiedChanges = CollectKeyedChanges(sourceTimeline.Schema.Id.ToString(), sourceTimeline.Schema, tagIdMaps, placeIdMaps, placeNames, tagIids, cancellationToken);
 
             RandomSequence firstHashcode = modifiedChanges.FirstOrDefault()?.GetHashcode();
             RandomSequence lastHashcode = modifiedChanges.LastOrDefault()?.GetHashcode();
@@ -63,7 +64,7 @@ partial class MigrationStartupService : IStartupService
 
             modifiedChanges.Each(steps);
 
-            var changeLogs = ProcessTimeline(sourceTimeline.Guid, sourceTimeline.Id, tagIdMaps, lastHashcode, maxChangeLogId, cancellationToken);
+            var changeLogs = CollectFolderTreeChanges(sourceTimeline.Schema.Id.ToString(), sourceTimeline.TimelineId, tagIdMaps, lastHashcode, maxChangeLogId, cancellationToken);
 
             {
                 firstHashcode = firstHashcode ?? changeLogs.FirstOrDefault()?.GetHashcode();
@@ -82,7 +83,7 @@ partial class MigrationStartupService : IStartupService
 
                 try
                 {
-                    var activityBatches = databaseReader.GetActivities(timelineId: sourceTimeline.Id, cancellationToken: cancellationToken).Batch(IntConstants.Get(17));
+                    var activityBatches = databaseReader.GetActivities(timelineId: sourceTimeline.TimelineId, cancellationToken: cancellationToken).Batch(IntConstants.Get(17));
 
                     foreach (var batch in activityBatches)
                     {
@@ -91,7 +92,7 @@ partial class MigrationStartupService : IStartupService
 
                         using (TraceScope.Begin(StringTable.Get(26131), null))
                         {
-                            var activityChanges = ProcessActivities(sourceTimeline.Guid, timeline.Id, batch, tagIdMaps, placeIdMaps, activityIdMaps,
+                            var activityChanges = CollectChanges(sourceTimeline.Schema.Id.ToString(), sourceTimeline.Schema, batch, tagIdMaps, placeIdMaps, activityIdMaps,
                                 placeNames, tagIids, placeIids, idMap, lastHashcode, maxChangeLogId, cancellationToken);
 
                             firstHashcode = firstHashcode ?? activityChanges.First().GetHashcode();
@@ -110,7 +111,7 @@ partial class MigrationStartupService : IStartupService
                             }
                         }
 
-                        saveTask = Task.Run(() => context.SaveAsync(), cancellationToken);
+                        saveTask = Task.Run(() => context.ProcessChangeLogAsync(), cancellationToken);
 
                         readScope = TraceScope.Begin(StringTable.Get(26145), null);
                     }
@@ -131,31 +132,31 @@ partial class MigrationStartupService : IStartupService
 
             using (TraceScope.Begin(StringTable.Get(26326), null))
             {
-                var saveResult = await SaveChanges(transaction, context.Changes, context.ChangeCount, context.ChangeLog.Id,
-                    context.ChangeLog.ChangeLog.TimelineKey, true, cancellationToken).ConfigureAwait(false);
+                var saveResult = await InsertChangesToServer(context.PendingChanges, transaction, context.SqlChangeLog.ChangeLog.TimelineKey,
+                    context.ChangeLogId, true, ChangeBufferSize, cancellationToken).ConfigureAwait(false);
 
-                context.ChangeCount = saveResult.Item1;
+                context.ChangeLogId = saveResult.Item1;
             }
 
-            context.ProgressStep.Report(itemCount);
+            context.ProgressCallback(itemCount);
 
             if (firstHashcode != null)
             {
                 var changeLog = new SqlChangeLog(
-                    context.ChangeLog.ChangeLog.WithSequence(firstHashcode, lastHashcode, null).WithMaxChangeId(maxChangeLogId),
-                    context.ChangeLog.Id);
+                    context.SqlChangeLog.ChangeLog.WithSequence(firstHashcode, lastHashcode, null).WithMaxChangeId(maxChangeLogId),
+                    context.SqlChangeLog.Id);
 
-                context.ChangeLog = await targetCoreDatabase.UpdateChangeLog(transaction, changeLog, cancellationToken).ConfigureAwait(false);
+                context.SqlChangeLog = await targetCoreDatabase.UpdateChangeLogAsync(transaction, changeLog, cancellationToken).ConfigureAwait(false);
             }
 
-            if (context.ChangeCount > 0)
+            if (context.ChangeLogId > 0)
             {
                 await targetCoreDatabase.AddApplicationLogValue(transaction,
-                    StringTable.Get(26124) + context.ChangeLog.ChangeLog.TimelineKey + StringTable.Get(26210),
-                    context.ChangeCount, cancellationToken).ConfigureAwait(false);
+                    StringTable.Get(26124) + context.SqlChangeLog.ChangeLog.TimelineKey + StringTable.Get(26210),
+                    context.ChangeLogId, cancellationToken).ConfigureAwait(false);
             }
 
-            return Tuple.Create(context.ChangeLog.ChangeLog, context.EntityKeyItems.ToArray());
+            return Tuple.Create(context.SqlChangeLog.ChangeLog, context.EntityKeys.ToArray());
         }
     }
 }

@@ -1,6 +1,7 @@
 #define TRACE
 
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
@@ -23,7 +24,7 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			Console.WriteLine("Migrating timesheets");
 
-			Timesheet[] timesheets = databaseReader.ReadTimesheets(migrationPaths, cancellationToken);
+			Timesheet[] timesheets = databaseReader.GetTimesheets(cancellationToken).Select(timesheet => timesheet.ToTimesheet(migrationPaths)).ToArray();
 
 			for (int i = 0; i < timesheets.Length; i++)
 			{
@@ -43,25 +44,25 @@ internal partial class MigrationStartupService : IStartupService
 			var lastActiveTagController = databaseReader.GetLastActiveTagController(cancellationToken);
 			if (lastActiveTagController != null)
 			{
-				await lastActiveTagDatabase.SetLastActiveTagControllerAsync(lastActiveTagController, cancellationToken).ConfigureAwait(false);
+				await lastActiveTagDatabase.UpdateLastActiveTagControllerAsync(lastActiveTagController.ToLastActiveTagController(), cancellationToken).ConfigureAwait(false);
 			}
 
 			var lastStopwatchTag = databaseReader.GetLastStopwatchTag(cancellationToken);
 			if (lastStopwatchTag != null)
 			{
-				await lastActiveTagDatabase.SetLastStopwatchTagAsync(lastStopwatchTag, cancellationToken).ConfigureAwait(false);
+				await lastActiveTagDatabase.UpdateLastStopwatchTagAsync(lastStopwatchTag.ToLastStopwatchTag(), cancellationToken).ConfigureAwait(false);
 			}
 
 			var lastTimerDurations = databaseReader.GetLastTimerDurations(cancellationToken);
 			if (lastTimerDurations != null)
 			{
-				await lastActiveTagDatabase.SetLastTimerDurationsAsync(lastTimerDurations, cancellationToken).ConfigureAwait(false);
+				await lastActiveTagDatabase.UpdateLastTimerDurationsAsync(lastTimerDurations.ToLastTimerDurations(), cancellationToken).ConfigureAwait(false);
 			}
 
 			var lastPomodoroTag = databaseReader.GetLastPomodoroTag(cancellationToken);
 			if (lastPomodoroTag != null)
 			{
-				await lastActiveTagDatabase.SetLastPomodoroTagAsync(lastPomodoroTag, cancellationToken).ConfigureAwait(false);
+				await lastActiveTagDatabase.UpdateLastPomodoroTagAsync(lastPomodoroTag.ToLastPomodoroTag(), cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}
@@ -72,12 +73,12 @@ internal partial class MigrationStartupService : IStartupService
 		{
 			Console.WriteLine("Migrating statistics groups");
 
-			StatisticsGroupDto[] statisticsGroups = databaseReader.GetStatisticsGroups(cancellationToken);
+			StatisticsGroupDto[] statisticsGroups = databaseReader.GetStatisticsGroups(cancellationToken).Select((group, index) => group.ToStatisticsGroup(index)).ToArray();
 
 			for (int i = 0; i < statisticsGroups.Length; i++)
 			{
 				StatisticsGroupDto statisticsGroup = statisticsGroups[i];
-				await statisticsDatabase.SaveStatisticsGroup(statisticsGroup, cancellationToken).ConfigureAwait(false);
+				await statisticsDatabase.SaveAsync(statisticsGroup, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}

@@ -30,8 +30,8 @@ internal partial class MigrationStartupService : IStartupService
         var ignoredCount = 0;
         foreach (var x in result)
         {
-            await targetCoreDatabase.InsertChangeLogItem(transaction, targetServerId, ++sequenceNumberStart, x.compressed, cancellationToken).ConfigureAwait(false);
-            await targetCoreDatabase.InsertChangeLogItemSkipIgnore(transaction, targetServerId, x.changes.Last().SequenceNumber, sequenceNumberStart, cancellationToken).ConfigureAwait(false);
+            await targetCoreDatabase.CreateContentRowAsync(transaction, targetServerId, ++sequenceNumberStart, x.compressed, cancellationToken).ConfigureAwait(false);
+            await targetCoreDatabase.CreateChangeRowAsync(transaction, targetServerId, x.changes.Last().SequenceNumber, sequenceNumberStart, cancellationToken).ConfigureAwait(false);
 
             ignoredCount += x.changes.Count(c => c.Ignored == true);
         }

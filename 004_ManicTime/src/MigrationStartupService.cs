@@ -9,8 +9,10 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.RecentSearch;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Statistics;
+using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagShortcuts;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
 using Shared.Storage.Databases;
 using Shared.Storage.Databases.Sql;
@@ -65,7 +67,7 @@ internal partial class MigrationStartupService : IStartupService
 		sqlDatabase = Database.Create(targetSqlDatabaseProvider,
 			DatabaseConnectionInfo.Create(
 				GlobalAppSettingsSnapshotExtensions.Get<string>(globalAppSettings.Snapshot, "DeviceId"),
-				configuration.SourceDataPath,
+				configuration.SourceDatabasePath,
 				null));
 		this.progressReport = progressReport;
 		statisticsDatabase = targetStatisticsDatabase;
@@ -75,7 +77,7 @@ internal partial class MigrationStartupService : IStartupService
 		this.tagSourceInstanceDatabase = tagSourceInstanceDatabase;
 		this.tagCombinationListDatabase = tagCombinationListDatabase;
 		startupContext = progressSink;
-		databaseReader = new SourceDatabaseReader(configuration.Type, configuration.SourceDataPath);
+		databaseReader = new SourceDatabaseReader(configuration.SourceDatabasePath, configuration.DatabasePassword);
 	}
 
 	private readonly ISqlDatabase sqlDatabase;
@@ -92,9 +94,9 @@ internal partial class MigrationStartupService : IStartupService
 
 	private void LoadTagShortcuts(ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
 	{
-		using (progressReport.Report("TagShortcuts"))
+		using (TraceScope.Begin("TagShortcuts"))
 		{
-			TagShortcut[] tagShortcuts = databaseReader.ReadTagShortcutsAsync(cancellationToken);
+			TagShortcut[] tagShortcuts = databaseReader.GetTagShortcuts(cancellationToken).Select(shortcut => shortcut.ToTagShortcut()).ToArray();
 
 			if (tagShortcuts.Any())
 			{
@@ -105,9 +107,9 @@ internal partial class MigrationStartupService : IStartupService
 
 	private void LoadPinnedTags(ref DynamicSettings dynamicSettings, CancellationToken cancellationToken)
 	{
-		using (progressReport.Report("PinnedTags"))
+		using (TraceScope.Begin("PinnedTags"))
 		{
-			PinnedTag[] pinnedTags = databaseReader.ReadPinnedTagsAsync(cancellationToken);
+			PinnedTag[] pinnedTags = databaseReader.GetPinnedTags(cancellationToken)?.Select(tag => tag.ToPinnedTag()).ToArray();
 			if (pinnedTags != null)
 			{
 				dynamicSettings = dynamicSettings.Set("PinnedTags.Tags", pinnedTags);

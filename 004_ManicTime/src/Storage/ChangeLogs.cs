@@ -20,9 +20,38 @@ namespace Shared.Storage.Timelines.ChangeLogs
 
         public static RandomSequence Start() => new RandomSequence(DateTime.UtcNow.Ticks);
 
-        public RandomSequence Next() => new RandomSequence(Value + 1);
-
         public override string ToString() => Value.ToString();
+    }
+
+    public static class RandomSequenceExtensions
+    {
+        /// <summary>The next stamp; a log without stamps yet starts a new sequence.</summary>
+        public static RandomSequence Next(this RandomSequence sequence) => sequence == null ? RandomSequence.Start() : new RandomSequence(sequence.Value + 1);
+    }
+
+    /// <summary>A change as it is serialised in binary form.</summary>
+    public class ChangeDto
+    {
+        public Guid Uid { get; set; }
+        public EntityTypes EntityType { get; set; }
+        public int EntityId { get; set; }
+        public EntityValues Values { get; set; }
+
+        public static ChangeDto CreateFrom(Change change) =>
+            new ChangeDto { Uid = change.Uid, EntityType = change.EntityType, EntityId = change.EntityId, Values = change.Values };
+    }
+
+    public static class ChangeDtoSerialization
+    {
+        public static byte[] SerializeToBinaryBson(this ChangeDto[] changes)
+        {
+            using (var stream = new MemoryStream())
+            {
+                using (var writer = new Newtonsoft.Json.Bson.BsonWriter(stream))
+                    JsonSerializer.CreateDefault().Serialize(writer, new { Changes = changes });
+                return stream.ToArray();
+            }
+        }
     }
 
     public enum EntityTypes

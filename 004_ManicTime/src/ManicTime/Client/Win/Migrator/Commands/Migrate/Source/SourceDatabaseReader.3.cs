@@ -7,7 +7,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 {
     public partial class SourceDatabaseReader
     {
-        internal IEnumerable<SourceFolder> ReadSourceFolder(
+        private IEnumerable<SourceFolder> ReadSourceFolder(
             int folderId,
             CancellationToken cancellationToken)
         {

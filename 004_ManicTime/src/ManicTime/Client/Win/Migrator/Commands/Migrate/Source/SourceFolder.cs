@@ -60,5 +60,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.Data] as string, (record[Alias.Attributes] as int?) ?? 0, record[Alias.Key] as string)
         {
         }
+
+        public SourceFolder(string folderId, string displayName, System.DateTime? created, System.DateTime? updated)
+            : this(System.Convert.ToInt32(folderId), displayName, 0, folderId)
+        {
+        }
 }
 }

@@ -132,5 +132,19 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 null, record[Alias.Plugin] as string, record[Alias.Key] as string, false, false)
         {
         }
+
+        public SourceGroup(string groupId, string type, string classification, string name, string displayName, System.DateTime? created,
+            string description, string color, MergeOption mergeOption, string rfidNumber)
+            : this(System.Convert.ToInt32(groupId), displayName, System.Convert.ToInt32(color ?? "0"), null, null, null, description, name, false, false)
+        {
+        }
 }
+}
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
+{
+    /// <summary>How a group merges with a group of the same name (stored as a byte).</summary>
+    public enum MergeOption : byte
+    {
+    }
 }

@@ -142,3 +142,25 @@ namespace Finkit.ManicTime.Shared.TimeSheet
         Nearest
     }
 }
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagShortcuts
+{
+    public class TagShortcut
+    {
+        public string[] Tags { get; set; }
+        public string Notes { get; set; }
+        public char Key { get; set; }
+    }
+}
+
+namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.PinnedTags
+{
+    public class PinnedTag
+    {
+        public string[] Tags { get; set; }
+        public string Notes { get; set; }
+        public bool IsBillable { get; set; }
+        public bool IsApproved { get; set; }
+        public int PinIndex { get; set; }
+    }
+}

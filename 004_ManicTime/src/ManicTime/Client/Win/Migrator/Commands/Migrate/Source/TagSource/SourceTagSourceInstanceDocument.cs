@@ -96,6 +96,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
             this.documentId = documentId;
             this.serviceProviderId = serviceProviderId;
             isApprovedTagSource = isApproved != 0;
+            ServerId = serverId == 0 ? (int?)null : serverId;
         }
 
         public int Id
@@ -103,5 +104,8 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
             get => documentId;
             set => documentId = value;
         }
+
+        /// <summary>The source server whose tags the tag source brings, if any.</summary>
+        public int? ServerId { get; set; }
 }
 }
