@@ -39,6 +39,15 @@ internal partial class Program
             .WithInstance(new StartupServiceController(registry, type => locator.Resolve(type)))
             .Configure();
 
-        return await locator.Resolve<ApplicationController>().RunAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await locator.Resolve<ApplicationController>().RunAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Error("ManicTime migrator", e);
+            MigratorConsoleWriter.Write(new ConsoleEntry.Error(e.Message));
+            return 1;
+        }
     }
 }

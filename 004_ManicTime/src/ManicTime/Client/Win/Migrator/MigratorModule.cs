@@ -8,7 +8,14 @@ namespace ManicTime.Client.Win.Migrator
     using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.TagSource;
     using Autofac;
     using Finkit.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.DeviceInformation;
+    using Shared.Storage;
     using Shared.Storage.AppSettings;
+    using Shared.Storage.DatabaseInitialization;
+    using Shared.Storage.Databases.Sql.Timelines;
+    using Shared.Storage.Sqlite;
+    using Shared.Storage.Timelines;
+    using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
     using Shared.Storage.DocumentDb;
     using Shared.Storage.QuickBooksSettings;
     using Shared.Storage.Sqlite.DocumentDb;
@@ -22,7 +29,7 @@ namespace ManicTime.Client.Win.Migrator
             builder.RegisterType<ApplicationController>().SingleInstance();
 
             builder.Register<IGlobalAppSettingsSnapshot>(c => c.Resolve<GlobalAppSettings>());
-            builder.Register<SqlDocumentDatabase>(ctx => ctx.Resolve<SqliteDocumentDatabaseProvider>().CreateDatabase(ctx.Resolve<SqliteSequence>())).SingleInstance();
+            builder.Register<SqlDocumentDatabase>(ctx => ctx.Resolve<SqliteDocumentDatabaseProvider>().CreateDatabase(ctx.Resolve<SqliteSequence>())).As<DocumentDatabase>().AsSelf().SingleInstance();
 
             builder.RegisterType<LastActiveTagDatabase>().SingleInstance();
             builder.RegisterType<SettingsDatabase>().SingleInstance();
@@ -37,6 +44,19 @@ namespace ManicTime.Client.Win.Migrator
 
             builder.RegisterType<DpapiStringProtector>().As<IProgressSink>();
             builder.RegisterType<ProgressReport>().SingleInstance();
+
+            builder.RegisterType<MigrateConfigurationStartupService>().SingleInstance();
+            builder.RegisterType<StorageConfigurationService>().SingleInstance();
+            builder.RegisterType<DatabaseInitializationService>().SingleInstance();
+            builder.RegisterType<MigrationStartupService>().SingleInstance();
+            builder.RegisterType<TempFileHandler>().SingleInstance();
+            builder.RegisterType<SqliteConnectionStringFactory>().As<ISqliteConnectionStringFactory>();
+            builder.RegisterType<SqliteDocumentDatabaseProvider>();
+            builder.RegisterType<SqliteSequence>().SingleInstance();
+            builder.RegisterType<SqlTimelineDatabaseProvider>().As<ISqlTimelineDatabaseProvider>();
+            builder.RegisterType<TimelineService>().As<ITimelineService>();
+            builder.RegisterType<ChangeLogEntityKeyIndexDatabase>().As<IChangeLogEntityKeyIndexDatabase>();
+            builder.RegisterType<DeviceInfoReader>().As<IDeviceInfoReader>();
         }
     }
 }

@@ -10,7 +10,6 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Timesheets;
-using Dapper;
 using Newtonsoft.Json;
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
@@ -74,7 +73,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                         T0.ATTRIBUTES                               AS Attributes,
                         T0.DATA                                     AS Data,
                         T1.GROUPID                                  AS GroupId,
-                        (''|| T2.KEY || '' || T2.TABLENAME  || ''   AS GroupKey,
+                        (''|| T2.KEY || '' || T2.TABLENAME  || '')  AS GroupKey,
                         T1.GROUPSORDER                              AS SortOrder,
                         CASE TRIM(T0.DATA)
                           WHEN '' THEN (''|| T1.GROUPID || '' || T1.GROUPSORDER )
@@ -238,7 +237,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 ORDER BY T0.ID
             ";
 
-            using var reader = connection.ExecuteReader(sql, new { groupListIds = string.Join(",", groupListIds) });
+            using var reader = connection.ExecuteReader(sql, new { groupListIds });
             while (reader.Read())
             {
                 yield return new SourceGroupList(reader);

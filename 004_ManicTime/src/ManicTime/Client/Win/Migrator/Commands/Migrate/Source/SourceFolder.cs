@@ -52,12 +52,12 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
     
         public static class Alias
         {
-            public const string Id = "Id", Key = "FolderKey", Attributes = "Attributes", Data = "Data", Type = "Type", GroupList = "GroupList",
+            public const string Id = "Id", Key = "Key", Attributes = "Attributes", Data = "Data", Type = "Type", GroupList = "GroupList",
                 Name = "Name", SortOrder = "SortOrder", ParentKey = "ParentKey", ParentName = "ParentName";
         }
 
         public SourceFolder(System.Data.IDataRecord record)
-            : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.Data] as string, (record[Alias.Attributes] as int?) ?? 0, record[Alias.Key] as string)
+            : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.Data] as string, record[Alias.Attributes] is System.DBNull ? 0 : System.Convert.ToInt32(record[Alias.Attributes]), record[Alias.Key] as string)
         {
         }
 

@@ -128,7 +128,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         }
 
         public SourceGroup(System.Data.IDataRecord record)
-            : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.ClassConfig] as string, (record[Alias.Attributes] as int?) ?? 0, null, null,
+            : this(System.Convert.ToInt32(record[Alias.Id]), record[Alias.ClassConfig] as string, record[Alias.Attributes] is System.DBNull ? 0 : System.Convert.ToInt32(record[Alias.Attributes]), null, null,
                 null, record[Alias.Plugin] as string, record[Alias.Key] as string, false, false)
         {
         }

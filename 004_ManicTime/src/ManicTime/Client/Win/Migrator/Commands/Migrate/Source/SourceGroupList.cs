@@ -57,7 +57,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         /// <summary>A group list's key is the ids of its groups, in order, separated by commas.</summary>
         public SourceGroupList(System.Data.IDataRecord record)
-            : this(System.Convert.ToInt32(record[Alias.Id]), false, record[Alias.Attributes] as int?,
+            : this(System.Convert.ToInt32(record[Alias.Id]), false, record[Alias.Attributes] is System.DBNull ? (int?)null : System.Convert.ToInt32(record[Alias.Attributes]),
                 System.Array.ConvertAll(((string)record[Alias.Key]).Split(','), int.Parse))
         {
         }
