@@ -56,7 +56,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
     /// </summary>
     public class GlobalAppSettings : IGlobalAppSettingsSnapshot
     {
-        Dictionary<string, string> _values = new Dictionary<string, string>();
+        Dictionary<string, string> _values;
+        Dictionary<string, string> _saved = new Dictionary<string, string>();
         event Action<IGlobalAppSettingsSnapshot> Changed;
 
         public GlobalAppSettings(string dataPath)
@@ -64,7 +65,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
             DataPath = dataPath;
             if (File.Exists(FilePath))
                 using (var stream = File.OpenRead(FilePath))
-                    _values = (Dictionary<string, string>)Serializer.ReadObject(stream);
+                    _saved = (Dictionary<string, string>)Serializer.ReadObject(stream);
+            _values = new Dictionary<string, string>(_saved);
         }
 
         /// <summary>Where saved settings are kept: in the data folder.</summary>
@@ -85,6 +87,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 return _values.TryGetValue(key, out value);
         }
 
+        /// <summary>A value for this run only (the settings file keeps what updaters save).</summary>
         public void Set(string key, string value)
         {
             lock (_values)
@@ -101,10 +104,10 @@ namespace Finkit.ManicTime.Shared.AppSettings
             lock (_values)
             {
                 foreach (var change in changes)
-                    _values[change.Key] = change.Value;
+                    _values[change.Key] = _saved[change.Key] = change.Value;
                 Directory.CreateDirectory(DataPath);
                 using (var stream = File.Create(FilePath))
-                    Serializer.WriteObject(stream, _values);
+                    Serializer.WriteObject(stream, _saved);
             }
             Changed?.Invoke(this);
         }

@@ -91,7 +91,8 @@ namespace Shared.Storage.Timelines.ChangeLogs
     {
         public static byte[] Serialize(Change[] changes) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(changes));
 
-        public static Change[] Deserialize(byte[] data) => JsonConvert.DeserializeObject<Change[]>(Encoding.UTF8.GetString(data));
+        public static Change[] Deserialize(byte[] data) =>
+            JsonConvert.DeserializeObject<Change[]>(Encoding.UTF8.GetString(data), new JsonSerializerSettings { DateParseHandling = DateParseHandling.DateTimeOffset });
     }
 
     public static class BinaryGZipCompressor
