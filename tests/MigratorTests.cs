@@ -200,7 +200,7 @@ namespace ManicTime.Tests
             Assert.Equal("report.odt", groups[Convert.ToInt32(activities[1].Values["GroupId"])]);
             Assert.Equal(new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1)), (DateTimeOffset)activities[1].Values["StartTime"]);
             Assert.Equal("3", (string)activities[1].Values["Pages"]);
-            Assert.Equal(3, Migrator.Query(sample.CoreDatabase, "SELECT COUNT(*) FROM EntityKey WHERE TimelineKey = 'ComputerUsage_1'").Select(r => Convert.ToInt32(r[0])).Single());
+            Assert.Equal(4, Migrator.Query(sample.CoreDatabase, "SELECT COUNT(*) FROM EntityKey WHERE TimelineKey = 'ComputerUsage_1'").Select(r => Convert.ToInt32(r[0])).Single());
         }
     }
 

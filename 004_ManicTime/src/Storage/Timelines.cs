@@ -82,7 +82,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
         public async Task<Timeline> CreateTimelineAsync(IDatabaseTransaction transaction, string timelineKey, ChangeLogSchema schema, CancellationToken cancellationToken)
         {
             await transaction.ExecuteNonQueryAsync($@"
-CREATE TABLE IF NOT EXISTS Timeline (Id INTEGER PRIMARY KEY AUTOINCREMENT, Key TEXT NOT NULL UNIQUE, SchemaName TEXT NOT NULL, ChangeLog TEXT);
+CREATE TABLE IF NOT EXISTS Timeline (Id INTEGER PRIMARY KEY AUTOINCREMENT, Key TEXT NOT NULL UNIQUE, SchemaName TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS Change_{timelineKey} (Sequence INTEGER PRIMARY KEY, CreateTime TEXT, JoinCutType INTEGER, ContentId INTEGER);
 CREATE TABLE IF NOT EXISTS Content_{timelineKey} (ContentId INTEGER PRIMARY KEY, Content BLOB);
 INSERT INTO Timeline (Key, SchemaName) VALUES (@Key, @SchemaName);", new[] { DbQueryParameter.Create("Key", timelineKey), DbQueryParameter.Create("SchemaName", schema.Name) }, cancellationToken).ConfigureAwait(false);
