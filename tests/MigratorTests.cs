@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using ManicTime.Client.Win.Migrator.CommandLineParsing;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Shared.Storage.Timelines.ChangeLogs;
 using Xunit;
@@ -115,6 +117,13 @@ namespace ManicTime.Tests
             Assert.True(sample.ExitCode == 0, sample.Output);
         }
 
+        /// <summary>A change-log item: a gzip-compressed JSON array of changes.</summary>
+        static JArray ReadItem(byte[] content)
+        {
+            using (var reader = new StreamReader(new GZipStream(new MemoryStream(content), CompressionMode.Decompress)))
+                return (JArray)JToken.ReadFrom(new JsonTextReader(reader) { DateParseHandling = DateParseHandling.None });
+        }
+
         [Fact]
         public void Migrate_BacksUpTheSourceAndMovesTheTargetIntoPlace()
         {
@@ -191,15 +200,16 @@ namespace ManicTime.Tests
         {
             Assert.Equal(new[] { "ComputerUsage_1", "Document_2" }, Migrator.Query(sample.CoreDatabase, "SELECT Key FROM Timeline ORDER BY Id").Select(r => (string)r[0]));
             var changes = Migrator.Query(sample.CoreDatabase, "SELECT Content FROM Content_Document_2 ORDER BY ContentId")
-                .SelectMany(row => ChangeLogEntriesSerializer.Deserialize(BinaryGZipCompressor.Decompress((byte[])row[0]))).ToArray();
-            var groups = changes.Where(c => c.EntityType == EntityTypes.Group).ToDictionary(c => c.EntityId, c => (string)c.Values["Name"]);
-            var activities = changes.Where(c => c.EntityType == EntityTypes.Activity).ToArray();
-            Assert.Equal(2, changes.Count(c => c.EntityType == EntityTypes.Folder));
-            Assert.Single(changes, c => c.EntityType == EntityTypes.GroupList);
-            Assert.Equal(new[] { "example.org", "report.odt", "Reading", "notes.txt" }, activities.Select(a => (string)a.Values["Name"]));
-            Assert.Equal("report.odt", groups[Convert.ToInt32(activities[1].Values["GroupId"])]);
-            Assert.Equal(new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1)), (DateTimeOffset)activities[1].Values["StartTime"]);
-            Assert.Equal("3", (string)activities[1].Values["Pages"]);
+                .SelectMany(row => ReadItem((byte[])row[0])).ToArray();
+            JToken[] OfType(EntityTypes type) => changes.Where(c => (int)c["EntityType"] == (int)type).ToArray();
+            var groups = OfType(EntityTypes.Group).ToDictionary(c => (int)c["EntityId"], c => (string)c["Values"]["Name"]);
+            var activities = OfType(EntityTypes.Activity).Select(c => c["Values"]).ToArray();
+            Assert.Equal(2, OfType(EntityTypes.Folder).Length);
+            Assert.Single(OfType(EntityTypes.GroupList));
+            Assert.Equal(new[] { "example.org", "report.odt", "Reading", "notes.txt" }, activities.Select(a => (string)a["Name"]));
+            Assert.Equal("report.odt", groups[(int)activities[1]["GroupId"]]);
+            Assert.Equal(new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1)), DateTimeOffset.Parse((string)activities[1]["StartTime"]));
+            Assert.Equal("3", (string)activities[1]["Pages"]);
             Assert.Equal(4, Migrator.Query(sample.CoreDatabase, "SELECT COUNT(*) FROM EntityKey WHERE TimelineKey = 'ComputerUsage_1'").Select(r => Convert.ToInt32(r[0])).Single());
         }
     }

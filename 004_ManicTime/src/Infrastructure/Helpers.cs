@@ -5,21 +5,12 @@ using System.Linq;
 
 namespace Finkit.ManicTime.Shared
 {
-    /// <summary>A one-to-one map that can be read both ways.</summary>
+    /// <summary>A one-to-one map, read as its pairs.</summary>
     public class BiDictionary<TFirst, TSecond> : IEnumerable<KeyValuePair<TFirst, TSecond>>
     {
         private readonly Dictionary<TFirst, TSecond> _forward = new Dictionary<TFirst, TSecond>();
-        private readonly Dictionary<TSecond, TFirst> _reverse = new Dictionary<TSecond, TFirst>();
 
-        public void Add(TFirst first, TSecond second)
-        {
-            _forward.Add(first, second);
-            _reverse.Add(second, first);
-        }
-
-        public TSecond this[TFirst first] => _forward[first];
-
-        public TFirst GetFirst(TSecond second) => _reverse[second];
+        public void Add(TFirst first, TSecond second) => _forward.Add(first, second);
 
         public IEnumerator<KeyValuePair<TFirst, TSecond>> GetEnumerator() => _forward.GetEnumerator();
 

@@ -90,9 +90,6 @@ namespace Shared.Storage.Timelines.ChangeLogs
     public static class ChangeLogEntriesSerializer
     {
         public static byte[] Serialize(Change[] changes) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(changes));
-
-        public static Change[] Deserialize(byte[] data) =>
-            JsonConvert.DeserializeObject<Change[]>(Encoding.UTF8.GetString(data), new JsonSerializerSettings { DateParseHandling = DateParseHandling.DateTimeOffset });
     }
 
     public static class BinaryGZipCompressor
@@ -103,16 +100,6 @@ namespace Shared.Storage.Timelines.ChangeLogs
             {
                 using (var gzip = new GZipStream(output, CompressionMode.Compress))
                     gzip.Write(data, 0, data.Length);
-                return output.ToArray();
-            }
-        }
-
-        public static byte[] Decompress(byte[] data)
-        {
-            using (var input = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
-            using (var output = new MemoryStream())
-            {
-                input.CopyTo(output);
                 return output.ToArray();
             }
         }
@@ -216,10 +203,8 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey
 
 namespace Shared.Storage.Timelines.ChangeLogs.Indexes
 {
-    /// <summary>Where a change log's items stand: the last sequence number written.</summary>
+    /// <summary>A change log's index (the decompiled state machine keeps one; no step reads it).</summary>
     public class ChangeLogIndex
     {
-        public string TimelineKey { get; set; }
-        public int LastSequence { get; set; }
     }
 }

@@ -51,19 +51,7 @@ namespace Shared.Storage.Databases
 
     public class DatabaseConnectionInfo
     {
-        public string DeviceId { get; }
-        public string SourcePath { get; }
-        public string Password { get; }
-
-        DatabaseConnectionInfo(string deviceId, string sourcePath, string password)
-        {
-            DeviceId = deviceId;
-            SourcePath = sourcePath;
-            Password = password;
-        }
-
-        public static DatabaseConnectionInfo Create(string deviceId, string sourcePath, string password) =>
-            new DatabaseConnectionInfo(deviceId, sourcePath, password);
+        public static DatabaseConnectionInfo Create(string deviceId, string sourcePath, string password) => new DatabaseConnectionInfo();
     }
 
     /// <summary>The target SQLite database: each transaction runs on its own connection.</summary>
@@ -71,16 +59,14 @@ namespace Shared.Storage.Databases
     {
         private readonly ISqliteDatabaseProvider _provider;
 
-        public DatabaseConnectionInfo ConnectionInfo { get; }
-
-        Database(ISqliteDatabaseProvider provider, DatabaseConnectionInfo connectionInfo)
+        Database(ISqliteDatabaseProvider provider)
         {
             _provider = provider;
-            ConnectionInfo = connectionInfo;
         }
 
+        /// <summary>The target that the provider opens; the connection info names the device and source, which SQLite does not need.</summary>
         public static ISqlDatabase Create(ISqliteDatabaseProvider provider, DatabaseConnectionInfo connectionInfo) =>
-            new Database(provider, connectionInfo);
+            new Database(provider);
 
         public Task<IDatabaseTransaction> BeginTransactionAsync(CancellationToken cancellationToken)
         {

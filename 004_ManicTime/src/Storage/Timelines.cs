@@ -15,7 +15,6 @@ namespace Shared.Storage.Timelines
     {
         public int Id { get; set; }
         public string Key { get; set; }
-        public string SchemaName { get; set; }
         public string TimelineKey => Key;
     }
 
@@ -55,8 +54,6 @@ namespace Shared.Storage.Databases.Sql.Timelines
             set => changeLog = value;
         }
 
-        public ChangeLogSchema Schema { get; set; }
-        public string TableName => "Change_" + Key;
     }
 
     public interface ISqlTimelineDatabaseProvider
@@ -88,7 +85,7 @@ CREATE TABLE IF NOT EXISTS Content_{timelineKey} (ContentId INTEGER PRIMARY KEY,
 INSERT INTO Timeline (Key, SchemaName) VALUES (@Key, @SchemaName);", new[] { DbQueryParameter.Create("Key", timelineKey), DbQueryParameter.Create("SchemaName", schema.Name) }, cancellationToken).ConfigureAwait(false);
             var id = await transaction.ExecuteScalarAsync("SELECT last_insert_rowid()", null, cancellationToken).ConfigureAwait(false);
             await docDb.CreateAsync(transaction, new Dto.ChangeLogDto { Id = timelineKey, Uid = Guid.NewGuid().ToString(), ChangeLog = new ChangeLog { TimelineKey = timelineKey } }, cancellationToken).ConfigureAwait(false);
-            return new Timeline { Id = Convert.ToInt32(id), Key = timelineKey, SchemaName = schema.Name };
+            return new Timeline { Id = Convert.ToInt32(id), Key = timelineKey };
         }
     }
 }
@@ -133,34 +130,17 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey
 
 namespace Finkit.ManicTime.Shared.DeviceInformation
 {
-    using Finkit.ManicTime.Shared.AppSettings;
-
+    /// <summary>What the migration knows of this device: nothing that its steps read (the service only takes the reader).</summary>
     public class DeviceInfo
     {
-        public string DeviceId { get; set; }
-        public string MachineName { get; set; }
     }
 
     public interface IDeviceInfoReader
     {
-        Task<DeviceInfo> ReadAsync(CancellationToken cancellationToken);
     }
 
-    /// <summary>This machine: the device id of the app settings and the machine name.</summary>
     public class DeviceInfoReader : IDeviceInfoReader
     {
-        private readonly GlobalAppSettings _appSettings;
-
-        public DeviceInfoReader(GlobalAppSettings appSettings)
-        {
-            _appSettings = appSettings;
-        }
-
-        public Task<DeviceInfo> ReadAsync(CancellationToken cancellationToken) => Task.FromResult(new DeviceInfo
-        {
-            DeviceId = _appSettings.Snapshot.Get<string>("DeviceId") ?? Environment.MachineName,
-            MachineName = Environment.MachineName
-        });
     }
 }
 

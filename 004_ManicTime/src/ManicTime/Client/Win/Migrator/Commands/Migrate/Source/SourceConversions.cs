@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.ActiveTag;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags;
 using ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics;
@@ -111,7 +112,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 values[value.Key] = value.Value;
             return values;
         }
-
-        static string GetValueOrDefault(this Dictionary<int, string> titles, int id) => titles.TryGetValue(id, out var title) ? title : null;
     }
 }

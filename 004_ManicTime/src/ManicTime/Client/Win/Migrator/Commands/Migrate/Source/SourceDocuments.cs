@@ -175,10 +175,6 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
             public const string Id = "Id", Type = "Type", Period = "Period", Value = "Value";
         }
 
-        public string Id { get; set; }
-        public int Type { get; set; }
-        public string Period { get; set; }
-        public string Value { get; set; }
         public DateTime? MinDate { get; set; }
         public DateTime? MaxDate { get; set; }
         public int ActivityCount { get; set; }
@@ -200,7 +196,6 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
         public string Text { get; set; }
         public string Name { get; set; }
         public string Key { get; set; }
-        public string Attributes { get; set; }
         public bool IsDisabled { get; set; }
         public string Icon { get; set; }
         public string ParentId { get; set; }

@@ -115,12 +115,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             : this(id, key, name, 0, key?.Split('_')[0], null, null, 0, null)
         {
             Key = key;
-            TimeZone = timeZone;
         }
 
         public string Key { get; }
-
-        public string TimeZone { get; }
 
         public Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchema Schema =>
             System.Linq.Enumerable.FirstOrDefault(Shared.Storage.Timelines.ChangeLogs.Schema.ChangeLogSchemas.All, schema => schema.Name == GenericTypeName)

@@ -126,20 +126,14 @@ namespace Shared.Storage.QuickBooksSettings
 
 namespace Finkit.ManicTime.Shared.TimeSheet
 {
+    /// <summary>Stored as a number; the names of its values are not part of this source.</summary>
     public enum TotalType
     {
-        None,
-        Day,
-        Week,
-        Month
     }
 
+    /// <summary>Stored as a number; the names of its values are not part of this source.</summary>
     public enum RoundingOption
     {
-        None,
-        Up,
-        Down,
-        Nearest
     }
 }
 

@@ -35,12 +35,6 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
             public const string TimelineId = "TimelineId", Id = "Key", GroupType = "GroupType", GroupId = "GroupId", Period = "Period", Duration = "Duration";
         }
 
-        public int TimelineId { get; set; }
-        public string Key { get; set; }
-        public int GroupType { get; set; }
-        public int GroupId { get; set; }
-        public string Period { get; set; }
-        public long Duration { get; set; }
         public System.DateTime? MinDate { get; set; }
         public System.DateTime? MaxDate { get; set; }
 }

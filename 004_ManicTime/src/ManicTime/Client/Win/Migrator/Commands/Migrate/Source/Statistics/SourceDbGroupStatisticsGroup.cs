@@ -63,8 +63,6 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
             public const string Id = "GroupStatisticsGroupId", Key = "Key", Attributes = "Attributes";
         }
 
-        public string Key { get; set; }
-        public string Attributes { get; set; }
         public System.DateTime? MinDate { get; set; }
         public System.DateTime? MaxDate { get; set; }
         public int ActivityCount { get; set; }

@@ -55,12 +55,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
             this.timestamp = timestamp;
         }
 
-        public System.Guid TagSourceUuid { get; private set; }
-
-        public SourceTagSourceInstanceCacheDocument Set(System.Guid tagSourceUuid)
-        {
-            TagSourceUuid = tagSourceUuid;
-            return this;
-        }
+        /// <summary>The tag source of the cache, read from the document table's row (no step reads it).</summary>
+        public SourceTagSourceInstanceCacheDocument Set(System.Guid tagSourceUuid) => this;
 }
 }

@@ -135,10 +135,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Timesheets
             public const string Id = "Id", Key = "Key", Name = "Name", TimeZone = "TimeZone", Attributes = "Attributes", DataDictionary = "DataDictionary";
         }
 
-        public int Id { get; set; }
-        public string Key { get; set; }
-        public string TimeZone { get; set; }
-        public string Attributes { get; set; }
-        public string DataDictionary { get; set; }
 }
 }

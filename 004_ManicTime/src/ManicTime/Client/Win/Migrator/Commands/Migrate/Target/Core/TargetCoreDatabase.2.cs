@@ -45,7 +45,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 			changeLogKey = timelineKey;
 			clientId = databaseId;
 			additionalInfo = new Dictionary<string, object> { { "SourceTimelineId", sourceTimeline.TimelineId }, { "SourceKey", sourceTimeline.Key } };
-			return !string.IsNullOrEmpty(timelineKey) && !migrationInfo.SourceTimelineIdToTargetTimelineMap.ContainsKey(sourceTimeline.TimelineId);
+			return true;
 		}
 	}
 }
