@@ -4,7 +4,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Plugins.Acrobat;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     public class AcrobatTests
     {

@@ -8,7 +8,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Plugins.CustomTitle;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     public class CustomTitleTests : IDisposable
     {

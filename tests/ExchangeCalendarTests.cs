@@ -10,7 +10,7 @@ using HostRunner;
 using Office365Server;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     public class ExchangeCalendarTests : IDisposable
     {

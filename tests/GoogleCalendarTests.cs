@@ -9,7 +9,7 @@ using Finkit.ManicTime.Plugins;
 using HostRunner;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     public class GoogleCalendarTests : IDisposable
     {

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 using Shared.Storage.Timelines.ChangeLogs;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     /// <summary>The migrator program run as a user runs it, on the sample source of stubs/SqlServerCe.</summary>
     static class Migrator
@@ -24,9 +24,9 @@ namespace ManicTime.Tests
             get
             {
                 var root = new DirectoryInfo(TestDirectory);
-                while (!File.Exists(Path.Combine(root.FullName, "ManicTime.slnx")))
+                while (!File.Exists(Path.Combine(root.FullName, "Parts.slnx")))
                     root = root.Parent;
-                return Path.Combine(root.FullName, "004_ManicTime", "bin", new DirectoryInfo(TestDirectory).Parent.Name, "net48", "ManicTime.Migrator.exe");
+                return Path.Combine(root.FullName, "004_ManicTime", "bin", new DirectoryInfo(TestDirectory).Parent.Name, "net48", "Migrator.exe");
             }
         }
 

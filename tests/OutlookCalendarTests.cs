@@ -8,7 +8,7 @@ using Finkit.ManicTime.Plugins.Groups;
 using HostRunner;
 using Xunit;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     public class OutlookCalendarTests : IDisposable
     {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace ManicTime.Tests
+namespace Tests
 {
     /// <summary>A fresh folder under the temp path, deleted on dispose.</summary>
     sealed class TestFolder : IDisposable
