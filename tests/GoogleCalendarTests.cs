@@ -91,6 +91,26 @@ namespace Tests
         }
 
         [Fact]
+        public void Wizard_saves_a_new_timeline_of_the_registered_type_that_the_registered_loader_loads()
+        {
+            _folder.File(Path.Combine(_host.Context.PluginDirectory, "Tokens", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + Environment.UserName),
+                @"{""access_token"":""a"",""token_type"":""Bearer"",""expires_in"":3600,""refresh_token"":""r"",""IssuedUtc"":""2026-12-18T00:00:00Z""}");
+            var wizard = (AddGoogleCalendarTimelineViewModel)_host.Timelines.SourceEditors[TypeName]();
+            wizard.State = new TimelineEditorWizardState();
+            wizard.OnViewLoaded(false);
+            wizard.AuthorizeCommand.Execute();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => wizard.CalendarList != null, 10000));
+
+            wizard.CalendarList[0].IsSelected = true;
+            Assert.True((bool)typeof(AddGoogleCalendarTimelineViewModel).GetMethod("SaveTimeline", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wizard, null));
+            var saved = (GoogleCalendarTimeline)wizard.State.NewTimelines.Single();
+            Assert.Equal(GoogleCalendarLoaderPlugin.TimelineTypeName, saved.TimelineTypeName);
+            Assert.Equal(new[] { "work" }, saved.CalendarsToShow);
+            var activities = _host.LoadDayView(saved.TimelineTypeName, saved, new DateTime(2026, 12, 1), new DateTime(2026, 12, 2));
+            Assert.Equal(new[] { "Stand-up", "Release" }, activities.Select(a => a.Name));
+        }
+
+        [Fact]
         public void Wizard_loads_the_calendar_list_marks_the_timelines_calendars_and_saves_only_with_a_selection()
         {
             var edited = Timeline("me", "home");

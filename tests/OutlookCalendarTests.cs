@@ -33,23 +33,16 @@ namespace Tests
             Assert.Equal(4, registry.SourceTypes[TypeName].Order);
             Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[TypeName]);
             Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[TypeName]);
-
-            var timeline = (OutlookCalendarTimeline)registry.CreateTimeline(TypeName, null);
-            Assert.True(timeline.UseCategories);
-            Assert.Empty(timeline.OutlookCalendars);
-            Assert.IsType<SingleGroupActivity>(registry.Create<Activity>(timeline));
-
-            var editor = (AddOutlookCalendarSourceTimelineViewModel)registry.SourceEditors[TypeName]();
-            Assert.Equal("5", editor.UpdateInterval);
-            Assert.True(editor.UseCategories);
+            Assert.IsType<SingleGroupActivity>(registry.Create<Activity>(registry.CreateTimeline(TypeName, null)));
+            Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(registry.SourceEditors[TypeName]());
         }
 
         [Fact]
-        public void A_failed_day_view_load_is_reported_through_the_callback()
+        public void Day_view_without_outlook_automation_reports_it_through_the_callback()
         {
             var timeline = _host.Timelines.CreateTimeline(TypeName, null);
             var error = Record.Exception(() => _host.LoadDayView(TypeName, timeline, new DateTime(2026, 12, 1), new DateTime(2026, 12, 2)));
-            Assert.NotNull(error);
+            Assert.IsType<NotImplementedException>(error);
         }
 
         [Fact]

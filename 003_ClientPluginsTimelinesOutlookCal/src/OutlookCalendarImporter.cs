@@ -70,7 +70,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           // do nothing
         }
 
-        var range = "[Start] >= '" + to.ToString("g") + "' AND [End] <= '" + from.ToString("g") + "'";
+        var range = "[Start] <= '" + to.ToString("g") + "' AND [End] >= '" + from.ToString("g") + "'";
 
         foreach (var outlookCalendarToImport in outlookCalendars)
         {

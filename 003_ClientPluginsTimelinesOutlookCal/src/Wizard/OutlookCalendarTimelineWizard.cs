@@ -221,7 +221,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 				OutlookCalendarTimeline timeline;
 				if (State.EditedTimeline == null)
 				{
-					timeline = (OutlookCalendarTimeline)_timelineFactory.CreateTimeline("c-Outlook-Calendar", "c-Outlook-Calendar");
+					timeline = (OutlookCalendarTimeline)_timelineFactory.CreateTimeline(OutlookCalendarLoaderPlugin.TimelineTypeName, nameof(OutlookCalendarTimeline));
 					EditLayerController.CheckPath(timeline, "c-Outlook-Calendar");
 				}
 				else

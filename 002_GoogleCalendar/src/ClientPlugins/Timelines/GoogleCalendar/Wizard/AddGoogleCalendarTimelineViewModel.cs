@@ -264,8 +264,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 {
                     return false;
                 }
-                timeline = (GoogleCalendarTimeline)timelineFactory.CreateTimeline("GoogleCalendar", "GoogleCalendarTimeline");
-                timeline.TimelineTypeName = "GoogleCalendar";
+                timeline = (GoogleCalendarTimeline)timelineFactory.CreateTimeline(GoogleCalendarLoaderPlugin.TimelineTypeName, "GoogleCalendar");
+                timeline.TimelineTypeName = GoogleCalendarLoaderPlugin.TimelineTypeName;
                 timeline.Description = "";
                 timeline.UserName = user;
             }
