@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Document_comes_from_the_title_by_the_rules_file_and_is_cached_per_process()
+        public void Document_comes_from_the_title_by_the_rules_file_and_is_cached_for_its_window()
         {
             _folder.File(RulesFile, "# comment\tline\nno tab here\nnotepad\t^(.*) - Notepad$\n");
             Load();
@@ -85,8 +85,10 @@ namespace Tests
             Assert.Equal(@"C:\notes\todo.txt", document.Path);
             Assert.Equal(@"C:\notes\todo.txt", document.Name);
             Assert.Equal(DocumentTypes.File, document.DocumentType);
-            Assert.Same(document, Lookup("notepad", "Untitled - Notepad"));
-            Assert.Null(Lookup("notepad", "Untitled", processId: 2));
+            Assert.Same(document, Lookup("NOTEPAD", @"C:\notes\todo.txt - Notepad"));
+            Assert.NotSame(document, Lookup("NOTEPAD", @"C:\notes\todo.txt - Notepad", processId: 2));
+            Assert.Equal("Untitled", Lookup("notepad", "Untitled - Notepad").Path);
+            Assert.Null(Lookup("notepad", "Untitled"));
             Assert.Null(Lookup("comment", "line"));
         }
 
@@ -121,7 +123,7 @@ namespace Tests
             while (document == null && DateTime.UtcNow < deadline)
             {
                 Thread.Sleep(100);
-                document = Lookup("app", "new y", processId: 2);
+                document = Lookup("app", "new y");
             }
             Assert.Equal("y", document?.Path);
         }
@@ -144,8 +146,14 @@ namespace Tests
 
                 var document = Lookup("excel", @"C:\Work - Excel");
                 Assert.Equal(@"C:\Work", document.Path);
-                Assert.Equal("new.xlsx", Path.GetFileName(document.Name.Replace('\\', '/')));
-                Assert.Equal(@"C:\Elsewhere", Lookup("excel", @"C:\Elsewhere - Excel", processId: 2).Name);
+                Assert.Equal("new.xlsx", document.Name);
+
+                // A folder that no jump list knows: the first answer is retried, the second passes the limit and is cached.
+                var elsewhere = Lookup("excel", @"C:\Elsewhere - Excel");
+                Assert.Equal(@"C:\Elsewhere", elsewhere.Name);
+                var retried = Lookup("excel", @"C:\Elsewhere - Excel");
+                Assert.NotSame(elsewhere, retried);
+                Assert.Same(retried, Lookup("excel", @"C:\Elsewhere - Excel"));
             }
             finally
             {

@@ -3,7 +3,6 @@
  * call that its arguments and result fit.
  */
 using System;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -66,7 +65,7 @@ namespace Plugins.Acrobat
     static class MethodInvoker
     {
         public static object Invoke(Type type, string member, BindingFlags flags, Binder binder, object instance, object[] args) =>
-            type.InvokeMember(member, flags, binder, instance, args, CultureInfo.InvariantCulture);
+            type.InvokeMember(member, flags, binder, instance, args);
     }
 
     static class ObjectToStringConverter
@@ -131,10 +130,6 @@ namespace Plugins.Acrobat
 
     static class ComObjectReleaser
     {
-        public static void Release(object value)
-        {
-            if (Marshal.IsComObject(value))
-                Marshal.ReleaseComObject(value);
-        }
+        public static void Release(object value) => Marshal.ReleaseComObject(value);
     }
 }

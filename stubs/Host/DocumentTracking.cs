@@ -38,8 +38,8 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
     }
 
     /// <summary>
-    /// A document found for an application. It stays valid for the same process; unless the
-    /// option is CheckProcess, the window title must also stay the same.
+    /// A document found for an application. It stays valid for the same window title; with the
+    /// option CheckProcess, the process must also stay the same.
     /// </summary>
     public class DocumentCache
     {
@@ -56,9 +56,10 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public DocumentInfo DocumentInfo { get; }
 
         public bool IsValidFor(ApplicationInfo applicationInfo) =>
-            applicationInfo.ProcessId == _applicationInfo.ProcessId
-            && string.Equals(applicationInfo.ProcessName, _applicationInfo.ProcessName, StringComparison.OrdinalIgnoreCase)
-            && (_option == DocumentCacheOption.CheckProcess || applicationInfo.WindowTitle == _applicationInfo.WindowTitle);
+            applicationInfo.WindowTitle == _applicationInfo.WindowTitle
+            && (_option != DocumentCacheOption.CheckProcess
+                || (applicationInfo.ProcessId == _applicationInfo.ProcessId
+                    && string.Equals(applicationInfo.ProcessName, _applicationInfo.ProcessName, StringComparison.OrdinalIgnoreCase)));
     }
 }
 

@@ -5,6 +5,9 @@
  *
  *   HostRunner.exe document --plugin <assembly> --process <name> --title <window title>
  *                  [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...
+ *
+ * Without --title it reads lines "<process name><TAB><window title>" from standard input and
+ * looks up one document a line, as the tracker asks again while windows change.
  */
 using System;
 using System.Collections.Generic;
@@ -35,7 +38,7 @@ namespace HostRunner
         {
             if (args.Length == 0 || (args[0] != "document" && args[0] != "timeline"))
             {
-                Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> --process <name> --title <title> [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
+                Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> [--process <name> --title <title>] [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
                 Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]... [--edit yes]");
                 return 1;
             }
@@ -48,14 +51,15 @@ namespace HostRunner
             {
                 if (args[0] == "timeline")
                     return RunTimelineJob(host, options, properties);
-                var application = new ApplicationInfo
-                {
-                    ProcessName = options["process"],
-                    WindowTitle = options["title"],
-                    ProcessId = options.TryGetValue("process-id", out var id) ? int.Parse(id) : 1
-                };
-                var document = host.Services.GetAll<IDocumentRetreiver>().Select(r => r.GetDocument(application)).FirstOrDefault(d => d != null);
-                Console.WriteLine(document != null ? "document: " + document : "document: none");
+                var processId = options.TryGetValue("process-id", out var id) ? int.Parse(id) : 1;
+                if (options.ContainsKey("title"))
+                    PrintDocument(host, options["process"], options["title"], processId);
+                else
+                    for (var line = Console.ReadLine(); line != null; line = Console.ReadLine())
+                    {
+                        var parts = line.Split(new[] { '\t' }, 2);
+                        PrintDocument(host, parts[0], parts.Length > 1 ? parts[1] : "", processId);
+                    }
                 return 0;
             }
             finally
@@ -63,6 +67,13 @@ namespace HostRunner
                 foreach (var plugin in plugins.OfType<IDisposable>())
                     plugin.Dispose();
             }
+        }
+
+        static void PrintDocument(Host host, string processName, string windowTitle, int processId)
+        {
+            var application = new ApplicationInfo { ProcessName = processName, WindowTitle = windowTitle, ProcessId = processId };
+            var document = host.Services.GetAll<IDocumentRetreiver>().Select(r => r.GetDocument(application)).FirstOrDefault(d => d != null);
+            Console.WriteLine(document != null ? "document: " + document : "document: none");
         }
 
         /// <summary>
