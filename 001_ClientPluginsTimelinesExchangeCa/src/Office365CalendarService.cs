@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var authHeader = new AuthenticationHeaderValue("Bearer", _globCredentials.AccessToken);
 
             // The service's address can be pointed elsewhere with the OFFICE365_API_ADDRESS setting.
-            var requestUriFormat = (Environment.GetEnvironmentVariable("OFFICE365_API_ADDRESS") ?? "https://outlook.office.com") + "/api/v2.0/Me/calendarView" + "?$select=Subject,Location,WebLink" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
+            var requestUriFormat = (Environment.GetEnvironmentVariable("OFFICE365_API_ADDRESS") ?? "https://outlook.office.com") + "/api/v2.0/Me/calendarView" + "?$select=Subject,IsAllDay,Start,End,Organizer,Attendees" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
 
             string content;
             using (var httpClient = new HttpClient())

@@ -113,6 +113,9 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
     /// <summary>Keeps stored passwords protected for the current user (DPAPI), as base64 text.</summary>
     public class PasswordEncryptor : IPasswordEncryptor
     {
+        public string Encrypt(string password) =>
+            Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+
         public string Decrypt(string encrypted) =>
             Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(encrypted), null, DataProtectionScope.CurrentUser));
     }

@@ -39,7 +39,7 @@ namespace HostRunner
             if (args.Length == 0 || (args[0] != "document" && args[0] != "timeline"))
             {
                 Console.Error.WriteLine("usage: HostRunner.exe document --plugin <assembly> [--process <name> --title <title>] [--process-id <n>] [--data-dir <dir>] [--setting <key>=<value>]...");
-                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]... [--edit yes]");
+                Console.Error.WriteLine("       HostRunner.exe timeline --plugin <assembly> --from <date> --to <date> [--job dayview|fetch] [--data-dir <dir>] [--setting <key>=<value>]... [--property <timeline property>=<value>]... [--edit yes] [--username <name> --password <password>]");
                 return 1;
             }
             var options = ParseOptions(args.Skip(1).ToArray(), out var settings, out var properties);
@@ -102,6 +102,8 @@ namespace HostRunner
                 var timeline = registry.CreateTimeline(typeName, null);
                 foreach (var property in properties)
                     Host.SetProperty(timeline, property.Key, property.Value);
+                if (options.TryGetValue("username", out var userName))
+                    host.StoreCredentials(timeline, userName, options["password"]);
                 if (options.ContainsKey("edit"))
                     host.OpenEditor(typeName, timeline);
                 try
@@ -206,6 +208,13 @@ namespace HostRunner
             for (var i = 0; i < values.Length; i++)
                 array.SetValue(Convert.ChangeType(values[i], elementType, System.Globalization.CultureInfo.InvariantCulture), i);
             return array;
+        }
+
+        /// <summary>Stored credentials as the old wizard left them: the user name, and the password encrypted.</summary>
+        public void StoreCredentials(Timeline timeline, string userName, string password)
+        {
+            timeline.Descriptor["username"] = userName;
+            timeline.Descriptor["password"] = PasswordEncryptor.Encrypt(password);
         }
 
         /// <summary>

@@ -5,7 +5,8 @@
  *   [ { "Id", "Subject", "IsAllDay", "Start": { "DateTime" }, "End": { "DateTime" },
  *       "Organizer": { "EmailAddress": { "Address" } }, "Attendees": [ { "Type", "EmailAddress" } ] } ]
  * Times are UTC. It lists the events that end after the start and begin before the end of the
- * requested range, by start time. A request without a bearer token is answered 401.
+ * requested range, by start time, with the Id and only the fields that $select names (all without
+ * it). A request without a bearer token is answered 401.
  *
  *   Office365Server.exe <events.json> [port]      (the plug-in reads OFFICE365_API_ADDRESS)
  */
@@ -68,9 +69,11 @@ namespace Office365Server
                 || !DateTime.TryParse(request.QueryString["endDateTime"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var end))
                 return (400, Error("ErrorInvalidParameter", "startDateTime and endDateTime are required."));
 
+            var selected = request.QueryString["$select"]?.Split(',').Concat(new[] { "Id" });
             var events = JArray.Parse(File.ReadAllText(_dataFile))
                 .Where(e => Time(e, "End") > start && Time(e, "Start") < end)
-                .OrderBy(e => Time(e, "Start"));
+                .OrderBy(e => Time(e, "Start"))
+                .Select(e => selected == null ? e : new JObject(((JObject)e).Properties().Where(p => selected.Contains(p.Name))));
             return (200, new JObject { ["value"] = new JArray(events) }.ToString());
         }
 

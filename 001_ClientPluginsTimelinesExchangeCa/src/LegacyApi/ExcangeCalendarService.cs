@@ -9,7 +9,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
     {
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            Uri url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            // The service's address can be pointed elsewhere with the EXCHANGE_WEB_SERVICE_ADDRESS setting.
+            Uri url = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_WEB_SERVICE_ADDRESS") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 
             BasicHttpBinding basicHttpBinding = new BasicHttpBinding();
             basicHttpBinding.Security.Mode = BasicHttpSecurityMode.Transport;
