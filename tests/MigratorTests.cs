@@ -50,29 +50,38 @@ namespace Tests
             var file = Path.Combine(folder, fileName);
             Execute(file, File.ReadAllText(Path.Combine(TestDirectory, "sample-source.sql")) + extraSql);
             if (password != null)
-                Execute(file, $"CREATE TABLE __sqlce_password (hash TEXT); INSERT INTO __sqlce_password VALUES ('{SqlCeConnection.Hash(password)}');");
+                Execute(file, "CREATE TABLE __sqlce_password (hash TEXT); INSERT INTO __sqlce_password VALUES (@hash);", SqlCeConnection.Hash(password));
             return file;
         }
 
-        static void Execute(string file, string sql)
+        /// <summary>Runs the SQL with its values as parameters @hash, @name, ... in the order given.</summary>
+        static SqliteCommand Command(SqliteConnection connection, string sql, object[] values)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            var names = System.Text.RegularExpressions.Regex.Matches(sql, @"@\w+").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Value).Distinct().ToArray();
+            for (var i = 0; i < values.Length; i++)
+                command.Parameters.AddWithValue(names[i], values[i]);
+            return command;
+        }
+
+        static void Execute(string file, string sql, params object[] values)
         {
             using (var connection = new SqliteConnection("Data Source=" + file))
-            using (var command = connection.CreateCommand())
             {
                 connection.Open();
-                command.CommandText = sql;
-                command.ExecuteNonQuery();
+                using (var command = Command(connection, sql, values))
+                    command.ExecuteNonQuery();
             }
         }
 
-        public static List<object[]> Query(string file, string sql)
+        public static List<object[]> Query(string file, string sql, params object[] values)
         {
             var rows = new List<object[]>();
             using (var connection = new SqliteConnection("Data Source=" + file + ";FailIfMissing=True"))
-            using (var command = connection.CreateCommand())
             {
                 connection.Open();
-                command.CommandText = sql;
+                using (var command = Command(connection, sql, values))
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
                     {
@@ -102,7 +111,7 @@ namespace Tests
         public string CoreDatabase => Path.Combine(folder.Path, "ManicTimeCore.db");
 
         public JObject[] Documents(string name) =>
-            Migrator.Query(CoreDatabase, $"SELECT Value FROM Document WHERE Name = '{name}' ORDER BY Id").Select(row => JObject.Parse((string)row[0])).ToArray();
+            Migrator.Query(CoreDatabase, "SELECT Value FROM Document WHERE Name = @name ORDER BY Id", name).Select(row => JObject.Parse((string)row[0])).ToArray();
 
         public void Dispose() => folder.Dispose();
     }
@@ -142,6 +151,9 @@ namespace Tests
         {
             var values = sample.Documents("Settings").Single()["Values"];
             Assert.Equal("http://localhost:8080/", (string)values["25693"]["Url"]);
+            Assert.Equal("3f2b8c1e-5a4d-4e7f-9b6a-1c2d3e4f5a6b", (string)values["25693"]["Id"]);
+            Assert.Equal("Yes", (string)values["25693"]["ApproveTagsType"]);
+            Assert.Equal("9a8b7c6d-5e4f-4a3b-8c2d-1e0f9a8b7c6d", (string)values["25704"].Single()["Id"]);
             Assert.Equal("ComputerUsage_1", (string)values["25693"]["Timelines"][0]["Home"]);
             Assert.Equal("me.at.home", (string)values["25704"].Single()["Username"]);
             Assert.Equal(new[] { "Mockups", "Focus" }, values["TagShortcuts.Items"].Select(s => (string)s["Notes"]));
@@ -157,10 +169,12 @@ namespace Tests
         }
 
         [Fact]
-        public void QuickBooksSettings_WithoutSourceAreSkipped()
+        public void QuickBooksSettings_ArriveWithTheirValues()
         {
-            Assert.Empty(sample.Documents("QuickBooksSettings"));
-            Assert.Equal(2, sample.Documents("TagCombinationListDto").Length);
+            var settings = sample.Documents("QuickBooksSettings").Single();
+            Assert.Equal("qb-app", (string)settings["AppId"]);
+            Assert.Equal(@"C:\Books\Company.qbw", (string)settings["CompanyFilePath"]);
+            Assert.Equal("4", (string)settings["ClassId"]);
         }
 
         [Fact]
@@ -251,7 +265,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Migrate_ProtectedSourceWithWrongPassword_Fails()
+        public void Migrate_ProtectedSource_FailsWithAWrongPasswordAndMigratesWithTheRightOne()
         {
             using (var folder = new TestFolder())
             {
@@ -260,6 +274,9 @@ namespace Tests
                 Assert.Equal(1, exitCode);
                 Assert.Contains("password does not match", output);
                 Assert.False(File.Exists(Path.Combine(folder.Path, "ManicTimeCore.db")));
+
+                Assert.Equal(0, Migrator.Run("migrate", "data-dir", folder.Path, "password", "secret").ExitCode);
+                Assert.True(File.Exists(Path.Combine(folder.Path, "ManicTimeCore.db")));
             }
         }
 

@@ -23,6 +23,9 @@ internal partial class Program
         TraceScope.Enabled = commandLine.Parameters.ContainsKey(CommandLineParameters.Profiler.Name);
         string Parameter(CommandLineParameter parameter) => commandLine.Parameters.TryGetValue(parameter.Name, out var value) ? value : null;
 
+        if (Parameter(CommandLineParameters.LogsDir) != null)
+            Log.FilePath = System.IO.Path.Combine(System.IO.Directory.CreateDirectory(Parameter(CommandLineParameters.LogsDir)).FullName, "migrator.log");
+
         var appSettings = new GlobalAppSettings(Parameter(CommandLineParameters.DataDir) ?? Environment.CurrentDirectory);
         foreach (var (key, parameter) in new[] { (GlobalAppSettingKey.DatabaseFileName, CommandLineParameters.SourceDatabaseFile),
                      (GlobalAppSettingKey.DatabasePassword, CommandLineParameters.Password), (GlobalAppSettingKey.WorkDirectory, CommandLineParameters.TempDir) })

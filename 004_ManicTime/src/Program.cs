@@ -55,7 +55,7 @@ internal partial class Program
             }
             catch (Exception ex)
             {
-                Log.Info("Failed to resolve assembly '{0}': {1}", e.Name, e.RequestingAssembly?.Location, ex);
+                Log.Error("Failed to resolve assembly '{0}': {1}", e.Name, e.RequestingAssembly?.Location, ex);
             }
 
             return null;

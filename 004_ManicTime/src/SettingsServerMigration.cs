@@ -13,6 +13,17 @@ internal static partial class SettingsServerMigration
     {
         SourceServer[] servers = reader.GetServers(cancellationToken).ToArray();
         SourceServerDocument[] documents = reader.GetServerDocuments(cancellationToken).ToArray();
+        // The local server documents keep each server's id and tag approval, under the server's friendly name.
+        SourceServer[] localServers = reader.ReadServers(cancellationToken).ToArray();
+        foreach (SourceServer server in servers)
+        {
+            SourceServer local = localServers.FirstOrDefault(l => l.Name == documents.FirstOrDefault(d => d.ServerId == server.Id)?.FriendlyName);
+            if (local != null)
+            {
+                server.Uuid = local.Uuid;
+                server.ApproveServerTags = local.ApproveServerTags;
+            }
+        }
         SourceTimelineShare[] shares = reader.GetTimelineShares(cancellationToken).ToArray();
         IEnumerable<SourceTimeline> timelines = reader.GetTimelines(cancellationToken);
 

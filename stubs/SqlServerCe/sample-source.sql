@@ -10,7 +10,8 @@ INSERT INTO settings VALUES
  ('stopwatch_control_setting', '{"LastTags":["Project A","Meeting"],"LastNotes":"Weekly sync"}'),
  ('timer_list', '{"LastTimerDurationList":[{"Key":"Short","Value":"00:15:00"},{"Key":"Long","Value":"01:00:00"}]}'),
  ('pomodoro_control_setting', '{"LastWorkTags":["Project B"],"LastWorkNotes":"Focus","LastBreakTags":["Break"],"LastBreakNotes":"Coffee"}'),
- ('recent_searches', '{"RecentSearches":[{"SearchText":"invoice","TimelineId":2},{"SearchText":"report","TimelineId":1}]}');
+ ('recent_searches', '{"RecentSearches":[{"SearchText":"invoice","TimelineId":2},{"SearchText":"report","TimelineId":1}]}'),
+ ('quickbooks_export', '{"AppId":"qb-app","AppName":"Time export","CompanyFilePath":"C:\\Books\\Company.qbw","ServiceItemId":"80000001","ClassId":"4"}');
 
 CREATE TABLE TIMELINEBASE (ID INT, COID TEXT, TIMEZONE TEXT, ATTRIBUTES TEXT, DATADICT TEXT);
 INSERT INTO TIMELINEBASE VALUES (1, 'ComputerUsage_1', 'UTC', NULL, NULL), (2, 'Document_2', 'UTC', NULL, NULL);
@@ -54,6 +55,10 @@ CREATE TABLE Servers (Id INT, IpAddress TEXT, Port INT, UserId INT);
 INSERT INTO Servers VALUES (1, 'localhost', 8080, 1), (2, 'localhost', 8081, 2);
 CREATE TABLE ServerDocuments (ServerId INT, FriendlyName TEXT, Username TEXT, InitVector TEXT, Password TEXT);
 INSERT INTO ServerDocuments VALUES (1, 'Office', 'me', '', 'c2FtcGxl'), (2, 'Home', 'me.at.home', '', NULL);
+-- The local server documents ([dbo].[Server]): each server's id and tag approval, under its friendly name.
+CREATE TABLE [dbo.Server] (Uuid TEXT, Name TEXT, SecretKey TEXT, EncryptionKey TEXT, MachineIdentity TEXT, IdentityCreation DATETIME, ApproveServerTags INT);
+INSERT INTO [dbo.Server] VALUES ('3f2b8c1e-5a4d-4e7f-9b6a-1c2d3e4f5a6b', 'Office', NULL, NULL, NULL, NULL, 3),
+ ('9a8b7c6d-5e4f-4a3b-8c2d-1e0f9a8b7c6d', 'Home', NULL, NULL, NULL, NULL, 0);
 CREATE TABLE TimelineShares (ServerId INT, TimelineId INT, ServerUri TEXT, TimelineKey TEXT, Username TEXT);
 INSERT INTO TimelineShares VALUES (1, 1, 'http://localhost:8080/', 'ComputerUsage_1', 'me'), (2, 2, 'http://localhost:8081/', 'Document_2', 'me.at.home');
 

@@ -37,6 +37,9 @@ namespace Shared.Storage.DocumentDb
         public Func<string, string> UniqueKeyNormalizer { get; private set; } = key => key;
         public Func<T, string> ForeignKeyGetter { get; private set; }
         public Func<T, DocumentMetadata, T> MetadataSetter { get; private set; } = (document, metadata) => document;
+        public Func<T, DateTime> UpdatedUtcTimeGetter { get; private set; }
+        public bool UpdatedUtcTimeRequired { get; private set; }
+        public Func<T, string> TimestampGetter { get; private set; }
 
         public DocumentConfiguration<T> WithName(string name)
         {
@@ -70,10 +73,20 @@ namespace Shared.Storage.DocumentDb
             return this;
         }
 
-        /// <summary>Time and stamp are kept by the database; the getters only name the members.</summary>
-        public DocumentConfiguration<T> WithUpdatedUtcTime(Func<T, DateTime> getter, bool required) => this;
+        /// <summary>The document's own update time is stored; without one it is the time of saving, unless one is required.</summary>
+        public DocumentConfiguration<T> WithUpdatedUtcTime(Func<T, DateTime> getter, bool required)
+        {
+            UpdatedUtcTimeGetter = getter;
+            UpdatedUtcTimeRequired = required;
+            return this;
+        }
 
-        public DocumentConfiguration<T> WithTimestamp(Func<T, string> getter) => this;
+        /// <summary>An update is saved only over the stored version whose stamp the document carries.</summary>
+        public DocumentConfiguration<T> WithTimestamp(Func<T, string> getter)
+        {
+            TimestampGetter = getter;
+            return this;
+        }
 
         public DocumentConfiguration<T> WithMetadata(Func<T, DocumentMetadata, T> metadataSetter)
         {
@@ -130,21 +143,28 @@ namespace Shared.Storage.DocumentDb
             var configuration = Configuration<T>();
             if (configuration.IdGetter == null)
                 return SaveAsync(transaction, configuration, 0, document, "UPDATE Document SET Timestamp = @Timestamp, UpdatedUtcTime = @UpdatedUtcTime, Value = @Value WHERE Name = @Name AND SearchKey = @SearchKey", cancellationToken);
-            return SaveAsync(transaction, configuration, configuration.IdGetter(document), document, "UPDATE Document SET SearchKey = @SearchKey, ForeignKey = @ForeignKey, Timestamp = @Timestamp, UpdatedUtcTime = @UpdatedUtcTime, Value = @Value WHERE Name = @Name AND Id = @Id", cancellationToken);
+            return SaveAsync(transaction, configuration, configuration.IdGetter(document), document, "UPDATE Document SET SearchKey = @SearchKey, ForeignKey = @ForeignKey, Timestamp = @Timestamp, UpdatedUtcTime = @UpdatedUtcTime, Value = @Value WHERE Name = @Name AND Id = @Id" +
+                (configuration.TimestampGetter == null ? "" : " AND Timestamp IS @StoredTimestamp"), cancellationToken);
         }
 
         async Task<T> SaveAsync<T>(IDatabaseTransaction transaction, DocumentConfiguration<T> configuration, int id, T document, string sql, CancellationToken cancellationToken)
         {
-            var metadata = new DocumentMetadata { Id = id, Timestamp = Guid.NewGuid().ToString("N"), UpdatedUtcTime = DateTime.UtcNow };
+            var updatedUtcTime = configuration.UpdatedUtcTimeGetter?.Invoke(document) ?? default;
+            if (updatedUtcTime == default && configuration.UpdatedUtcTimeRequired)
+                throw new InvalidOperationException($"A {configuration.Name} document needs its update time.");
+            var storedTimestamp = configuration.TimestampGetter?.Invoke(document);
+            var metadata = new DocumentMetadata { Id = id, Timestamp = Guid.NewGuid().ToString("N"), UpdatedUtcTime = updatedUtcTime == default ? DateTime.UtcNow : updatedUtcTime };
             document = configuration.MetadataSetter(document, metadata);
             var searchKey = configuration.UniqueKeyGetter == null ? null : configuration.UniqueKeyNormalizer(configuration.UniqueKeyGetter(document));
-            await transaction.ExecuteNonQueryAsync(sql, new[]
+            var saved = await transaction.ExecuteNonQueryAsync(sql, new[]
             {
                 DbQueryParameter.Create("Name", configuration.Name), DbQueryParameter.Create("Id", id),
                 DbQueryParameter.Create("SearchKey", searchKey), DbQueryParameter.Create("ForeignKey", configuration.ForeignKeyGetter?.Invoke(document)),
                 DbQueryParameter.Create("Timestamp", metadata.Timestamp), DbQueryParameter.Create("UpdatedUtcTime", metadata.UpdatedUtcTime.ToString("o")),
-                DbQueryParameter.Create("Value", JsonConvert.SerializeObject(document))
+                DbQueryParameter.Create("Value", JsonConvert.SerializeObject(document)), DbQueryParameter.Create("StoredTimestamp", storedTimestamp)
             }, cancellationToken).ConfigureAwait(false);
+            if (saved == 0 && configuration.TimestampGetter != null)
+                throw new System.Data.DBConcurrencyException($"The {configuration.Name} document {id} was changed since it was read.");
             return document;
         }
 

@@ -60,10 +60,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.endTime = endTime;
             this.textData = textData;
         }
-    
+
         public SourceActivity(int activityId, string displayName, bool hasGroup, bool hasGroupList, DateTimeOffset startTime, DateTimeOffset endTime, string textData)
             : this(activityId, displayName, null, null, startTime, endTime, textData)
         {
         }
-}
+    }
 }

@@ -29,11 +29,11 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.instanceName = instanceName;
             this.isDefaultInstanceName = isDefaultInstanceName;
         }
-    
+
         public string UserName { get; set; }
 
         public bool? IsPersonal { get; set; }
 
         public int DatabaseVersion { get; set; }
-}
+    }
 }

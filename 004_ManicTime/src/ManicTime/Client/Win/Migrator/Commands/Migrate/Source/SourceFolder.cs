@@ -49,7 +49,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.color = color;
             this.key = key;
         }
-    
+
         public static class Alias
         {
             public const string Id = "Id", Key = "Key", Attributes = "Attributes", Data = "Data", Type = "Type", GroupList = "GroupList",
@@ -65,5 +65,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             : this(System.Convert.ToInt32(folderId), displayName, 0, folderId)
         {
         }
-}
+    }
 }

@@ -120,7 +120,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         {
             return new SourceGroup(groupId, displayName, color, icon16, icon32, null, textData, key, deleteWhenNotUsed, skipColor);
         }
-    
+
         public static class Alias
         {
             public const string Id = "Id", Key = "GroupKey", Attributes = "Attributes", ClassConfig = "ClassConfig", Plugin = "Plugin",
@@ -138,7 +138,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             : this(System.Convert.ToInt32(groupId), displayName, System.Convert.ToInt32(color ?? "0"), null, null, null, description, name, false, false)
         {
         }
-}
+    }
 }
 
 namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source

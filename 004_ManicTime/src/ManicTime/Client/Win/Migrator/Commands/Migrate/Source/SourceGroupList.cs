@@ -49,7 +49,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.color = color;
             this.groupIds = groupIds;
         }
-    
+
         public static class Alias
         {
             public const string Id = "Id", Key = "GroupListKey", Attributes = "Attributes", ClassConfig = "ClassConfig";
@@ -66,5 +66,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             : this(groupListId, false, null, groupIds)
         {
         }
-}
+    }
 }

@@ -104,7 +104,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             this.updateInterval = updateInterval;
             this.textData = textData;
         }
-    
+
         public static class Alias
         {
             public const string Id = "id", Key = "key", Name = "name", TimeZone = "timeZone";
@@ -131,5 +131,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public string CreateTime { get; set; }
 
         public string LastWriteTime { get; set; }
-}
+    }
 }

@@ -12,7 +12,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.PinnedTags
         {
             this.pinnedTags = pinnedTags;
         }
-    
+
         public SourcePinnedTag[] ToPinnedTags() => pinnedTags ?? new SourcePinnedTag[0];
-}
+    }
 }

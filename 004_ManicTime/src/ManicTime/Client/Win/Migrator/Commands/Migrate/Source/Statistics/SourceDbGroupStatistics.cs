@@ -29,7 +29,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
                 @operator = value;
             }
         }
-    
+
         public static class Alias
         {
             public const string TimelineId = "TimelineId", Id = "Key", GroupType = "GroupType", GroupId = "GroupId", Period = "Period", Duration = "Duration";
@@ -37,5 +37,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
 
         public System.DateTime? MinDate { get; set; }
         public System.DateTime? MaxDate { get; set; }
-}
+    }
 }

@@ -57,7 +57,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
                 folderId = value;
             }
         }
-    
+
         public static class Alias
         {
             public const string Id = "GroupStatisticsGroupId", Key = "Key", Attributes = "Attributes";
@@ -67,5 +67,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Statistics
         public System.DateTime? MaxDate { get; set; }
         public int ActivityCount { get; set; }
         public int DistinctActivitiesCount { get; set; }
-}
+    }
 }

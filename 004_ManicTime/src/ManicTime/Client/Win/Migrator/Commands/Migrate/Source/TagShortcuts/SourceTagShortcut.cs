@@ -43,7 +43,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts
                 key = value;
             }
         }
-    
+
         public static class Alias
         {
             public const string Key = "Key", Data = "Data";
@@ -60,5 +60,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagShortcuts
                 notes = parts.Length > 1 ? parts[1] : null;
             }
         }
-}
+    }
 }

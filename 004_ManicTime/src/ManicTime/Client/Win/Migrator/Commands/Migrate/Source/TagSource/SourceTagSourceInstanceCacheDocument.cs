@@ -43,7 +43,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
                 tagSourceInstanceId = value;
             }
         }
-    
+
         public SourceTagSourceInstanceCacheDocument()
         {
         }
@@ -55,7 +55,13 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
             this.timestamp = timestamp;
         }
 
-        /// <summary>The tag source of the cache, read from the document table's row (no step reads it).</summary>
-        public SourceTagSourceInstanceCacheDocument Set(System.Guid tagSourceUuid) => this;
-}
+        public System.Guid TagSourceUuid { get; private set; }
+
+        /// <summary>The tag source of the cache, read from the document table's row.</summary>
+        public SourceTagSourceInstanceCacheDocument Set(System.Guid tagSourceUuid)
+        {
+            TagSourceUuid = tagSourceUuid;
+            return this;
+        }
+    }
 }

@@ -85,7 +85,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
                 documentId = value;
             }
         }
-    
+
         public SourceTagSourceInstanceDocument()
         {
         }
@@ -107,5 +107,5 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.TagSource
 
         /// <summary>The source server whose tags the tag source brings, if any.</summary>
         public int? ServerId { get; set; }
-}
+    }
 }

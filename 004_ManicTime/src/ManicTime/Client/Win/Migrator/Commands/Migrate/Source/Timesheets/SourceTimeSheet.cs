@@ -129,11 +129,11 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Timesheets
                 nameTranslationKey = value;
             }
         }
-    
+
         public static class Alias
         {
             public const string Id = "Id", Key = "Key", Name = "Name", TimeZone = "TimeZone", Attributes = "Attributes", DataDictionary = "DataDictionary";
         }
 
-}
+    }
 }
