@@ -46,13 +46,7 @@ namespace Shared.Storage.Databases.Sql.Timelines
         public int Id { get; set; }
         public string Key { get; set; }
         public string Uid { get; set; }
-        private ChangeLog changeLog;
-
-        public ChangeLog ChangeLog
-        {
-            get => changeLog ?? (changeLog = new ChangeLog { TimelineKey = Key });
-            set => changeLog = value;
-        }
+        public ChangeLog ChangeLog { get; set; }
 
     }
 

@@ -40,7 +40,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 					Uid = changeLog.Uid,
 					ChangeLog = changeLog.ChangeLog
 				}, cancellationToken).ConfigureAwait(false);
-				SqlChangeLog v = fs == null ? null : new SqlChangeLog {Key = fs.Id, Uid = fs.Uid};
+				SqlChangeLog v = fs == null ? null : new SqlChangeLog {Key = fs.Id, Uid = fs.Uid, ChangeLog = fs.ChangeLog};
 				return v;
 			}
 		}
