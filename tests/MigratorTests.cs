@@ -9,6 +9,7 @@ using ManicTime.Client.Win.Migrator.CommandLineParsing;
 using Mono.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Finkit.ManicTime.Shared.EntityHashes;
 using Shared.Storage.Timelines.ChangeLogs;
 using Xunit;
 
@@ -224,7 +225,13 @@ namespace Tests
             Assert.Equal("report.odt", groups[(int)activities[1]["GroupId"]]);
             Assert.Equal(new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.FromHours(1)), DateTimeOffset.Parse((string)activities[1]["StartTime"]));
             Assert.Equal("3", (string)activities[1]["Pages"]);
-            Assert.Equal(4, Migrator.Query(sample.CoreDatabase, "SELECT COUNT(*) FROM EntityKey WHERE TimelineKey = 'ComputerUsage_1'").Select(r => Convert.ToInt32(r[0])).Single());
+
+            // Each group is found by the hash of its own key field.
+            var groupKeys = Migrator.Query(sample.CoreDatabase, "SELECT EntityId, Key FROM EntityKey WHERE TimelineKey = @key AND EntityType = @type", "Document_2", (int)EntityTypes.Group)
+                .ToDictionary(r => Convert.ToInt32(r[0]), r => (string)r[1]);
+            foreach (var group in OfType(EntityTypes.Group))
+                Assert.Equal(((string)group["Values"]["Key"]).ToClientHashValue().ToString(), groupKeys[(int)group["EntityId"]]);
+            Assert.Equal(3, groupKeys.Count);
         }
     }
 

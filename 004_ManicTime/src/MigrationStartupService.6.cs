@@ -54,6 +54,12 @@ partial class MigrationStartupService : IStartupService
             context.EntityKeys = new List<EntityKeyItem>();
 
             Action<Change> steps = context.EnqueueChange;
+            steps += change =>
+            {
+                var entityKey = BuildEntityKey(change, sourceTimeline.Schema);
+                if (entityKey != null)
+                    context.EntityKeys.Add(entityKey);
+            };
 
             var modifiedChanges = CollectKeyedChanges(sourceTimeline.Schema.Id.ToString(), sourceTimeline.Schema, tagIdMaps, placeIdMaps, placeNames, tagIids, cancellationToken);
 
