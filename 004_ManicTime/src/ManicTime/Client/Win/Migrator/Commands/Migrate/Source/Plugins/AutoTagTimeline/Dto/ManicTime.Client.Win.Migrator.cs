@@ -31,9 +31,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source.Server
         None = 0,
         Warn = 1,
         Strict = 2,
-        AddAllTagsAndSync = 3,
-        AddAllTags = 4,
-        DidntReplyToRequest = 5,
+        AddAllTagsAndSync,
+        AddAllTags,
+        DidntReplyToRequest,
     }
 }
 
