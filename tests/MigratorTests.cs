@@ -232,6 +232,10 @@ namespace Tests
             foreach (var group in OfType(EntityTypes.Group))
                 Assert.Equal(((string)group["Values"]["Key"]).ToClientHashValue().ToString(), groupKeys[(int)group["EntityId"]]);
             Assert.Equal(3, groupKeys.Count);
+
+            // New content continues after the last migrated content row: the timeline's sequence holds its id.
+            Assert.Equal(Migrator.Query(sample.CoreDatabase, "SELECT MAX(ContentId) FROM Content_Document_2").Single()[0],
+                Migrator.Query(sample.CoreDatabase, "SELECT Value FROM Sequence WHERE instr(Name, @key) > 0", "Document_2").Single()[0]);
         }
     }
 

@@ -44,7 +44,6 @@ namespace Shared.Storage.DatabaseInitialization
         private const string Schema = @"
 CREATE TABLE IF NOT EXISTS Sequence (Name TEXT PRIMARY KEY, Value INTEGER NOT NULL);
 CREATE TABLE IF NOT EXISTS Document (Name TEXT NOT NULL, Id INTEGER NOT NULL, SearchKey TEXT, ForeignKey TEXT, Timestamp TEXT, UpdatedUtcTime TEXT, Value TEXT NOT NULL, PRIMARY KEY (Name, Id));
-CREATE TABLE IF NOT EXISTS ApplicationLog (Name TEXT PRIMARY KEY, Value INTEGER NOT NULL);
 CREATE TABLE IF NOT EXISTS DatabaseInfo (Name TEXT PRIMARY KEY, Value TEXT);";
 
         private readonly ISqliteDatabaseProvider _databaseProvider;

@@ -31,11 +31,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Core
 					new[] { DbQueryParameter.Create("Name", value.Key), DbQueryParameter.Create("Value", value.Value) }, cancellationToken).ConfigureAwait(false);
 		}
 
-		public Task AddApplicationLogValue(IDatabaseTransaction transaction, string name, int value, CancellationToken cancellationToken)
-		{
-			return transaction.ExecuteNonQueryAsync("INSERT OR REPLACE INTO ApplicationLog (Name, Value) VALUES (@Name, IFNULL((SELECT Value FROM ApplicationLog WHERE Name = @Name), 0) + @Value)",
-				new[] { DbQueryParameter.Create("Name", name), DbQueryParameter.Create("Value", value) }, cancellationToken);
-		}
+		/// <summary>A timeline's last content id, kept as its named sequence so that new content continues after it.</summary>
+		public Task AddApplicationLogValue(IDatabaseTransaction transaction, string name, int value, CancellationToken cancellationToken) =>
+			SetSequenceAsync(transaction, name, value, cancellationToken);
 
 		/// <summary>The view timeline of a source timeline: a new id, the change log of its key, and where it came from.</summary>
 		private bool EnsureStepConfiguration(SourceTimeline sourceTimeline, string timelineKey, MigrationInfo migrationInfo,
