@@ -219,7 +219,8 @@ namespace Tests
             JToken[] OfType(EntityTypes type) => changes.Where(c => (int)c["EntityType"] == (int)type).ToArray();
             var groups = OfType(EntityTypes.Group).ToDictionary(c => (int)c["EntityId"], c => (string)c["Values"]["Name"]);
             var activities = OfType(EntityTypes.Activity).Select(c => c["Values"]).ToArray();
-            Assert.Equal(2, OfType(EntityTypes.Folder).Length);
+            // The keyed folders, then the folder tree's new folder once, though it holds two groups.
+            Assert.Equal(new[] { "Web sites", "Files", "Reports" }, OfType(EntityTypes.Folder).Select(c => (string)c["Values"]["Name"]));
             Assert.Single(OfType(EntityTypes.GroupList));
             Assert.Equal(new[] { "example.org", "report.odt", "Reading", "notes.txt" }, activities.Select(a => (string)a["Name"]));
             Assert.Equal("report.odt", groups[(int)activities[1]["GroupId"]]);

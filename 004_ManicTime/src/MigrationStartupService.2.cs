@@ -97,7 +97,7 @@ internal partial class MigrationStartupService : IStartupService
                 var newTargetFolderIds = groupsById.Values.Where(x => x.FolderId.HasValue)
                     .Select(x => x.FolderId.Value)
                     .Distinct()
-                    .Where(x => targetIdBySourceId.ContainsKey(x))
+                    .Where(x => !targetIdBySourceId.ContainsKey(x))
                     .ToArray();
                 var foldersById = new Dictionary<int, SourceFolder>();
                 if (newTargetFolderIds.Any())
@@ -122,8 +122,8 @@ internal partial class MigrationStartupService : IStartupService
         {
             var sourceFolders = databaseReader.GetFolders(folderId, cancellationToken)
                 .ToArray();
-            var mappedFolderIds = sourceFolders.Select(x => x.FolderId).Distinct().Where(x => targetIdBySourceId.ContainsKey(x)).ToArray();
-            if (!mappedFolderIds.Any())
+            var newFolderIds = sourceFolders.Select(x => x.FolderId).Distinct().Where(x => !targetIdBySourceId.ContainsKey(x)).ToArray();
+            if (!newFolderIds.Any())
             {
                 return new Change[0];
             }
@@ -131,7 +131,7 @@ internal partial class MigrationStartupService : IStartupService
             foreach (var sourceFolder in sourceFolders)
             {
                 TryProcessFolder(schemaName, sourceFolder.FolderId, targetIdBySourceId,
-                    sourceFolders.Where(x => mappedFolderIds.Contains(x.FolderId)).ToDictionary(x => x.FolderId), result, ref syncTag, ref syncCount);
+                    sourceFolders.Where(x => !targetIdBySourceId.ContainsKey(x.FolderId)).GroupBy(x => x.FolderId).ToDictionary(x => x.Key, x => x.First()), result, ref syncTag, ref syncCount);
             }
             return result.ToArray();
         }

@@ -74,28 +74,9 @@ namespace System.Data.SqlServerCe
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(password)).Select(b => b.ToString("x2")));
         }
 
-        /// <summary>A connection-string value; ";;" inside a value stands for one ';'.</summary>
-        string Setting(string name)
-        {
-            var text = _connectionString ?? "";
-            var start = 0;
-            for (var i = 0; i <= text.Length; i++)
-            {
-                if (i < text.Length && text[i] == ';' && i + 1 < text.Length && text[i + 1] == ';')
-                {
-                    i++;
-                    continue;
-                }
-                if (i < text.Length && text[i] != ';')
-                    continue;
-                var part = text.Substring(start, i - start);
-                start = i + 1;
-                var equals = part.IndexOf('=');
-                if (equals > 0 && part.Substring(0, equals).Trim().Equals(name, StringComparison.OrdinalIgnoreCase))
-                    return part.Substring(equals + 1).Replace(";;", ";");
-            }
-            return null;
-        }
+        /// <summary>A connection-string value, quoted or not, as ADO.NET connection strings write it.</summary>
+        string Setting(string name) =>
+            new DbConnectionStringBuilder { ConnectionString = _connectionString ?? "" }.TryGetValue(name, out var value) ? value as string : null;
 
         public override void Close()
         {

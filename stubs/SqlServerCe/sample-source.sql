@@ -22,6 +22,7 @@ CREATE TABLE ACTIVITYTAGS (ID INT, COID TEXT, ATTRIBUTES INT, DATA TEXT, TYPE IN
 INSERT INTO ACTIVITYTAGS VALUES
  (10, 'ad6c5c4a', 255, 'Web sites', 1, 0),
  (11, '2b183663', 65280, 'Files', 1, 0),
+ (12, 'reports', 0, 'Reports', 1, 0),
  (90, 'a', 0, 'Project A,Design' || char(9) || 'Mockups', 99, 0),
  (91, 'b', 0, 'Project B' || char(9) || 'Focus', 99, 0);
 
@@ -35,6 +36,8 @@ INSERT INTO GROUPBASE VALUES
  (21, '/home/me/report.odt', 65280, 'report.odt', NULL, NULL),
  (22, '/home/me/notes.txt', 16711680, 'notes.txt', NULL, NULL);
 CREATE TABLE GROUPITEMS (T INT, T1 INT, GROUPID INT, GROUPSORDER INT);
+-- The document timeline's folder tree: a keyed folder and a folder of two groups.
+INSERT INTO GROUPITEMS VALUES (10, 2, 20, 0), (12, 2, 21, 0), (12, 2, 22, 1);
 CREATE TABLE GROUPLISTBASE (ID INT, KEY TEXT, ATTRIBUTES INT, CLASSCONFIG TEXT);
 INSERT INTO GROUPLISTBASE VALUES (30, '20,21', NULL, NULL), (31, '1,3', NULL, NULL);
 

@@ -17,7 +17,7 @@ namespace ManicTime.Client.Win.Migrator.Infrastructure {
             Action<long> progress,
             CancellationToken cancellationToken) {
             cancellationToken.ThrowIfCancellationRequested();
-            using(var source = File.Open(sourceFileName, FileMode.Open)) {
+            using(var source = File.Open(sourceFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                 cancellationToken.ThrowIfCancellationRequested();
                 using(var destination = File.Open(destinationFileName, overwrite ? FileMode.Create : FileMode.CreateNew)) {
                     cancellationToken.ThrowIfCancellationRequested();

@@ -30,10 +30,10 @@ FROM
                     foreach (var row in connection.Query(query))
                     {
                         var document = JsonConvert.DeserializeObject<SourceTagSourceInstanceDocument>(
-                            Convert.ToString(row[0], null),
+                            Convert.ToString(row[1], null),
                             GetSerializerSettings());
 
-                        document.Id = Convert.ToInt32(row[1]);
+                        document.Id = Convert.ToInt32(row[0]);
 
                         yield return document;
                     }
@@ -83,7 +83,7 @@ FROM
                     foreach (var row in connection.Query(query))
                     {
                         yield return JsonConvert.DeserializeObject<SourceTimeSheet>(
-                            Convert.ToString(row[0], null),
+                            Convert.ToString(row[1], null),
                             GetSerializerSettings());
                     }
                 }

@@ -34,7 +34,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
 
-            var sql = $@"SELECT g.Id, g.[Type], g.ActivityClassification, {projectNameColumn}, {projectNameColumn}, 
+            var sql = $@"SELECT g.Id, g.[Type], g.ActivityClassification, g.[Name], {projectNameColumn}, 
                               null, g.[Description], g.[Color], g.MergeOption, g.RFIDNumber
                           FROM [Group] g
                           LEFT JOIN [Group] p ON g.ParentId = p.Id
@@ -65,7 +65,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
 
-            var sql = $@"SELECT g.Id, g.[Type], g.ActivityClassification, {projectNameColumn}, {projectNameColumn}, 
+            var sql = $@"SELECT g.Id, g.[Type], g.ActivityClassification, g.[Name], {projectNameColumn}, 
                               null, g.[Description], g.[Color], g.MergeOption, g.RFIDNumber
                           FROM [Group] g
                           LEFT JOIN [Group] p ON g.ParentId = p.Id

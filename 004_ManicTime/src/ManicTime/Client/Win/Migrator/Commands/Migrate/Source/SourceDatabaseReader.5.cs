@@ -102,14 +102,15 @@ ORDER BY
                         disposable = null;
 
                         cancellationToken.ThrowIfCancellationRequested();
+                        var startTime = ToDateTimeOffset((DateTime)values[2], (DateTime)values[2]);
                         yield return new SourceActivity(
                             (int)values[0],
-                            values[1] as string,
-                            (bool)values[2],
-                            (bool)values[3],
-                            ToDateTimeOffset((DateTime)values[4], (DateTime)values[5]),
-                            ToDateTimeOffset((DateTime)values[6], (DateTime)values[7]),
-                            values[8] as string
+                            null,
+                            (int)values[1],
+                            null,
+                            startTime,
+                            startTime.AddMilliseconds(Convert.ToDouble(values[3])),
+                            null
                         );
                     }
                 }

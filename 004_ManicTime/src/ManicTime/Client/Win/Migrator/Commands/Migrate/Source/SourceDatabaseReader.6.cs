@@ -35,7 +35,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
             using (SqlCeConnection sqlConnection = OpenConnection(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate FROM ActivityRecords WHERE ActivityGroupId IS NULL";
+                string sql = @"SELECT MIN(StartDate) as StartDate, MAX(EndDate) as EndDate, COUNT(*) AS ActivityCount, (SELECT COUNT(*) FROM ActivityRecords WHERE ActivityGroupId IS NOT NULL) AS ChildActivityCount FROM ActivityRecords WHERE ActivityGroupId IS NULL";
 
                 foreach (object[] dataRecord in sqlConnection.Query(sql))
                 {
@@ -68,10 +68,10 @@ SELECT N'Leaf'   AS GroupName, MIN(StartDate) AS StartDate, MAX(EndDate) AS EndD
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     yield return new SourceDbGroupStatisticsGroup {
-                        MinDate = (DateTime?)dataRecord[0],
-                        MaxDate = (DateTime?)dataRecord[1],
-                        ActivityCount = (int)dataRecord[2],
-                        DistinctActivitiesCount = (int)dataRecord[3]
+                        MinDate = (DateTime?)dataRecord[1],
+                        MaxDate = (DateTime?)dataRecord[2],
+                        ActivityCount = (int)dataRecord[3],
+                        DistinctActivitiesCount = (int)dataRecord[4]
                     };
                 }
             }

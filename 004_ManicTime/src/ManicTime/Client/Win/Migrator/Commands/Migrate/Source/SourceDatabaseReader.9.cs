@@ -48,9 +48,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 var commandQuery = @"SELECT [key], [value], [RangeStart] FROM [ServerDocument] WHERE [Type] = 'FreshBooksDailyTimeEntryPerProject'";
                 foreach (var record in connection.Query(commandQuery))
                 {
-                    var value = Convert.ToString(record[0], null);
+                    var value = Convert.ToString(record[1], null);
                     var document = JsonConvert.DeserializeObject<SourceFreshBooksDailyTimeEntryPerProjectDocument>(value, new JsonSerializerSettings());
-                    document.Key = Convert.ToString(record[1], null);
+                    document.Key = Convert.ToString(record[0], null);
                     document.RangeStart = Convert.ToString(record[2], null);
                     yield return document;
                 }
@@ -67,9 +67,9 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
                 var commandQuery = @"SELECT [key], [value], [RangeStart], [Type] FROM [ServerDocument]";
                 foreach (var record in connection.Query(commandQuery))
                 {
-                    var value = Convert.ToString(record[0]);
+                    var value = Convert.ToString(record[1]);
                     var document = JsonConvert.DeserializeObject<SourceServerDocument>(value, new JsonSerializerSettings());
-                    document.Id = Convert.ToInt32(record[1]);
+                    document.Id = Convert.ToInt32(record[0]);
                     yield return document;
                 }
             }

@@ -20,7 +20,10 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
 
         public SourceDatabaseReader(string databasePath, string databasePassword)
         {
-            connectionString = $"Data Source={databasePath};{(string.IsNullOrEmpty(databasePassword) ? string.Empty : $"Password={databasePassword.Replace(";", ";;")};")}";
+            var builder = new System.Data.Common.DbConnectionStringBuilder { ["Data Source"] = databasePath };
+            if (!string.IsNullOrEmpty(databasePassword))
+                builder["Password"] = databasePassword;
+            connectionString = builder.ConnectionString;
         }
 
         public SourceDatabaseSettings GetDatabaseSettings(CancellationToken cancellationToken)
