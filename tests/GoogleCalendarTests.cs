@@ -129,6 +129,15 @@ namespace Tests
                 calendar.IsSelected = false;
             Assert.False((bool)save.Invoke(wizard, null));
             Assert.Equal("No calendar selected.", wizard.Error.Message);
+
+            // A calendar list that fails to load is reported, and saving then refuses instead of failing.
+            var offline = (AddGoogleCalendarTimelineViewModel)_host.Timelines.SourceEditors[TypeName]();
+            offline.State = new TimelineEditorWizardState { EditedTimeline = Timeline("nobody", "home") };
+            offline.OnViewLoaded(false);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => offline.Error != null, 10000));
+            Assert.Contains("not authorised", offline.Error.GetBaseException().Message);
+            Assert.False((bool)save.Invoke(offline, null));
+            Assert.Equal("No calendar selected.", offline.Error.Message);
         }
     }
 }

@@ -169,7 +169,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrWhiteSpace(State.EditedTimeline.Name)
                     ? R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline")
                     : State.EditedTimeline.Name;
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
             AuthorizeCommand.IsEnabled = isNewTimeline;
         }
@@ -178,6 +185,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                Error = null;
                 IsBusy = true;
                 ConnectionStatusVisible = true;
                 cancellationTokenSource = new CancellationTokenSource();
@@ -277,7 +285,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 ? R.ResourceManager.GetString("AddTimelineWizard_AddGoogleCalendarTimeline")
                 : Title;
             timeline.TimeZone = TimeSpan.FromSeconds(0);
-            var items = CalendarList;
+            var items = CalendarList ?? new GoogleCalendarListItem[0];
             var selectedCalendars = items.Where(c => c.IsSelected).ToArray();
             if (!selectedCalendars.Any())
             {
