@@ -117,15 +117,25 @@ namespace Tests
             Load();
             Assert.Equal("x", Lookup("app", "old x").Path);
 
-            File.WriteAllText(RulesFile, "app\t^new (.*)$\n");
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            DocumentInfo document = null;
-            while (document == null && DateTime.UtcNow < deadline)
+            DocumentInfo LookupAfterChange(string title)
             {
-                Thread.Sleep(100);
-                document = Lookup("app", "new y");
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                DocumentInfo document = null;
+                while (document == null && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(100);
+                    document = Lookup("app", title);
+                }
+                return document;
             }
-            Assert.Equal("y", document?.Path);
+
+            File.WriteAllText(RulesFile, "app\t^new (.*)$\n");
+            Assert.Equal("y", LookupAfterChange("new y")?.Path);
+
+            // Saved as a new file beside it and renamed onto it.
+            File.WriteAllText(RulesFile + ".tmp", "app\t^renamed (.*)$\n");
+            File.Replace(RulesFile + ".tmp", RulesFile, null);
+            Assert.Equal("z", LookupAfterChange("renamed z")?.Path);
         }
 
         [Fact]

@@ -178,7 +178,7 @@ namespace Plugins.CustomTitle
 
         private bool IsUpdated(RecentFileEntry file) =>
             file.LastUsed > DateTime.UtcNow.Subtract(_maxFileAge) &&
-            !_ignoredFileNames.Contains(file.DisplayName);
+            !_ignoredFileNames.Contains(Path.GetExtension(file.DisplayName), StringComparer.OrdinalIgnoreCase);
 
         internal class RecentFileEntry
         {

@@ -126,7 +126,8 @@ namespace Plugins.CustomTitle
       {
         OnFileChanged();
       }
-      else if (string.Compare(e.OldFullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
+      else if (string.Compare(e.OldFullPath, _path, StringComparison.OrdinalIgnoreCase) == 0
+               || string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
       {
         OnFileChanged();
       }
