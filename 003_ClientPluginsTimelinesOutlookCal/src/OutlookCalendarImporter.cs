@@ -161,6 +161,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             restrictedItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod | BindingFlags.GetProperty, null);
           }
 
+          Marshal.ReleaseComObject(restrictedItems);
           Marshal.ReleaseComObject(items);
           Marshal.ReleaseComObject(calendar);
         }

@@ -27,7 +27,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             calendarViewType.MaxEntriesReturned = 12;
             calendarViewType.MaxEntriesReturnedSpecified = true;
 
-            return service.GetCalendarView(calendarViewType);
+            try
+            {
+                var items = service.GetCalendarView(calendarViewType);
+                service.Close();
+                return items;
+            }
+            catch
+            {
+                service.Abort();
+                throw;
+            }
         }
     }
 }
