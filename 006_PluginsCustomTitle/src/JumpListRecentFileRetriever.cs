@@ -154,7 +154,7 @@ namespace Plugins.CustomTitle
                 return new[] { file };
             }
 
-            return new DirectoryInfo(PathSuffixChecker.rt(
+            return new DirectoryInfo(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), @"AppData\Roaming\Microsoft\Windows\Recent\AutomaticDestinations"))
                 .GetFiles("*.automaticDestinations-ms")
                 .Select(x => RecentFileEntry.Create(x.FullName, x.LastWriteTimeUtc)).Where(IsUpdated)

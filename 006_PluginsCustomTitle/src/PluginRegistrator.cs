@@ -36,7 +36,7 @@ namespace Plugins.CustomTitle
             this._titleRetreiver = titleRetreiver;
             serviceRegistry.RegisterInstance<IDocumentRetreiver>(titleRetreiver);
 
-            MoveSettingsFile(PathSuffixChecker.Combine(appSettingsSnapshot.DataPath, StringResources.GetString(7174)), _titleRetreiver.SettingsFilePath);
+            MoveSettingsFile(Path.Combine(appSettingsSnapshot.DataPath, StringResources.GetString(7174)), _titleRetreiver.SettingsFilePath);
             // If a file was moved in, nothing is written here; otherwise the default format is
             // written.
             CreateSettingsFile(_titleRetreiver.SettingsFilePath);
@@ -63,7 +63,7 @@ namespace Plugins.CustomTitle
         {
             try
             {
-                if (!FileNameMatcher.FileExists(oldFilePath))
+                if (!File.Exists(oldFilePath))
                     return;
 
                 if (File.ReadAllText(oldFilePath) == CustomTitleRetreiver.DefaultTitleFormat)
@@ -72,7 +72,7 @@ namespace Plugins.CustomTitle
                     return;
                 }
 
-                if (FileNameMatcher.FileExists(newFilePath))
+                if (File.Exists(newFilePath))
                 {
                     if (File.ReadAllText(newFilePath) != CustomTitleRetreiver.DefaultTitleFormat)
                         return;
@@ -93,7 +93,7 @@ namespace Plugins.CustomTitle
         {
             try
             {
-                if (FileNameMatcher.FileExists(filePath))
+                if (File.Exists(filePath))
                     return;
 
                 EnsureDirectory(filePath);
@@ -108,7 +108,7 @@ namespace Plugins.CustomTitle
 
         static void EnsureDirectory(string filePath)
         {
-            var directory = PathNormalizer.GetDirectoryName(filePath);
+            var directory = Path.GetDirectoryName(filePath);
             // A null directory is skipped, and an existing directory is left unchanged.
             if (directory != null && !Directory.Exists(directory))
                 Directory.CreateDirectory(directory);

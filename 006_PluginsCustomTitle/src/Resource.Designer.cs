@@ -50,7 +50,7 @@ namespace Plugins.CustomTitle {
         /// <summary>
         ///   Looks up a localized string.
         /// </summary>
-        internal static string Localized {
+        internal static string CustomTitleFileWatcherFileName {
             get {
                 return Manager.GetString("CustomTitleFileWatcherFileName", resourceCulture);
             }

@@ -1,29 +1,11 @@
 /*
- * Stand-in for the desktop client's small file and cache helpers that the plug-ins call.
+ * Stand-in for the desktop client's path and cache helpers that the plug-ins call.
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 namespace Finkit.ManicTime.Shared
 {
-    public static class PathSuffixChecker
-    {
-        public static string Combine(string path, string name) => Path.Combine(path, name);
-
-        public static string rt(string path, string name) => Combine(path, name);
-    }
-
-    public static class FileNameMatcher
-    {
-        public static bool FileExists(string path) => File.Exists(path);
-    }
-
-    public static class PathNormalizer
-    {
-        public static string GetDirectoryName(string path) => Path.GetDirectoryName(path);
-    }
-
     public static class PathResolver
     {
         public static string pz(string path) => path;
