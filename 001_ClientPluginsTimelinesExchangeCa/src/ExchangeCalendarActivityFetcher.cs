@@ -17,12 +17,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     private readonly Office365CalendarService office365CalenderService;
     private readonly IPasswordEncryptor passwordEncryptor;
 
-    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor iPasswordEncryptor)
+    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor passwordEncryptor)
     {
       this.timelineEntityFactory = timelineEntityFactory;
       this.credentials = credentials;
       this.office365CalenderService = office365CalenderService;
-      this.passwordEncryptor = iPasswordEncryptor;
+      this.passwordEncryptor = passwordEncryptor;
     }
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)

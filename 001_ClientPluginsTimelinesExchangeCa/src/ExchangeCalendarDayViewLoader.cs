@@ -19,12 +19,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     private readonly Office365CalendarService office365CalenderService;
     private readonly IPasswordEncryptor passwordEncryptor;
 
-    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor iPasswordEncryptor)
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPasswordEncryptor passwordEncryptor)
     {
       this.timelineEntityFactory = timelineEntityFactory;
       this.credentials = credentials;
       this.office365CalenderService = office365CalenderService;
-      this.passwordEncryptor = iPasswordEncryptor;
+      this.passwordEncryptor = passwordEncryptor;
     }
 
     public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
@@ -33,17 +33,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       {
         try
         {
-          Dictionary<Timeline, DayViewLoadResult> viewLoadResult = timelinesWithTimestamps.Keys.Select(x => x).ToDictionary(x => x, x => (DayViewLoadResult) null);
+          Dictionary<Timeline, DayViewLoadResult> viewLoadResult = timelinesWithTimestamps.Keys.ToDictionary(x => x, x => (DayViewLoadResult) null);
           foreach (Timeline key in timelinesWithTimestamps.Keys)
           {
             Activity[] events = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline) key, () => this.timelineEntityFactory.Create<Group>(key), () => this.timelineEntityFactory.Create<Activity>(key), fromLocalTime, toLocalTime, this.office365CalenderService, this.passwordEncryptor.Decrypt);
-            viewLoadResult[key] = new DayViewLoadResult(events, new Folder[0], (object) null);
+            viewLoadResult[key] = new DayViewLoadResult(events, new Folder[0], null);
           }
-          onLoadComplete(viewLoadResult, (Exception) null);
+          onLoadComplete(viewLoadResult, null);
         }
         catch (Exception ex)
         {
-          onLoadComplete(timelinesWithTimestamps.Keys.Select(x => x).ToDictionary(x => x, x => (DayViewLoadResult) null), ex);
+          onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(x => x, x => (DayViewLoadResult) null), ex);
         }
       });
     }

@@ -5,7 +5,6 @@ using Finkit.ManicTime.Client.Exchange365WebService;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
-using Shared.Storage.Descriptor;
 using System.Net.Http;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -23,15 +22,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
       object password;
       object username;
-      if (((CredentialsDescriptor) timeline).Descriptor.TryGetValue("password", out password) && ((CredentialsDescriptor) timeline).Descriptor.TryGetValue("username", out username))
+      if (timeline.Descriptor.TryGetValue("password", out password) && timeline.Descriptor.TryGetValue("username", out username))
       {
         CalendarItemType[] items = LegacyApi.ExcangeCalendarService.GetCalendarItems((string) username, decryptPassword((string) password), from, to).ToArray();
         return ExchangeCalendarImporter.convertFrom365Items(getNewActivity, getNewGroup, items, from, to);
       }
       if (timeline.ExchangeCalendarId != null)
       {
-        Office365CalendarItem[] office365CalenderService1 = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
-        return ExchangeCalendarImporter.convertFrom365Items(getNewActivity, getNewGroup, office365CalenderService1, from, to);
+        Office365CalendarItem[] office365Items = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
+        return ExchangeCalendarImporter.convertFrom365Items(getNewActivity, getNewGroup, office365Items, from, to);
       }
       throw new Exception("Shouldnt happen...");
     }
@@ -47,36 +46,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       newGroup.DisplayName = "Exchange Calendar";
       newGroup.ImportedId = "Exchange Calendar";
       newGroup.Color = (100 << 16) | (100 << 8) | 0;
-      List<Activity> tempAct = new List<Activity>();
+      List<Activity> activities = new List<Activity>();
       for (int index = 0; index < items.Length; ++index)
       {
         Office365CalendarItem apoint = items[index];
         if (apoint.IsAllDay && from.Date > apoint.TimeStart.Value)
           continue;
-        Activity instance = getNewActivity();
-        instance.ImportedId = apoint.ItemId;
+        Activity activity = getNewActivity();
+        activity.ImportedId = apoint.ItemId;
         string organiser = apoint.Organization.RFC822;
-        string str1 = !string.IsNullOrEmpty(organiser) ? "\n" + organiser : "";
-        string str2 = apoint.MailRequired != null && apoint.MailRequired.Count() > 0 ? "\n \nRequired: " + string.Join(";", apoint.MailRequired) : "";
-        instance.Description = apoint.Subject + str1 + str2;
-        instance.Name = apoint.Subject;
-        instance.SetGroup(newGroup);
+        string organiserLine = !string.IsNullOrEmpty(organiser) ? "\n" + organiser : "";
+        string requiredLine = apoint.MailRequired != null && apoint.MailRequired.Count() > 0 ? "\n \nRequired: " + string.Join(";", apoint.MailRequired) : "";
+        activity.Description = apoint.Subject + organiserLine + requiredLine;
+        activity.Name = apoint.Subject;
+        activity.SetGroup(newGroup);
         if (apoint.IsAllDay)
         {
-          instance.StartTime = from;
-          instance.EndTime = to;
-          instance.IsTimeVisible = false;
+          activity.StartTime = from;
+          activity.EndTime = to;
+          activity.IsTimeVisible = false;
         }
         else
         {
-          DateTime local = apoint.TimeStart.Value.ToLocalTime();
-          instance.StartTime = from > local ? from : local;
-          DateTime to1 = apoint.TimeEnd.Value.ToLocalTime();
-          instance.EndTime = to < to1 ? to : to1;
+          DateTime start = apoint.TimeStart.Value.ToLocalTime();
+          activity.StartTime = from > start ? from : start;
+          DateTime end = apoint.TimeEnd.Value.ToLocalTime();
+          activity.EndTime = to < end ? to : end;
         }
-        tempAct.Add(instance);
+        activities.Add(activity);
       }
-      return tempAct.ToArray();
+      return activities.ToArray();
     }
 
     private static Activity[] convertFrom365Items(
@@ -90,36 +89,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
       newGroup.DisplayName = "Exchange Calendar";
       newGroup.ImportedId = "Exchange Calendar";
       newGroup.Color = (100 << 16) | (100 << 8) | 0;
-      List<Activity> tempAct = new List<Activity>();
+      List<Activity> activities = new List<Activity>();
       for (int index = 0; index < items.Length; ++index)
       {
         CalendarItemType apoint = items[index];
         if (apoint.IsAllDayEvent && from.Date > apoint.Start.ToLocalTime())
           continue;
-        Activity instance = getNewActivity();
-        instance.ImportedId = apoint.ItemId.Id;
+        Activity activity = getNewActivity();
+        activity.ImportedId = apoint.ItemId.Id;
         string location = apoint.Location;
-        string str1 = !string.IsNullOrEmpty(location) ? "\n" + location : "";
-        string str2 = apoint.RequiredAttendees != null && apoint.RequiredAttendees.Length != 0 ? "\n \nRequired: " + string.Join(";", apoint.RequiredAttendees) : "";
-        instance.Description = apoint.Subject + str1 + str2;
-        instance.Name = apoint.Subject;
-        instance.SetGroup(newGroup);
+        string locationLine = !string.IsNullOrEmpty(location) ? "\n" + location : "";
+        string requiredLine = apoint.RequiredAttendees != null && apoint.RequiredAttendees.Length != 0 ? "\n \nRequired: " + string.Join(";", apoint.RequiredAttendees) : "";
+        activity.Description = apoint.Subject + locationLine + requiredLine;
+        activity.Name = apoint.Subject;
+        activity.SetGroup(newGroup);
         if (apoint.IsAllDayEvent)
         {
-          instance.StartTime = from;
-          instance.EndTime = to;
-          instance.IsTimeVisible = false;
+          activity.StartTime = from;
+          activity.EndTime = to;
+          activity.IsTimeVisible = false;
         }
         else
         {
-          DateTime local1 = apoint.Start.ToLocalTime();
-          instance.StartTime = from > local1 ? from : local1;
-          DateTime to1 = apoint.End.ToLocalTime();
-          instance.EndTime = to < to1 ? to : to1;
+          DateTime start = apoint.Start.ToLocalTime();
+          activity.StartTime = from > start ? from : start;
+          DateTime end = apoint.End.ToLocalTime();
+          activity.EndTime = to < end ? to : end;
         }
-        tempAct.Add(instance);
+        activities.Add(activity);
       }
-      return tempAct.ToArray();
+      return activities.ToArray();
     }
   }
 }

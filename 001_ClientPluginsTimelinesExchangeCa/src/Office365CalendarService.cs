@@ -17,15 +17,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class Office365CalendarService
     {
         private readonly Office365Authentication _authentication;
-        private readonly Office365Credentials _globCredentials;
+        private readonly Office365Credentials _globalCredentials;
         private readonly TimelinesMessageClient _timelines;
 
         public Office365CalendarService(
-            Office365Credentials globCredentials,
+            Office365Credentials globalCredentials,
             Office365Authentication authentication,
             TimelinesMessageClient timelinesMessageClient)
         {
-            _globCredentials = globCredentials;
+            _globalCredentials = globalCredentials;
             _authentication = authentication;
             _timelines = timelinesMessageClient;
         }
@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             await EnsureAuthorized(timeline).ConfigureAwait(false);
 
-            var authHeader = new AuthenticationHeaderValue("Bearer", _globCredentials.AccessToken);
+            var authHeader = new AuthenticationHeaderValue("Bearer", _globalCredentials.AccessToken);
 
             // The service's address can be pointed elsewhere with the OFFICE365_API_ADDRESS setting.
             var requestUriFormat = (Environment.GetEnvironmentVariable("OFFICE365_API_ADDRESS") ?? "https://outlook.office.com") + "/api/v2.0/Me/calendarView" + "?$select=Subject,IsAllDay,Start,End,Organizer,Attendees" + "&$orderby=Start/DateTime" + "&startDateTime={0:s}&endDateTime={1:s}";
@@ -62,10 +62,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void SaveCredentialsToTimeline(ExchangeCalendarTimeline timeline)
         {
-            timeline.AccessToken = _globCredentials.AccessToken;
-            timeline.ValidUntilUtc = _globCredentials.ValidUntil.ToString();
-            timeline.SerializedTokenCache = _globCredentials.TokenCache.Select(b => (int)b).ToArray();
-            timeline.Authority = _globCredentials.Authority;
+            timeline.AccessToken = _globalCredentials.AccessToken;
+            timeline.ValidUntilUtc = _globalCredentials.ValidUntil.ToString();
+            timeline.SerializedTokenCache = _globalCredentials.TokenCache.Select(b => (int)b).ToArray();
+            timeline.Authority = _globalCredentials.Authority;
 
             var updatedTimeline = _timelines.UpdateTimeline(timeline, CancellationToken.None).Result;
             timeline.UpdateDate = updatedTimeline.UpdateDate;
@@ -74,10 +74,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private async Task EnsureAuthorized(ExchangeCalendarTimeline timeline)
         {
             var validUntilUtc = DateTimeOffset.UtcNow.Add(TimeSpan.FromMinutes(0));
-            if (_globCredentials.ValidUntil >= validUntilUtc)
+            if (_globalCredentials.ValidUntil >= validUntilUtc)
                 return;
 
-            if (_globCredentials.TokenCache == null || _globCredentials.Authority == null)
+            if (_globalCredentials.TokenCache == null || _globalCredentials.Authority == null)
                 await _authentication.AuthenticateAsync().ConfigureAwait(false);
             else
                 await _authentication.RefreshTokenSilentlyAsync().ConfigureAwait(false);
