@@ -21,15 +21,9 @@ internal class DynamicMethodHelper
       int fieldHandle
       )
    {
-      FieldInfo _field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
-      Type _itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
-      ConstructorInfo _mi = (ConstructorInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(constructorHandle));
-
-      #region Set value
-      FieldInfo field = _field;
-      Type itemType = _itemType;
-      ConstructorInfo method = _mi;
-      #endregion
+      FieldInfo field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
+      Type itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
+      ConstructorInfo method = (ConstructorInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(constructorHandle));
 
       ParameterInfo[] parameters = method.GetParameters();
       int paramCount = parameters.Count();
@@ -85,15 +79,9 @@ internal class DynamicMethodHelper
       int fieldHandle
       )
    {
-      FieldInfo _field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
-      Type _itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
-      ConstructorInfo _mi = (ConstructorInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(constructorHandle), MyModule.ResolveTypeHandle(typeParametrsHandle));
-
-      #region Set value
-      FieldInfo field = _field;
-      Type itemType = _itemType;
-      ConstructorInfo method = _mi;
-      #endregion
+      FieldInfo field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
+      Type itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
+      ConstructorInfo method = (ConstructorInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(constructorHandle), MyModule.ResolveTypeHandle(typeParametrsHandle));
 
       ParameterInfo[] parameters = method.GetParameters();
       int paramCount = parameters.Count();
@@ -151,15 +139,9 @@ internal class DynamicMethodHelper
       int fieldHandle
       )
    {
-      FieldInfo _field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
-      Type _itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
-      MethodInfo _mi = (MethodInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(methodHandle));
-
-      #region Set value
-      FieldInfo field = _field;
-      Type itemType = _itemType;
-      MethodInfo method = _mi;
-      #endregion
+      FieldInfo field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
+      Type itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
+      MethodInfo method = (MethodInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(methodHandle));
 
       #region Static method
       if (method.IsStatic)
@@ -224,15 +206,9 @@ internal class DynamicMethodHelper
       int fieldHandle
       )
    {
-      FieldInfo _field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
-      Type _itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
-      MethodInfo _mi = (MethodInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(methodHandle), MyModule.ResolveTypeHandle(typeParametrsHandle));
-      
-      #region Set value
-      FieldInfo field = _field;
-      Type itemType = _itemType;
-      MethodInfo method = _mi;
-      #endregion
+      FieldInfo field = System.Reflection.FieldInfo.GetFieldFromHandle(MyModule.ResolveFieldHandle(fieldHandle));
+      Type itemType = System.Type.GetTypeFromHandle(MyModule.ResolveTypeHandle(typeHandle));
+      MethodInfo method = (MethodInfo)System.Reflection.MethodBase.GetMethodFromHandle(MyModule.ResolveMethodHandle(methodHandle), MyModule.ResolveTypeHandle(typeParametrsHandle));
 
       #region Static method
       if (method.IsStatic)

@@ -46,8 +46,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                                                     () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)t).CalendarsToShow,
                                                                     fromLocalTime, toLocalTime)
                                                                    , new Folder[] {},
-                                                                   (object)null))
-                                , (Exception)null);
+                                                                   null))
+                                , null);
                         }
                         catch (Exception ex)
                         {

@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// <summary>
         /// User key used for authorizing and reading calendars of a new timeline
         /// </summary>
-        private readonly string user = Environment.UserName.ToString();
+        private readonly string user = Environment.UserName;
 
         /// <summary>
         /// Command for authorizing to Google
