@@ -130,16 +130,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             for (var day = endDate; day >= startDate; day--)
             {
-                var ct = (OutlookCalendarTimeline)timeline;
+                var calendarTimeline = (OutlookCalendarTimeline)timeline;
 
-                var outlookCalendars = ct.OutlookCalendars;
-                var isMultiUser = ct.UseCategories;
+                var outlookCalendars = calendarTimeline.OutlookCalendars;
+                var useCategories = calendarTimeline.UseCategories;
 
                 var activities = OutlookCalendarImporter.GetEvents(
                                                                                                     outlookCalendars,
-                                                                                                    isMultiUser,
-                                                                                                    () => _timelineEntityFactory.Create<Group>(ct),
-                                                                                                    () => _timelineEntityFactory.Create<Activity>(ct),
+                                                                                                    useCategories,
+                                                                                                    () => _timelineEntityFactory.Create<Group>(calendarTimeline),
+                                                                                                    () => _timelineEntityFactory.Create<Activity>(calendarTimeline),
                                                                                                     DateTimeHelper.FromDayNumber(day),
                                                                                                     DateTimeHelper.FromDayNumber(day + 1)
                                                                                                     );
@@ -166,23 +166,23 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    foreach (var to in timelinesWithTimestamps.Keys)
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
                         try
                         {
-                            var t = (OutlookCalendarTimeline) to;
-                            var outlookCalendars = t.OutlookCalendars;
-                            var isMultiUser = t.UseCategories;
+                            var calendarTimeline = (OutlookCalendarTimeline) timeline;
+                            var outlookCalendars = calendarTimeline.OutlookCalendars;
+                            var useCategories = calendarTimeline.UseCategories;
 
                             var activities = OutlookCalendarImporter.GetEvents(
                                                         outlookCalendars,
-                                                        isMultiUser,
-                                                        () => _timelineEntityFactory.Create<Group>(t),
-                                                        () => _timelineEntityFactory.Create<Activity>(t), 
+                                                        useCategories,
+                                                        () => _timelineEntityFactory.Create<Group>(calendarTimeline),
+                                                        () => _timelineEntityFactory.Create<Activity>(calendarTimeline), 
                                                         fromLocalTime, toLocalTime);
                         
                             onLoadComplete(
-                                new []{to}.ToDictionary(i => i, x => new DayViewLoadResult(
+                                new []{timeline}.ToDictionary(i => i, x => new DayViewLoadResult(
                                     activities,
                                     new Folder[0] {},
                                     null
@@ -191,7 +191,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         catch (Exception ex)
                         {
                             onLoadComplete(
-                                new[] {to}.ToDictionary(i => i, x => (DayViewLoadResult)null),
+                                new[] {timeline}.ToDictionary(i => i, x => (DayViewLoadResult)null),
                                 ex
                             );
                         }
