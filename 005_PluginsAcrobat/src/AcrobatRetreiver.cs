@@ -7,7 +7,9 @@
  * GetDocumentInfo honours it.
  */
 using System;
+using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Finkit.ManicTime.Shared.DocumentTracking;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -33,7 +35,7 @@ namespace Plugins.Acrobat
         {
             // Compares the resolved process name with a table string, using a comparison mode that
             // is also read from a table.
-            return TextMatcher.Matches(ProcessNameResolver.GetProcessName(application), StringTable.GetString(11768), (StringComparison)ResourceArrays.GetInt(0));
+            return string.Equals(application.ProcessName, StringTable.GetString(11768), (StringComparison)ResourceArrays.GetInt(0));
         }
 
         protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
@@ -44,18 +46,18 @@ namespace Plugins.Acrobat
             }
             // On a repeated title, the cached value is returned even if it is null, so a failed
             // lookup is not retried until the title changes.
-            if (TitleComparer.AreEqual(_windowTitle, WindowTitleReader.GetTitle(application)))
+            if (string.Equals(_windowTitle, application.WindowTitle))
             {
                 return _documentInfo;
             }
-            _documentInfo = DocumentFactory.Create(this);
+            _documentInfo = Determine();
             // The title is read again after creation, so the cache key is whatever title is
             // current at that moment.
-            _windowTitle = WindowTitleReader.GetTitle(application);
+            _windowTitle = application.WindowTitle;
             return _documentInfo;
         }
 
-        internal DocumentInfo Determine()
+        private DocumentInfo Determine()
         {
             object acrobatApp = null;
             object activeDocument = null;
@@ -66,33 +68,33 @@ namespace Plugins.Acrobat
             {
                 // Each object is obtained from the previous one, so a null or failing step throws
                 // and ends up in the catch.
-                acrobatApp = ObjectLoader.Load(AssemblyResolver.Resolve(StringTable.GetString(11744)));
-                activeDocument = ReflectionMemberAccessor.Access(acrobatApp, StringTable.GetString(11731), (BindingFlags)ResourceArrays.GetInt(1), null);
-                pdDocument = ReflectionMemberAccessor.Access(activeDocument, StringTable.GetString(11718), (BindingFlags)ResourceArrays.GetInt(1), null);
-                documentProperties = ReflectionMemberAccessor.Access(pdDocument, StringTable.GetString(11725), (BindingFlags)ResourceArrays.GetInt(1), null);
-                title = ReflectionMemberAccessor.Access(documentProperties, StringTable.GetString(11569), (BindingFlags)ResourceArrays.GetInt(2), null);
+                acrobatApp = Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.GetString(11744)));
+                activeDocument = Invoke(acrobatApp, StringTable.GetString(11731), (BindingFlags)ResourceArrays.GetInt(1), null);
+                pdDocument = Invoke(activeDocument, StringTable.GetString(11718), (BindingFlags)ResourceArrays.GetInt(1), null);
+                documentProperties = Invoke(pdDocument, StringTable.GetString(11725), (BindingFlags)ResourceArrays.GetInt(1), null);
+                title = Invoke(documentProperties, StringTable.GetString(11569), (BindingFlags)ResourceArrays.GetInt(2), null);
                 if (title != null)
                 {
-                    string path = ObjectToStringConverter.Convert(title);
+                    string path = title.ToString();
                     // Only titles that pass this check become documents; any other title falls
                     // through to the null return.
-                    if (StringChecker.Check(path, StringTable.GetString(11580)))
+                    if (path.StartsWith(StringTable.GetString(11580), StringComparison.Ordinal))
                     {
                         // Slices the path, then inserts a table string at the index where a given
                         // character is found.
-                        path = StringInserter.Insert(StringSlicer.Slice(path, ResourceArrays.GetInt(3), ResourceArrays.GetInt(3)), StringTable.GetString(11578), CharIndexFinder.Find(path, ResourceArrays.GetInt(4)));
-                        path = StringCharReplacer.Replace(path, (char)ResourceArrays.GetInt(5), (char)ResourceArrays.GetInt(6));
-                        DocumentInfo document = DocumentInfoCreator.Create();
-                        DocumentTitleSetter.Set(document, DocumentNameReader.Read(path));
-                        DocumentPathSetter.Set(document, path);
-                        DocumentTypeSetter.Set(document, DocumentTypes.File);
+                        path = path.Substring(ResourceArrays.GetInt(3), ResourceArrays.GetInt(3)).Insert(path.IndexOf((char)ResourceArrays.GetInt(4)), StringTable.GetString(11578));
+                        path = path.Replace((char)ResourceArrays.GetInt(5), (char)ResourceArrays.GetInt(6));
+                        DocumentInfo document = new DocumentInfo();
+                        document.Name = Path.GetFileName(path);
+                        document.Path = path;
+                        document.DocumentType = DocumentTypes.File;
                         return document;
                     }
                 }
             }
             catch (Exception ex)
             {
-                ErrorLogger.Log(ex);
+                ExceptionLogger.Log(ex);
                 // The flag's new value comes from a table entry, so it is not fixed to true here.
                 _disabled = ResourceArrays.GetInt(3) != 0;
             }
@@ -102,29 +104,29 @@ namespace Plugins.Acrobat
                 // actually obtained before any failure.
                 if (documentProperties != null)
                 {
-                    ComObjectReleaser.Release(documentProperties);
+                    Marshal.ReleaseComObject(documentProperties);
                 }
                 if (pdDocument != null)
                 {
-                    ComObjectReleaser.Release(pdDocument);
+                    Marshal.ReleaseComObject(pdDocument);
                 }
                 if (activeDocument != null)
                 {
-                    ComObjectReleaser.Release(activeDocument);
+                    Marshal.ReleaseComObject(activeDocument);
                 }
                 if (acrobatApp != null)
                 {
-                    ComObjectReleaser.Release(acrobatApp);
+                    Marshal.ReleaseComObject(acrobatApp);
                 }
             }
             return null;
         }
 
-        internal static object Invoke(object instance, string member, BindingFlags flags, params object[] args)
+        private static object Invoke(object instance, string member, BindingFlags flags, params object[] args)
         {
             // Invokes the member on the instance's runtime type with the given flags and no
             // binder.
-            return MethodInvoker.Invoke(ObjectTypeResolver.Resolve(instance), member, flags, null, instance, args);
+            return instance.GetType().InvokeMember(member, flags, null, instance, args);
         }
     }
 
@@ -134,7 +136,7 @@ namespace Plugins.Acrobat
         public PluginRegistrator(IServiceRegistry serviceRegistry)
         {
             // Registers one shared retriever instance with the host's service registry.
-            serviceRegistry.RegisterInstance<IDocumentRetreiver>((IDocumentRetreiver)DocumentRetreiverFactory.Create());
+            serviceRegistry.RegisterInstance<IDocumentRetreiver>(new AcrobatRetreiver());
         }
     }
 }
