@@ -7,8 +7,6 @@ public static class StringTable
     public static string GetString(int id) => id.ToString();
 
     public static string Get(int id) => GetString(id);
-
-    public static string dam(int id) => GetString(id);
 }
 
 public static class StringResources

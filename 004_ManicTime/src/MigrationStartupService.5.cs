@@ -182,7 +182,7 @@ internal partial class MigrationStartupService : Finkit.ManicTime.Shared.Startup
         {
           if (state != 0)
           {
-            scope = SharedInstanceHolder177.StartScope(StringTable.Get(26326), null);
+            scope = TraceScope.Begin(StringTable.Get(26326), null);
           }
           try
           {

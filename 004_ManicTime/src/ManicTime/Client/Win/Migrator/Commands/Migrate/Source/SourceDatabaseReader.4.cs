@@ -12,7 +12,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceFolder> GetFolders(CancellationToken cancellationToken, string[] folderNames)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using var disposable = SharedInstanceHolder177.duf("GetFolders", null);
+            using var disposable = TraceScope.Begin("GetFolders", null);
             using var connection = OpenConnection(cancellationToken);
 
             var sql = "SELECT Id, Name, Created, Updated FROM Folder WHERE Name IN ("
@@ -29,7 +29,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceGroup> GetGroups(CancellationToken cancellationToken, int[] groupIds)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            using var disposable = SharedInstanceHolder177.duf("GetGroups", null);
+            using var disposable = TraceScope.Begin("GetGroups", null);
             using var connection = OpenConnection(cancellationToken);
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
@@ -60,7 +60,7 @@ namespace ManicTime.Client.Win.Migrator.Commands.Migrate.Source
         public IEnumerable<SourceGroup> GetGroups(CancellationToken cancelToken, string[] groupNames)
         {
             cancelToken.ThrowIfCancellationRequested();
-            using var disposable = SharedInstanceHolder177.duf("GetGroups", null);
+            using var disposable = TraceScope.Begin("GetGroups", null);
             using var connection = OpenConnection(cancelToken);
 
             const string projectNameColumn = "ISNULL(p.[Name], g.[Name])";
