@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-internal class DpapiStringProtector : IProgressSink
+internal class DpapiStringProtector : IStringProtector
 {
 	private readonly byte[] _entropy;
 	private readonly string _prefix = "EG%[TP&/";

@@ -29,7 +29,7 @@ internal partial class MigrationStartupService : IStartupService
     {
         using (TraceScope.Begin(StringTable.Get(25723), null))
         {
-            var tuple = SettingsServerMigration.MigrateSettings(databaseReader, startupContext, migrationInfo, cancellationToken);
+            var tuple = SettingsServerMigration.MigrateSettings(databaseReader, stringProtector, migrationInfo, cancellationToken);
             var endTime = tuple.Item1;
             SettingsServerDto[] values = tuple.Item2;
             if (!values.Any())

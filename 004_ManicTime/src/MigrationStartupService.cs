@@ -54,7 +54,7 @@ internal partial class MigrationStartupService : IStartupService
 		SettingsDatabase settingsDatabase,
 		TagSourceInstanceDatabase tagSourceInstanceDatabase,
 		TagCombinationListDatabase tagCombinationListDatabase,
-		IProgressSink progressSink)
+		IStringProtector stringProtector)
 	{
 		this.targetCoreDatabase = targetCoreDatabase;
 		this.deviceInfoReader = deviceInfoReader;
@@ -76,7 +76,7 @@ internal partial class MigrationStartupService : IStartupService
 		this.settingsDatabase = settingsDatabase;
 		this.tagSourceInstanceDatabase = tagSourceInstanceDatabase;
 		this.tagCombinationListDatabase = tagCombinationListDatabase;
-		startupContext = progressSink;
+		this.stringProtector = stringProtector;
 		databaseReader = new SourceDatabaseReader(configuration.SourceDatabasePath, configuration.DatabasePassword);
 	}
 
@@ -88,7 +88,7 @@ internal partial class MigrationStartupService : IStartupService
 	private readonly TagSourceInstanceDatabase tagSourceInstanceDatabase;
 	private readonly TagCombinationListDatabase tagCombinationListDatabase;
 	private readonly ProgressReport progressReport;
-	private readonly IProgressSink startupContext;
+	private readonly IStringProtector stringProtector;
 	private readonly SourceDatabaseReader databaseReader;
 
 

@@ -11,7 +11,7 @@ internal static partial class SettingsServerMigration
     /// A server of the source as the settings keep it: its address, user, the timelines shared with it, and its
     /// password, decrypted from the source's form and protected again for the current user.
     /// </summary>
-    private static SettingsServerDto CreateServerDto(SourceServer server, SourceServerDocument document, SourceTimeline[] timelines, bool isDefault, IProgressSink protector)
+    private static SettingsServerDto CreateServerDto(SourceServer server, SourceServerDocument document, SourceTimeline[] timelines, bool isDefault, IStringProtector protector)
     {
         return new SettingsServerDto
         {
@@ -25,14 +25,13 @@ internal static partial class SettingsServerMigration
         };
     }
 
-    private static string ProtectPassword(string encryptedPassword, IProgressSink protector)
+    private static string ProtectPassword(string encryptedPassword, IStringProtector protector)
     {
         if (string.IsNullOrEmpty(encryptedPassword))
             return null;
         try
         {
-            // TripleDesEncrypt runs the decryptor (its pair, TripleDesDecrypt, the encryptor).
-            return protector.ProtectString(TripleDesStringCrypto.TripleDesEncrypt(encryptedPassword));
+            return protector.ProtectString(TripleDesStringCrypto.TripleDesDecrypt(encryptedPassword));
         }
         catch (CryptographicException e)
         {

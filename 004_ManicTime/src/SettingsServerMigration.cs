@@ -9,7 +9,7 @@ using ManicTime.Client.Win.Migrator.Commands.Migrate.Target.Server;
 
 internal static partial class SettingsServerMigration
 {
-    public static Tuple<int?, SettingsServerDto[]> MigrateSettings(SourceDatabaseReader reader, IProgressSink progress, MigrationInfo info, CancellationToken cancellationToken)
+    public static Tuple<int?, SettingsServerDto[]> MigrateSettings(SourceDatabaseReader reader, IStringProtector protector, MigrationInfo info, CancellationToken cancellationToken)
     {
         SourceServer[] servers = reader.GetServers(cancellationToken).ToArray();
         SourceServerDocument[] documents = reader.GetServerDocuments(cancellationToken).ToArray();
@@ -42,7 +42,7 @@ internal static partial class SettingsServerMigration
                 .Select(share => timelines.Single(timeline => share.TimelineId == timeline.TimelineId))
                 .ToArray();
 
-            SettingsServerDto dto = CreateServerDto(server, document, serverTimelines, ReferenceEquals(server, defaultServer), progress);
+            SettingsServerDto dto = CreateServerDto(server, document, serverTimelines, ReferenceEquals(server, defaultServer), protector);
             info.SourceServerIdToTargetServerIdMap.Add(server.Id, dto.Id);
             return dto;
         }).ToArray();

@@ -5,7 +5,7 @@ using System.Text;
 
 internal static class TripleDesStringCrypto
 {
-	internal static string TripleDesEncrypt(string value)
+	internal static string TripleDesDecrypt(string value)
 	{
 		var cryptoProvider = new TripleDESCryptoServiceProvider();
 		var key = Constants.CryptoUnique;
@@ -21,7 +21,7 @@ internal static class TripleDesStringCrypto
 		return result;
 	}
 
-	internal static string TripleDesDecrypt(string value)
+	internal static string TripleDesEncrypt(string value)
 	{
 		var cryptoProvider = new TripleDESCryptoServiceProvider();
 		var key = Constants.CryptoUnique;

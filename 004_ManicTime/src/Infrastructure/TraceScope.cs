@@ -35,7 +35,7 @@ public static class TraceScope
 }
 
 /// <summary>Protects a string for the current user (the string protector that the module registers).</summary>
-public interface IProgressSink
+public interface IStringProtector
 {
     string ProtectString(string data);
     string UnprotectString(string data);

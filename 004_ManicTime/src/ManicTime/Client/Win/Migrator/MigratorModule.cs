@@ -42,7 +42,7 @@ namespace ManicTime.Client.Win.Migrator
             builder.RegisterType<TagSourceInstanceDatabase>().SingleInstance();
             builder.RegisterType<StatisticsDatabase>().SingleInstance();
 
-            builder.RegisterType<DpapiStringProtector>().As<IProgressSink>();
+            builder.RegisterType<DpapiStringProtector>().As<IStringProtector>();
             builder.RegisterType<ProgressReport>().SingleInstance();
 
             builder.RegisterType<MigrateConfigurationStartupService>().SingleInstance();
