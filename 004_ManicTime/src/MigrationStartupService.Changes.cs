@@ -158,11 +158,11 @@ internal partial class MigrationStartupService : IStartupService
         }
 
         randomSequence = randomSequence.Next();
-        var item2 = Change.Create(randomSequence, EntityTypes.GroupList, ++maxId, entityValues);
-        list.Add(item2);
-        groupListHashes[groupListKey] = item2.EntityId;
+        var groupListChange = Change.Create(randomSequence, EntityTypes.GroupList, ++maxId, entityValues);
+        list.Add(groupListChange);
+        groupListHashes[groupListKey] = groupListChange.EntityId;
         groupLists.Remove(sourceGroupList.GroupListId);
-        groupListIds[sourceGroupList.GroupListId] = item2.EntityId;
+        groupListIds[sourceGroupList.GroupListId] = groupListChange.EntityId;
         return true;
     }
 
@@ -181,11 +181,11 @@ internal partial class MigrationStartupService : IStartupService
         }
 
         randomSequence = randomSequence.Next();
-        var changeLog = Change.Create(randomSequence, EntityTypes.Folder, ++maxId,
+        var folderChange = Change.Create(randomSequence, EntityTypes.Folder, ++maxId,
             SourceEntityValues.FromFolder(sourceServer, sourceFolder));
-        list.Add(changeLog);
+        list.Add(folderChange);
         folders.Remove(sourceFolder.FolderId);
-        folderIds[sourceFolder.FolderId] = changeLog.EntityId;
+        folderIds[sourceFolder.FolderId] = folderChange.EntityId;
         return true;
     }
 

@@ -30,18 +30,18 @@ internal partial class MigrationStartupService : IStartupService
         using (TraceScope.Begin(StringTable.Get(25723), null))
         {
             var tuple = SettingsServerMigration.MigrateSettings(databaseReader, stringProtector, migrationInfo, cancellationToken);
-            var endTime = tuple.Item1;
+            var primaryServerId = tuple.Item1;
             SettingsServerDto[] values = tuple.Item2;
             if (!values.Any())
             {
                 return;
             }
 
-            migrationInfo.SetPrimaryServer(endTime);
-            var setting = values.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[endTime.Value]);
-            var updatedValues = values.Except(new[] { setting }).ToArray();
-            settings = settings.Set(StringTable.Get(25693), setting);
-            settings = settings.Set(StringTable.Get(25704), updatedValues);
+            migrationInfo.SetPrimaryServer(primaryServerId);
+            var primaryServer = values.First(x => x.Id == migrationInfo.SourceServerIdToTargetServerIdMap[primaryServerId.Value]);
+            var otherServers = values.Except(new[] { primaryServer }).ToArray();
+            settings = settings.Set(StringTable.Get(25693), primaryServer);
+            settings = settings.Set(StringTable.Get(25704), otherServers);
         }
     }
 

@@ -48,7 +48,7 @@ internal partial class Program
             {
                 if (e.Name.StartsWith("Resources"))
                 {
-                    return GetResourceDirectory();
+                    return LoadResourcesAssembly();
                 }
 
                 return null;
@@ -73,7 +73,7 @@ internal partial class Program
         return exitCode;
     }
 
-    private static Assembly GetResourceDirectory()
+    private static Assembly LoadResourcesAssembly()
     {
         var assemblyDir = "x64";
         string filename = "Finkit.ManicTime.Resources.Browser.dll";
