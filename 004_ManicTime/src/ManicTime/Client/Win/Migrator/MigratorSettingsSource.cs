@@ -5,9 +5,9 @@ namespace ManicTime.Client.Win.Migrator
     using Finkit.ManicTime.Shared;
     using Finkit.ManicTime.Shared.AppSettings;
 
-    public class MigratorSettingsSourceSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
+    public class MigratorSettingsSource : MemorySettingsSource, IDynamicSettingsSourceUpdater
     {
-        public MigratorSettingsSourceSource(DynamicSettings settings)
+        public MigratorSettingsSource(DynamicSettings settings)
             : base(settings)
         {
         }
