@@ -4,9 +4,9 @@ namespace ManicTime.Client.Win.Migrator.Commands
 {
 	public static class CommandArgumentHelper
 	{
-		public static bool TryParse(string arg, string value, string key, Func<string, bool> set)
+		public static bool TryParse(string arg, string value, string key, Func<string, bool> isValid)
 		{
-			return TryParse(arg, value, key, set, s => { });
+			return TryParse(arg, value, key, isValid, s => { });
 		}
 
 		public static bool TryParse(string arg, string value, string key, Func<string, bool> isValid, Action<string> set)
