@@ -12,15 +12,15 @@ using Shared.Storage.Timelines.ChangeLogs;
 
 internal partial class MigrationStartupService : IStartupService
 {
-    private async Task<Tuple<int, int>> InsertChangesToServer(ConcurrentQueue<Change> changeLogSource, IDatabaseTransaction transaction, string targetServerId, int sequenceNumberStart, bool ignoreLowerSequenceNumbers, int bufferSize, CancellationToken cancellationToken)
+    private async Task<Tuple<int, int>> InsertChangesToServer(ConcurrentQueue<Change> changeLogSource, IDatabaseTransaction transaction, string changeLogKey, int sequenceNumberStart, bool ignoreLowerSequenceNumbers, int bufferSize, CancellationToken cancellationToken)
     {
-        var serializedChanges = new List<Change[]>();
+        var changeChunks = new List<Change[]>();
         while (changeLogSource.Count >= (ignoreLowerSequenceNumbers ? 1 : bufferSize))
         {
-            serializedChanges.Add(changeLogSource.DequeueRange(changeLogSource.Count >= bufferSize ? bufferSize : 1).ToArray());
+            changeChunks.Add(changeLogSource.DequeueRange(changeLogSource.Count >= bufferSize ? bufferSize : 1).ToArray());
         }
 
-        var result = serializedChanges
+        var result = changeChunks
             .Select((changes, index) => new { index, changes })
             .AsParallel()
             .Select(x => new { x.index, x.changes, compressed = BinaryGZipCompressor.Compress(ChangeLogEntriesSerializer.Serialize(x.changes)) })
@@ -30,8 +30,8 @@ internal partial class MigrationStartupService : IStartupService
         var ignoredCount = 0;
         foreach (var x in result)
         {
-            await targetCoreDatabase.CreateContentRowAsync(transaction, targetServerId, ++sequenceNumberStart, x.compressed, cancellationToken).ConfigureAwait(false);
-            await targetCoreDatabase.CreateChangeRowAsync(transaction, targetServerId, x.changes.Last().SequenceNumber, sequenceNumberStart, cancellationToken).ConfigureAwait(false);
+            await targetCoreDatabase.CreateContentRowAsync(transaction, changeLogKey, ++sequenceNumberStart, x.compressed, cancellationToken).ConfigureAwait(false);
+            await targetCoreDatabase.CreateChangeRowAsync(transaction, changeLogKey, x.changes.Last().SequenceNumber, sequenceNumberStart, cancellationToken).ConfigureAwait(false);
 
             ignoredCount += x.changes.Count(c => c.Ignored == true);
         }

@@ -13,7 +13,7 @@ using Shared.Storage.Timelines;
 using Shared.Storage.Timelines.ChangeLogs;
 using Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey;
 
-// The parts that the decompiled state machines of MigrationStartupService.5.cs lack: each MoveNext
+// Completes the state machines of MigrationStartupService.StateMachines.cs: each MoveNext
 // awaits the method body that its state machine stands for.
 internal partial class MigrationStartupService
 {

@@ -30,7 +30,7 @@ internal static partial class SettingsServerMigration
         if (!servers.Any())
             return new Tuple<int?, SettingsServerDto[]>(null, new SettingsServerDto[0]);
 
-        SourceServer defaultServer = servers.FirstOrDefault(s => (int)s.ServerType == 3)
+        SourceServer defaultServer = servers.FirstOrDefault(s => s.ServerType == 3)
                                      ?? servers.FirstOrDefault(s => s.IsEnabled)
                                      ?? servers.First();
 

@@ -203,7 +203,7 @@ namespace Shared.Storage.Timelines.ChangeLogs.Indexes.EntityKey
 
 namespace Shared.Storage.Timelines.ChangeLogs.Indexes
 {
-    /// <summary>A change log's index (the decompiled state machine keeps one; no step reads it).</summary>
+    /// <summary>A change log's index (the timeline state machine keeps one; no step reads it).</summary>
     public class ChangeLogIndex
     {
     }
